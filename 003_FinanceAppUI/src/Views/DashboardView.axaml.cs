@@ -1,0 +1,20 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using FinanceApp.UI.ViewModels;
+
+namespace FinanceApp.UI.Views;
+public partial class DashboardView : UserControl
+{
+    /// <summary>
+    /// Loading in the constructor ensures the declared layout exists before any binding.
+    /// </summary>
+    public DashboardView() => InitializeComponent();
+    /// <summary>
+    /// Passing false skips loading, leaving the control without its declared content.
+    /// </summary>
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml) AvaloniaXamlLoader.Load(this);
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace FinanceApp.UI.Views;
+
+public partial class SettingsView : UserControl
+{
+}
