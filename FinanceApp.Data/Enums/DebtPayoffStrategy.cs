@@ -1,0 +1,7 @@
+namespace FinanceApp.Data.Enums;
+
+public enum DebtPayoffStrategy
+{
+    Avalanche,
+    Snowball
+}

@@ -1,0 +1,6 @@
+namespace FinanceApp.Data.Models;
+
+public class DebtPayoffPlan
+{
+    public int Id { get; set; }
+}
