@@ -20,7 +20,7 @@ public static class AutoBackupService
         int keepCount)
     {
         if (!enabled) return null;
-        if (mode != DatabaseMode.Sqlite) return null; // only SQLite gets auto-backups
+        if (mode != DatabaseMode.SQLite) return null; // only SQLite gets auto-backups
         if (string.IsNullOrWhiteSpace(sqliteDbPath) || !File.Exists(sqliteDbPath)) return null;
 
         try
@@ -109,7 +109,7 @@ public static class AutoBackupService
         string backupFolder,
         int keepCount)
     {
-        if (mode != DatabaseMode.Sqlite) return null;
+        if (mode != DatabaseMode.SQLite) return null;
         if (string.IsNullOrWhiteSpace(sqliteDbPath) || !File.Exists(sqliteDbPath)) return null;
 
         try

@@ -396,9 +396,9 @@ public class PlaidService
         {
             ("depository", "checking")  => AccountType.Checking,
             ("depository", "savings")   => AccountType.Savings,
-            ("credit",     _)           => AccountType.Credit,
+            ("credit",     _)           => AccountType.CreditCard,
             ("loan",       "mortgage")  => AccountType.Mortgage,
-            ("loan",       "auto")      => AccountType.Auto,
+            ("loan",       "auto")      => AccountType.AutoLoan,
             ("loan",       _)           => AccountType.Loan,
             ("investment", _)           => AccountType.Investment,
             _                           => AccountType.Other
@@ -437,7 +437,7 @@ public class PlaidService
                 // and the call still returns null.
                 var err = JsonSerializer.Deserialize<PlaidErrorResponse>(body, _json);
                 _logger.LogError("Plaid {Path} error {Code}: {Msg}",
-                    path, err?.Error?.ErrorCode, err?.Error?.ErrorMessage);
+                    path, err?.ErrorCode, err?.ErrorMessage);
                 return null;
             }
 

@@ -4,8 +4,6 @@ using System.Text.RegularExpressions;
 
 namespace FinanceApp.Services;
 
-public enum RecurringFrequency { Weekly, BiWeekly, Monthly, Quarterly, Annual }
-
 /// <summary>
 /// A recurring item enriched for display. Carries the
 /// derived label/colour properties the dashboard tiles need.
