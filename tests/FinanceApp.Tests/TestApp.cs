@@ -10,7 +10,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(FinanceApp.Tests.TestApp))]
 
 namespace FinanceApp.Tests;
