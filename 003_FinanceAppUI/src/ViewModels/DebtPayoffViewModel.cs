@@ -152,25 +152,53 @@ namespace FinanceApp.UI.ViewModels
         [RelayCommand]
         public async Task LoadAsync()
         {
-            // Only non-archived credit accounts are loaded, highest rate first. Accounts with no
-            // rate count as 0% and go last.
-            var accounts = await _db.Accounts
-                .Where(a => !a.IsArchived && a.AccountType == AccountType.Credit)
+            // The debts are the active accounts the Accounts screen holds as debts (a negative
+            // balance), highest rate first. Accounts with no rate count as 0% and go last. SQLite
+            // cannot order by a decimal, so the order is taken after loading.
+            var accounts = (await _db.Accounts
+                .Where(a => a.IsActive && a.Balance < 0)
+                .ToListAsync())
                 .OrderByDescending(a => a.InterestRate ?? 0)
-                .ToListAsync();
+                .ToList();
 
             Debts.Clear();
-            // The balance comes from CreditAvailable, and every debt gets the same flat 25 minimum
-            // payment. All simulations treat these values as given.
+            ScenarioItems.Clear();
+            // The balance is the amount owed. The account stores the rate as a fraction, and Apr
+            // is a percent. With no minimum payment on the account, 2% of the balance is assumed.
             foreach (var acc in accounts)
                 Debts.Add(new DebtRowItem
                 {
                     Id = acc.Id,
                     Name = acc.Name,
-                    Apr = acc.InterestRate ?? 0,
-                    Balance = acc.CreditAvailable ?? 0,
-                    MinPayment = 25m
+                    Apr = (acc.InterestRate ?? 0) * 100,
+                    HasApr = acc.InterestRate.HasValue,
+                    Balance = Math.Abs(acc.Balance),
+                    MinPayment = acc.MinimumPayment ?? Math.Abs(acc.Balance) * 0.02m,
+                    IsAmortized = acc.AccountType is AccountType.Mortgage or AccountType.AutoLoan or AccountType.StudentLoan,
+                    IsMortgage = acc.AccountType == AccountType.Mortgage,
+                    Rank = Debts.Count + 1
                 });
+
+            // One custom-allocation row per debt, coloured as its chart line
+            foreach (var d in Debts)
+            {
+                var item = new DebtScenarioItem
+                {
+                    DebtId = d.Id, Name = d.Name, Balance = d.Balance, Apr = d.Apr,
+                    MinPayment = d.MinPayment, IsMortgage = d.IsMortgage,
+                    Color = ChartPalette[ScenarioItems.Count % ChartPalette.Length]
+                };
+                item.PropertyChanged += (_, e) =>
+                {
+                    if (e.PropertyName == nameof(DebtScenarioItem.ExtraAmount)) OnScenarioItemChanged();
+                };
+                ScenarioItems.Add(item);
+            }
+
+            HasCcDebts = Debts.Any(d => !d.IsMortgage);
+            int noApr = Debts.Count(d => !d.HasApr);
+            NoAprWarning = noApr == 0 ? string.Empty
+                : $"{noApr} debt(s) have no interest rate set and are counted at 0%. Add the rate on the Accounts screen.";
 
             // On the empty path the method returns before Recalculate, so milestones are cleared
             // here to avoid showing stale chart markers.
@@ -560,6 +588,7 @@ namespace FinanceApp.UI.ViewModels
                     item.MonthsDisplay = m < 12 ? $"{m}mo" : $"{m / 12}yr {m % 12}mo";
                     item.IsAccelerated = item.ExtraAmount > 0;
                 }
+                ScenarioPayoffDate = PayoffDate;
                 ShowScenarioSavings = interestSaved > 0;
                 ScenarioInterestSaved = interestSaved > 0 ? $"${interestSaved:N0} saved vs. minimums" : "";
             }

@@ -1,0 +1,11 @@
+namespace FinanceApp.UI.Views;
+
+public partial class PridavelntView
+{
+    // The yearly rows use the code-built template of PridavelntView.3.
+    protected override void OnInitialized()
+    {
+        base.OnInitialized();
+        ProjectionList.ItemTemplate = ProjectionRowTemplate;
+    }
+}
