@@ -34,9 +34,9 @@ public class SimpleFINService
     // ── Claim ─────────────────────────────────────────────────
 
     /// <summary>
-    /// Claims a setup token, stores the connection and creates a local account for each SimpleFIN
-    /// account (with its balance). Transactions come with the next sync (SyncConnectionAsync).
-    /// A setup token can be claimed once only.
+    /// Claims a setup token, stores the connection and runs its first sync. A setup token can be
+    /// claimed once only, so once claimed the connection is kept even when that sync fails; the
+    /// result then carries the connection and the sync's Error.
     /// </summary>
     public async Task<SimpleFINClaimResult> ClaimSetupTokenAsync(string setupToken, CancellationToken ct = default)
     {
@@ -72,58 +72,39 @@ public class SimpleFINService
         if (!Uri.TryCreate(accessUrl, UriKind.Absolute, out _))
             return SimpleFINClaimResult.Fail("SimpleFIN returned an invalid access URL.");
 
-        SimpleFINAccountsResponse accounts;
-        try
+        // The connection is stored before anything else can fail: the token can't be claimed twice.
+        BankConnection connection;
+        await using (var db = await _dbFactory.CreateDbContextAsync(ct))
         {
-            accounts = await FetchAccountsAsync(accessUrl, null, balancesOnly: true, ct);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
-        {
-            return SimpleFINClaimResult.Fail("The token was claimed, but the accounts could not be read: " + ex.Message);
-        }
-
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
-        var orgNames = accounts.Accounts
-            .Select(a => a.Org?.Name)
-            .Where(n => !string.IsNullOrWhiteSpace(n))
-            .Distinct()
-            .ToList();
-        var connection = new BankConnection
-        {
-            InstitutionId      = accounts.Accounts.FirstOrDefault()?.Org?.Domain,
-            InstitutionName    = orgNames.Count > 0 ? string.Join(", ", orgNames) : "SimpleFIN",
-            Provider           = Provider,
-            SimpleFINAccessUrl = EncryptionService.Encrypt(accessUrl),
-            IsActive           = true,
-            ConnectedAt        = DateTime.UtcNow,
-        };
-        db.BankConnections.Add(connection);
-
-        foreach (var sa in accounts.Accounts.Where(a => !string.IsNullOrEmpty(a.Id)))
-        {
-            if (await db.Accounts.AnyAsync(a => a.PlaidAccountId == sa.Id, ct)) continue;
-            db.Accounts.Add(new Account
+            connection = new BankConnection
             {
-                Name            = sa.Name ?? "SimpleFIN account",
-                InstitutionName = sa.Org?.Name,
-                PlaidAccountId  = sa.Id,
-                AccountType     = AccountType.Other,
-                Balance         = ParseDecimal(sa.Balance) ?? 0,
-                IsActive        = true,
-                LastSyncedAt    = DateTime.UtcNow,
-            });
+                InstitutionName    = "SimpleFIN",
+                Provider           = Provider,
+                SimpleFINAccessUrl = EncryptionService.Encrypt(accessUrl),
+                IsActive           = true,
+                ConnectedAt        = DateTime.UtcNow,
+            };
+            db.BankConnections.Add(connection);
+            await db.SaveChangesAsync(ct);
         }
 
-        await db.SaveChangesAsync(ct);
-        return SimpleFINClaimResult.Ok(connection);
+        // The first sync creates the accounts. If it fails the connection stands, with the error.
+        var sync = await SyncConnectionAsync(connection.Id, ct);
+        await using (var db = await _dbFactory.CreateDbContextAsync(ct))
+            connection = await db.BankConnections.FindAsync([connection.Id], ct) ?? connection;
+        var result = SimpleFINClaimResult.Ok(connection);
+        if (!sync.IsSuccess) result.Error = sync.Error;
+        return result;
     }
 
     // ── Sync ──────────────────────────────────────────────────
 
     /// <summary>
-    /// Fetches the connection's accounts and recent transactions. Linked local accounts take the
-    /// bank's balance; transactions not seen before are added. SimpleFIN accounts with no linked
-    /// local account (never claimed here, or unlinked by the user) are skipped.
+    /// Fetches the connection's accounts and recent transactions. The first sync of a connection
+    /// creates a local account for each SimpleFIN account not linked yet and names the connection
+    /// after the banks; later syncs skip SimpleFIN accounts with no linked local account, so an
+    /// account the user unlinked stays manual. Linked accounts take the bank's balance, and
+    /// transactions not seen before are added.
     /// </summary>
     public async Task<SimpleFINSyncResult> SyncConnectionAsync(int connectionId, CancellationToken ct = default)
     {
@@ -143,7 +124,7 @@ public class SimpleFINService
         SimpleFINAccountsResponse resp;
         try
         {
-            resp = await FetchAccountsAsync(accessUrl, start, balancesOnly: false, ct);
+            resp = await FetchAccountsAsync(accessUrl, start, ct);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
@@ -154,11 +135,33 @@ public class SimpleFINService
         var result = new SimpleFINSyncResult { IsSuccess = true, AccountCount = resp.Accounts.Count };
         if (resp.Errors is not null) result.InstitutionErrors.AddRange(resp.Errors);
 
+        var firstSync = conn.LastSyncedAt is null;
+        if (firstSync)
+        {
+            var orgNames = resp.Accounts.Select(a => a.Org?.Name).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct().ToList();
+            if (orgNames.Count > 0) conn.InstitutionName = string.Join(", ", orgNames);
+            conn.InstitutionId = resp.Accounts.FirstOrDefault(a => a.Org?.Domain is not null)?.Org?.Domain;
+        }
+
         foreach (var sa in resp.Accounts)
         {
             if (string.IsNullOrEmpty(sa.Id)) continue;
             var account = await db.Accounts.FirstOrDefaultAsync(a => a.PlaidAccountId == sa.Id, ct);
-            if (account is null) continue;
+            if (account is null)
+            {
+                if (!firstSync) continue;
+                account = new Account
+                {
+                    Name            = sa.Name ?? "SimpleFIN account",
+                    InstitutionName = sa.Org?.Name,
+                    PlaidAccountId  = sa.Id,
+                    AccountType     = AccountType.Other,
+                    IsActive        = true,
+                };
+                db.Accounts.Add(account);
+                // The id is needed for the transactions below.
+                await db.SaveChangesAsync(ct);
+            }
 
             var balance = ParseDecimal(sa.Balance);
             if (balance.HasValue) account.Balance = balance.Value;
@@ -216,7 +219,7 @@ public class SimpleFINService
 
     /// <summary>GET {access URL}/accounts, with the URL's user info sent as Basic auth.</summary>
     private async Task<SimpleFINAccountsResponse> FetchAccountsAsync(
-        string accessUrl, DateTime? start, bool balancesOnly, CancellationToken ct)
+        string accessUrl, DateTime start, CancellationToken ct)
     {
         var uri = new UriBuilder(accessUrl);
         var user = Uri.UnescapeDataString(uri.UserName);
@@ -224,9 +227,7 @@ public class SimpleFINService
         uri.UserName = string.Empty;
         uri.Password = string.Empty;
         uri.Path = uri.Path.TrimEnd('/') + "/accounts";
-        uri.Query = balancesOnly
-            ? "balances-only=1"
-            : start.HasValue ? $"start-date={new DateTimeOffset(start.Value).ToUnixTimeSeconds()}" : string.Empty;
+        uri.Query = $"start-date={new DateTimeOffset(start).ToUnixTimeSeconds()}";
 
         using var req = new HttpRequestMessage(HttpMethod.Get, uri.Uri);
         req.Headers.Authorization = new AuthenticationHeaderValue("Basic",
