@@ -6,39 +6,26 @@ using FinanceApp.Services;
 using FinanceApp.Services.Licensing;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
-using Xunit;
+using FinanceApp.UI.Services;
 
 namespace FinanceApp.Tests;
 
-/// <summary>The services of 001/002 on a scratch SQLite file, built as the program registers them.</summary>
+/// <summary>The services of 001/002 on the fixture's fresh profile and SQLite database.</summary>
 public sealed class ServicesTests : IDisposable
 {
+    private readonly TestApp _app = TestApp.Create(_ => { });   // saved defaults: Create() alone leaves no Vaultly folder for the database
     private readonly string _dir = Directory.CreateTempSubdirectory("fa-services-").FullName;
-    private readonly ServiceProvider _sp;
-    private string DbPath => Path.Combine(_dir, "finance.db");
-    private string ConnStr => $"Data Source={DbPath}";
-
-    public ServicesTests()
-    {
-        var connStr = ConnStr;
-        _sp = new ServiceCollection()
-            .AddDbContext<AppDbContext>(o => o.UseSqlite(connStr))
-            .AddDbContextFactory<AppDbContext>(o => o.UseSqlite(connStr))
-            .BuildServiceProvider();
-        using var db = NewDb();
-        db.Database.EnsureCreated();
-    }
+    private string ConnStr => UserSettingsService.GetConnectionString(_app.Get<UserSettings>());
+    private string DbPath => new SqliteConnectionStringBuilder(ConnStr).DataSource;
 
     public void Dispose()
     {
-        _sp.Dispose();
-        SqliteConnection.ClearAllPools();
+        _app.Dispose();
         try { Directory.Delete(_dir, true); } catch { }
     }
 
-    private AppDbContext NewDb() => _sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
-    private T Get<T>() where T : notnull => ActivatorUtilities.CreateInstance<T>(_sp);
+    private AppDbContext NewDb() => _app.NewDb();
+    private T Get<T>() where T : notnull => _app.Get<T>();
 
     private int AddAccount(string name, decimal balance = 0, decimal? rate = null, decimal? minPay = null)
     {
