@@ -39,7 +39,9 @@ public sealed class TestApp : IDisposable
     public static TestApp Create(Action<UserSettings>? configure = null)
     {
         SqliteConnection.ClearAllPools();
-        if (Directory.Exists(VaultlyFolder)) Directory.Delete(VaultlyFolder, recursive: true);
+        // Settings, database, backups and the licence caches all live under the redirected folder.
+        Directory.Delete(AppDataRoot, recursive: true);
+        Directory.CreateDirectory(VaultlyFolder);
         if (configure != null)
         {
             var s = new UserSettings();

@@ -13,10 +13,7 @@ public sealed class LicenseCache
     private readonly string _path;
 
     public static string DefaultPath =>
-        Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "Prilenia",
-            "license.json");
+        Path.Combine(Path.GetDirectoryName(TrialCache.DefaultPath)!, "license.json");
 
     public LicenseCache(string? path = null)
     {
