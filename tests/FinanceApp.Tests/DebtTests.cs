@@ -1,5 +1,5 @@
 using Avalonia.Controls;
-using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using FinanceApp.Data;
