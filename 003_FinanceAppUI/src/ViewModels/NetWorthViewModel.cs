@@ -16,7 +16,7 @@ namespace FinanceApp.UI.ViewModels;
 public partial class NetWorthViewModel : ObservableObject
 {
     private readonly AppDbContext _db;
-    private readonly CoinGeckoService _coinGecko = new();
+    private readonly CoinGeckoService _coinGecko;
 
     // --- Update notification: call this whenever assets change ---
     public static event Action? AssetsChanged;
@@ -60,7 +60,7 @@ public partial class NetWorthViewModel : ObservableObject
         }
     }
 
-    public NetWorthViewModel(AppDbContext db) => _db = db;
+    public NetWorthViewModel(AppDbContext db, CoinGeckoService coinGecko) { _db = db; _coinGecko = coinGecko; }
 
     [RelayCommand]
     public async Task LoadAsync()

@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FinanceApp.Core.Interfaces;
-using FinanceApp.Core.Models;
 using FinanceApp.Services;
 
 namespace FinanceApp.UI.ViewModels;

@@ -37,8 +37,12 @@ public partial class ReportsViewModel : ObservableObject
 
     public ReportsViewModel(AppDbContext db) { _db = db; _ = LoadAsync(); }
 
+    // A period change while a load runs waits for it: both use the one DbContext.
+    private readonly SemaphoreSlim _loadLock = new(1, 1);
+
     public async Task LoadAsync()
     {
+        await _loadLock.WaitAsync();
         IsLoading = true;
         LoadError = string.Empty;
         try
@@ -56,10 +60,10 @@ public partial class ReportsViewModel : ObservableObject
             var income   = txns.IncomeOnly().Sum(t => t.Amount);
             var expenses = txns.SpendingOnly().Sum(t => Math.Abs(t.Amount));
             var net      = income - expenses;
-            // Month count for averages, rounded up so a partial month counts whole and floored at
-            // 1 so division never hits zero. Example: Last 12 Months spans about 366 days, 366 /
-            // 30.44 ≈ 12.02, giving 13.
-            var months   = Math.Max(1, (int)Math.Ceiling((end - start).TotalDays / 30.44));
+            // Month count for averages, rounded to the nearest month and floored at 1 so division
+            // never hits zero. Example: Last 12 Months spans about 366 days, 366 / 30.44 ≈ 12.02,
+            // giving 12.
+            var months   = Math.Max(1, (int)Math.Round((end - start).TotalDays / 30.44));
 
             TotalIncomeDisp  = $"${income:N0}";
             TotalExpenseDisp = $"${expenses:N0}";
@@ -83,7 +87,7 @@ public partial class ReportsViewModel : ObservableObject
             if (rate < 10)
                 Alerts.Add(new ActionAlert { Icon = "!", Type = "warning",
                     Title = rate <= 0 ? "No Savings" : "Low Savings Rate",
-                    Detail = $"Saving {rate:N1}% of income. Target is 20%+ — that's ${income * 0.20m - Math.Max(0, net):N0}/mo more.",
+                    Detail = $"Saving {rate:N1}% of income. Target is 20%+ — that's ${(income * 0.20m - Math.Max(0, net)) / months:N0}/mo more.",
                     Action = "Automate transfers on payday before spending",
                     Background = "#FEF3C7", Border = "#F5D78A", TitleColor = "#B45309" });
 
@@ -274,7 +278,7 @@ public partial class ReportsViewModel : ObservableObject
                 LoadError = sb.ToString();
             }
         }
-        finally { IsLoading = false; }
+        finally { IsLoading = false; _loadLock.Release(); }
     }
 
     private (DateTime, DateTime) GetDateRange()

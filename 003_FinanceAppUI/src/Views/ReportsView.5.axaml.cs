@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
-using FinanceApp.Core.Interfaces;
 using FinanceApp.UI.ViewModels;
 
 namespace FinanceApp.UI.Views;
