@@ -11,7 +11,7 @@ namespace FinanceApp.Services;
 public class CoinGeckoService
 {
     private const string DefaultBaseUrl = "https://api.coingecko.com/api/v3";
-    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("COINGECKO_API_URL") ?? DefaultBaseUrl;
+    private static string BaseUrl => Environment.GetEnvironmentVariable("COINGECKO_API_URL") ?? DefaultBaseUrl;
 
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
