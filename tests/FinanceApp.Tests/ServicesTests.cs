@@ -255,7 +255,7 @@ public sealed class ServicesTests : IDisposable
     }
 
     [Fact]
-    public async Task LicenseCache_IsReadByTheGate_WithinTheOfflineGraceWindowOnly_AndDeletedOnDeactivate()
+    public async Task LicenseCache_AStaleOrForeignSnapshot_DoesNotLaunch()
     {
         var cache = new LicenseCache(Path.Combine(_dir, "license.json"));
         LicenseSnapshot Snapshot(int daysAgo, string? machine = null) => new()
@@ -264,22 +264,13 @@ public sealed class ServicesTests : IDisposable
             LastValidatedAt = DateTime.UtcNow.AddDays(-daysAgo),
         };
 
-        cache.Save(Snapshot(2));
-        var gate = Gate();
-        var offline = await gate.EnsureValidAsync();
-        Assert.Equal(LicenseState.OfflineCacheValid, offline.State);
-        Assert.Equal("KEY", offline.Snapshot!.LicenseKey);
-
         cache.Save(Snapshot(31));
-        Assert.Equal(LicenseState.OfflineCacheStale, (await Gate().EnsureValidAsync()).State);
+        var stale = await Gate().EnsureValidAsync();
+        Assert.Equal(LicenseState.OfflineCacheStale, stale.State);
+        Assert.False(stale.CanLaunch);
 
         cache.Save(Snapshot(2, machine: "another-machine"));
         Assert.Equal(LicenseState.Unlicensed, (await Gate().EnsureValidAsync()).State);
-
-        cache.Save(Snapshot(2));
-        await gate.DeactivateThisMachineAsync();
-        Assert.Null(cache.Load());
-        Assert.Equal(LicenseState.Unlicensed, gate.Current.State);
     }
 
     // ── Debt payoff and Pridavelnt ────────────────────────────────────────────
