@@ -20,7 +20,7 @@ public class AIAdvisorService
     private readonly HttpClient _http;
     private readonly ILogger<AIAdvisorService> _logger;
 
-    private const string ApiUrl   = "https://api.openai.com/v1/chat/completions";
+    private static string ApiUrl => AiProviderHelper.OpenAiUrl;
     private const string Model    = "gpt-4o";
 
     public AIAdvisorService(AppDbContext db, HttpClient http, ILogger<AIAdvisorService> logger)
@@ -95,7 +95,7 @@ public class AIAdvisorService
                     system = systemPrompt,
                     messages
                 });
-                req = new HttpRequestMessage(HttpMethod.Post, "https://api.anthropic.com/v1/messages")
+                req = new HttpRequestMessage(HttpMethod.Post, AiProviderHelper.AnthropicUrl)
                 {
                     Content = new StringContent(body, Encoding.UTF8, "application/json")
                 };

@@ -9,10 +9,10 @@ namespace FinanceApp.Services;
 /// </summary>
 public static class AiProviderHelper
 {
-    public const string OpenAiUrl   = "https://api.openai.com/v1/chat/completions";
+    public static string OpenAiUrl => (Environment.GetEnvironmentVariable("OPENAI_BASE_URL") ?? "https://api.openai.com/v1") + "/chat/completions";
     public const string OpenAiModel = "gpt-4o";
 
-    public const string AnthropicUrl    = "https://api.anthropic.com/v1/messages";
+    public static string AnthropicUrl => (Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL") ?? "https://api.anthropic.com") + "/v1/messages";
     public const string ClaudeModel     = "claude-sonnet-4-5";
     public const string ClaudeHaiku     = "claude-haiku-4-5";
 

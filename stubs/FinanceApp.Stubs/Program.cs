@@ -9,6 +9,8 @@ public static class StubHost
     {
         var app = WebApplication.CreateBuilder(args).Build();
         // Each stand-in maps its routes here, one line per server.
+        app.MapOpenAi();
+        app.MapAnthropic();
         return app;
     }
 
