@@ -191,16 +191,17 @@ public class AdvisorTests
     [AvaloniaFact]
     public async Task Advisor_and_planner_views_show_their_rows()
     {
-        using var app = TestApp.Create(_ => { });
+        await using var stubs = await StartStubs();
+        using var app = TestApp.Create(OpenAi);
         Arrange(app);
         var advisor = await LoadedAdvisor(app);
         var planner = Planner(app);
-        await Until(() => planner.TopCategories.Count > 0);
+        await planner.GeneratePlanCommand.ExecuteAsync(null);
 
         foreach (var (view, shown) in new (Control, string[])[]
         {
             (new AIAdvisorView { DataContext = advisor }, ["$12,000", "Groceries", "Visa", "87", "Savings Rate"]),
-            (new AIPlannerView { DataContext = planner }, ["$1,200", "$4,000", "+$2,800"]),
+            (new AIPlannerView { DataContext = planner }, ["$1,200", "+$2,800", "Groceries", "$360", "1. Pay an extra $467 toward Visa (22.0% APR)"]),
         })
         {
             var window = new Window { Content = view, Width = 1200, Height = 900 };

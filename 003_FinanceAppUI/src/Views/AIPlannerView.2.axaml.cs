@@ -955,9 +955,9 @@ public partial class AIPlannerView : UserControl
 								{
 									new StackPanel
 									{
-										// Category and CurrentToTargetLabel resolve against each
+										// Category and Why resolve against each
 										// BudgetTarget item. The right-hand column shows
-										// TargetLabel, coloured by the item's own "BrushColor".
+										// Target, coloured by the item's own "BrushColor".
 										[Grid.ColumnProperty] = 0,
 										Spacing = 2,
 										Children =
@@ -965,7 +965,7 @@ public partial class AIPlannerView : UserControl
 											new TextBlock
 											{
 												// The "per month" caption is fixed text, so
-												// TargetLabel is expected to hold a monthly amount.
+												// Target is expected to hold a monthly amount.
 												[!TextBlock.TextProperty] = new Binding("Category"),
 												FontSize = 9,
 												FontWeight = FontWeight.Bold,
@@ -974,7 +974,7 @@ public partial class AIPlannerView : UserControl
 											},
 											new TextBlock
 											{
-												[!TextBlock.TextProperty] = new Binding("CurrentToTargetLabel"),
+												[!TextBlock.TextProperty] = new Binding("Why"),
 												FontSize = 10,
 												Foreground = new ImmutableSolidColorBrush(0xFF6C7870),
 												FontFamily = UiFont,
@@ -991,9 +991,9 @@ public partial class AIPlannerView : UserControl
 										{
 											new TextBlock
 											{
-												// TargetLabel is coloured per item by BrushColor, so
+												// Target is coloured per item by BrushColor, so
 												// each target can carry its own colour.
-												[!TextBlock.TextProperty] = new Binding("TargetLabel"),
+												[!TextBlock.TextProperty] = new Binding("Target"),
 												FontSize = 14,
 												FontWeight = FontWeight.Bold,
 												[!TextBlock.ForegroundProperty] = new Binding("BrushColor"),
