@@ -25,12 +25,17 @@ public class AdvisorTests
     private static T Service<T>(TestApp app) where T : notnull => app.Services.GetService<T>()
         ?? ActivatorUtilities.CreateInstance<T>(app.Services, app.Get<IHttpClientFactory>().CreateClient());
 
-    /// <summary>The stand-ins on a loopback port, the program pointed at them by its settings.</summary>
-    private static async Task<IAsyncDisposable> StartStubs()
+    /// <summary>The stand-ins on a loopback port (crypto prices from the given file), the program pointed at them.</summary>
+    private static async Task<IAsyncDisposable> StartStubs(string prices = "{}")
     {
-        var (host, url) = await TestApp.StartStubsAsync();
+        var dir = Directory.CreateTempSubdirectory("fa-advisor-").FullName;
+        File.WriteAllText(Path.Combine(dir, "coingecko-prices.json"), prices);
+        var host = FinanceApp.Stubs.StubHost.Build(["--urls", "http://127.0.0.1:0", "--DataFolder", dir]);
+        await host.StartAsync();
+        var url = host.Urls.First();
         Environment.SetEnvironmentVariable("OPENAI_BASE_URL", url + "/v1");
         Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", url);
+        Environment.SetEnvironmentVariable("COINGECKO_API_URL", url + "/coingecko");
         return host;
     }
 
@@ -125,6 +130,33 @@ public class AdvisorTests
         var answer = vm.Messages[1];
         Assert.False(answer.IsUser || answer.IsError);
         Assert.Contains("Visa: $3,000 at 22.0% APR", answer.Text);
+    }
+
+    [Fact]
+    public async Task Crypto_holdings_and_scenarios()
+    {
+        await using var stubs = await StartStubs("""{"bitcoin":{"usd":64000}}""");
+        using var app = TestApp.Create(OpenAi);
+        Arrange(app);
+        using (var db = app.NewDb())
+        {
+            db.Assets.Add(new Asset { Name = "Bitcoin", AssetType = AssetType.Crypto, CryptoSymbol = "BTC", CryptoQty = 0.5m, PurchasePrice = 20000, LivePrice = 1 });
+            db.SaveChanges();
+        }
+        var vm = await LoadedAdvisor(app);
+
+        Assert.True(vm.HasCrypto);
+        var h = Assert.Single(vm.CryptoHoldings);
+        Assert.Equal(("$32,000.00", "+$12,000.00", "+60.0%"), (h.CurrentValue, h.GainLoss, h.GainLossPct));
+        Assert.Equal("+$12,000.00", vm.CryptoTotalGain);
+        // 20% tax on the gain leaves 29,600, which clears the 3,000 card: 52 months of 90 less 3,000 saved.
+        var scenario = Assert.Single(vm.CryptoScenarios);
+        Assert.True(scenario.FullyClears && scenario.Recommended);
+        Assert.Equal("✓ Fully clears Visa — saves $1,680 interest", scenario.Verdict);
+        // The AI projection, from the stand-in.
+        Assert.Equal(("High", "Next 30-60 days"), (vm.RiskLevel, vm.BestSellWindow));
+        var p = Assert.Single(vm.CryptoProjections);
+        Assert.Equal(("BTC", "Sell", "Bullish", "$54,400 – $80,000"), (p.Symbol, p.Action, p.Outlook, p.TargetRange));
     }
 
     [Fact]
