@@ -80,7 +80,7 @@ public class AdvisorTests
     [Fact]
     public async Task Analytics_and_health_score_come_from_accounts_and_transactions()
     {
-        using var app = TestApp.Create(_ => { });
+        using var app = TestApp.Create();
         Arrange(app);
         var vm = await LoadedAdvisor(app);
 
@@ -184,7 +184,7 @@ public class AdvisorTests
     [Fact]
     public async Task Planner_shows_this_months_snapshot()
     {
-        using var app = TestApp.Create(_ => { });
+        using var app = TestApp.Create();
         Arrange(app);
         var vm = Planner(app);
         await Until(() => vm.TopCategories.Count > 0);
