@@ -11,6 +11,7 @@ public static class StubHost
         // Each stand-in maps its routes here, one line per server.
         app.MapOpenAi();
         app.MapAnthropic();
+        app.MapCoinGecko();
         return app;
     }
 
