@@ -118,7 +118,7 @@ class Program
 
         // Load persisted "dismissed merchants" set so the recurring detection
         // screen stays in sync with what the user told us to ignore.
-        RecurringDetectionService.LoadDismissed();
+        Services.GetRequiredService<RecurringDetectionService>().InitAsync().GetAwaiter().GetResult();
 
         BuildAvaloniaApp()
             .StartWithClassicDesktopLifetime(args);

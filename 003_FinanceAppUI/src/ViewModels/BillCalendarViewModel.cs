@@ -247,7 +247,7 @@ public partial class BillCalendarViewModel : ObservableObject
             RecurringFrequency.BiWeekly     => f => f.AddDays(14),
             RecurringFrequency.Monthly      => f => f.AddMonths(1),
             RecurringFrequency.Quarterly    => f => f.AddMonths(3),
-            RecurringFrequency.Yearly       => f => f.AddYears(1),
+            RecurringFrequency.Annual       => f => f.AddYears(1),
             _                               => f => f.AddMonths(1)
         };
         // Time of day is dropped so occurrences compare equal to the midnight DateTime keys used

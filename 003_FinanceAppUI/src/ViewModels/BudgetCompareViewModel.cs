@@ -1,7 +1,6 @@
 using Avalonia;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FinanceApp.Data.Entities;
 using FinanceApp.Data.Enums;
 using FinanceApp.UI.Services;
 using Microsoft.EntityFrameworkCore;

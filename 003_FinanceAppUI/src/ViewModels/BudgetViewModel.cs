@@ -1,8 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FinanceApp.Core.Interfaces;
-using FinanceApp.Data.Entities;
 using FinanceApp.UI.Services;
 
 namespace FinanceApp.UI.ViewModels;

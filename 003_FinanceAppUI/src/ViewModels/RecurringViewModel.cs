@@ -119,7 +119,7 @@ public partial class RecurringViewModel : ObservableObject
         var total = Items.Sum(r => r.Frequency switch
         {
             RecurringFrequency.Weekly     => r.TypicalAmount * 4.33m,
-            RecurringFrequency.Fortnightly => r.TypicalAmount * 2.17m,
+            RecurringFrequency.BiWeekly   => r.TypicalAmount * 2.17m,
             RecurringFrequency.Monthly    => r.TypicalAmount,
             RecurringFrequency.Quarterly  => r.TypicalAmount / 3,
             RecurringFrequency.Annual     => r.TypicalAmount / 12,
@@ -129,10 +129,10 @@ public partial class RecurringViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void Dismiss(RecurringItem item)
+    private async Task Dismiss(RecurringItem item)
     {
         // Persists the hidden state by normalised name before moving the entry between lists.
-        RecurringDetectionService.Dismiss(item.NormalisedName);
+        await _service.DismissAsync(item.NormalisedName);
         Items.Remove(item);
         DueItems.Remove(item);
         Dismissed.Add(item);
@@ -144,9 +144,9 @@ public partial class RecurringViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void Restore(RecurringItem item)
+    private async Task Restore(RecurringItem item)
     {
-        RecurringDetectionService.Restore(item.NormalisedName);
+        await _service.RestoreAsync(item.NormalisedName);
         Dismissed.Remove(item);
         Items.Add(item);
         // Due entries return to the due list only when the item still reports IsDue.

@@ -165,8 +165,8 @@ public partial class BudgetsView : UserControl
     }
 
     /// <summary>
-    /// Each track is fixed at 150 wide and left-aligned, so a fill whose BudgetedW or ActualW stays
-    /// within 0..150 reads as a share of the track; a larger width draws past its end.
+    /// Each track is fixed at 160 wide and left-aligned, so a fill whose BudgetedW or ActualW stays
+    /// within 0..160 reads as a share of the track; a larger width draws past its end.
     /// </summary>
     private static Border BuildTrack()
     {
@@ -175,7 +175,7 @@ public partial class BudgetsView : UserControl
             Height = 6,
             CornerRadius = new CornerRadius(3),
             HorizontalAlignment = HorizontalAlignment.Left,
-            Width = 150
+            Width = 160
         };
         BindResource(track, Border.BackgroundProperty, "TableHeaderBg");
         return track;

@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using FinanceApp.Core.Config;
 using FinanceApp.UI.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -16,8 +16,6 @@ public partial class RecurringView : UserControl
     public RecurringView()
     {
         InitializeComponent();
-        // The view creates its own view model, and the rows' Dismiss command binds to it.
-        DataContext = new RecurringViewModel();
     }
 
     /// <summary>
@@ -168,7 +166,7 @@ public partial class RecurringView : UserControl
         };
         Grid.SetColumn(dismissButton, 5);
         // The row's DataContext is the recurring item, so the command is reached through the
-        // enclosing UserControl's DataContext, the view model set in the constructor.
+        // enclosing UserControl's DataContext, the page's view model.
         dismissButton.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.DismissCommand"));
         // An empty binding passes the row's own item as the parameter, which tells the command
         // which entry to dismiss.
