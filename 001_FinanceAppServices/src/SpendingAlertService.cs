@@ -35,12 +35,14 @@ public class SpendingAlertService
         foreach (var env in budget.Envelopes.Where(e => e.AllocatedAmount > 0))
         {
             // Outgoing money is stored as negative amounts, so only negatives count and their
-            // absolute values are summed.
-            var spent = await db.Transactions
+            // absolute values are summed (in memory: SQLite can't sum Math.Abs of a decimal).
+            var spent = (await db.Transactions
                 .Where(t => t.CategoryId == env.CategoryId
                          && t.TransactionDate >= first
                          && t.Amount < 0)
-                .SumAsync(t => Math.Abs(t.Amount));
+                .Select(t => t.Amount)
+                .ToListAsync())
+                .Sum(a => Math.Abs(a));
 
             // For example 450 spent of a 500 allocation gives 90, which raises a near-limit alert;
             // 500 or more raises over-budget instead.

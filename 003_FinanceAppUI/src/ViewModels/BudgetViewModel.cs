@@ -41,7 +41,7 @@ public partial class BudgetGroupItem : ObservableObject
     /// though it starts true.
     /// </summary>
     public bool ShowChildren => IsExpandable && IsExpanded;
-    public BudgetLineItem? FirstChild => Children.FirstOrDefault();
+    public BudgetLineItem? FirstChild => Children.FirstOrDefault() ?? ParentDirectLine;
     /// <summary>
     /// Edit state is read from the first child alone; a direct budget line being edited does not
     /// change these flags.
@@ -135,6 +135,7 @@ public partial class BudgetGroupItem : ObservableObject
         OnPropertyChanged(nameof(IsSingleLineAndNotEditing));
         OnPropertyChanged(nameof(ShowChildren));
         OnPropertyChanged(nameof(FirstChild));
+        OnPropertyChanged(nameof(ParentDirectLine));
     }
 
     partial void OnIsExpandedChanged(bool value)

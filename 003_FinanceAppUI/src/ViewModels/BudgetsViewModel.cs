@@ -451,6 +451,12 @@ public partial class BudgetsViewModel : ObservableObject
             BudgetUsedWidth  = (int)(Math.Min(ratio, 1.0m) * 260);
             BudgetUsedColor  = ratio < 0.80m ? "#70AD47" : ratio < 1.0m ? "#ED7D31" : "#C00000";
         }
+        else
+        {
+            // A month with no expense budget shows an empty bar, not the previous month's.
+            BudgetUsedPct = "0%";
+            BudgetUsedWidth = 0;
+        }
 
         // Update chart bars — top 7 expense groups by actual spending
         UpdateChartBars();

@@ -159,6 +159,8 @@ public class GoalCardVm
         GoalType.Savings       => "Savings goal",
         GoalType.DebtPayoff    => "Debt payoff",
         GoalType.EmergencyFund => "Emergency fund",
+        GoalType.Vacation      => "Vacation",
+        GoalType.Loan          => "Loan",
         _                      => "Custom goal",
     };
 

@@ -120,6 +120,8 @@ public partial class GoalsViewModel : ObservableObject
         new GoalTypeOption(GoalType.Savings, "Savings goal"),
         new GoalTypeOption(GoalType.EmergencyFund, "Emergency fund"),
         new GoalTypeOption(GoalType.DebtPayoff, "Debt payoff"),
+        new GoalTypeOption(GoalType.Vacation, "Vacation"),
+        new GoalTypeOption(GoalType.Loan, "Loan"),
         new GoalTypeOption(GoalType.Custom, "Custom"),
     };
 
@@ -285,7 +287,7 @@ public partial class GoalsViewModel : ObservableObject
             CurrentAmountText = g.CurrentAmount.ToString("F2"),
             AllocatedAmountText = g.AllocatedAmount?.ToString("F2") ?? "",
             AllocatedAmountValue = g.AllocatedAmount is not null ? (double)g.AllocatedAmount.Value : 0d,
-            TargetDateText = g.TargetDate?.ToString("MM/dd/yyyy") ?? "",
+            TargetDateText = g.TargetDate?.ToString("d") ?? "",
             LinkedAccountId = g.LinkedAccountId,
             Color = g.Color,
             Notes = g.Notes ?? "",

@@ -149,7 +149,7 @@ partial class BudgetsView : global::Avalonia.Controls.UserControl
             // The row's DataContext is the line item, so the command is reached through the
             // enclosing UserControl's DataContext. The empty binding on the next line passes the
             // line item itself as the parameter, which tells the command which row to save.
-            saveButton.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.SaveLineCommand"));
+            saveButton.Bind(Button.CommandProperty, new Binding("DataContext.SaveLineCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) } });
             saveButton.Bind(Button.CommandParameterProperty, new Binding());
             editGrid.Children.Add(saveButton);
 
@@ -165,7 +165,7 @@ partial class BudgetsView : global::Avalonia.Controls.UserControl
             Grid.SetColumn(cancelButton, 5);
             // Same pattern as Save: the command comes from the view's DataContext and the
             // parameter is this row's item.
-            cancelButton.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.CancelEditCommand"));
+            cancelButton.Bind(Button.CommandProperty, new Binding("DataContext.CancelEditCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) } });
             cancelButton.Bind(Button.CommandParameterProperty, new Binding());
             cancelButton.Bind(TemplatedControl.BackgroundProperty, new DynamicResourceExtension("CardBackground"));
             cancelButton.Bind(TemplatedControl.BorderBrushProperty, new DynamicResourceExtension("BorderDefault"));
@@ -239,7 +239,7 @@ partial class BudgetsView : global::Avalonia.Controls.UserControl
             };
             // Edit, Remove, Save and Cancel all pass the row item as their parameter, so commands
             // on the view's DataContext can tell rows apart without per-row command objects.
-            editButton.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.StartEditCommand"));
+            editButton.Bind(Button.CommandProperty, new Binding("DataContext.StartEditCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) } });
             editButton.Bind(Button.CommandParameterProperty, new Binding());
             editButton.Bind(TemplatedControl.BackgroundProperty, new DynamicResourceExtension("InfoBg"));
             editButton.Bind(TemplatedControl.BorderBrushProperty, new DynamicResourceExtension("BorderDefault"));
@@ -255,7 +255,7 @@ partial class BudgetsView : global::Avalonia.Controls.UserControl
                 FontFamily = new FontFamily("Segoe UI"),
                 Content = "✕"
             };
-            removeButton.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.RemoveLineCommand"));
+            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveLineCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) } });
             removeButton.Bind(Button.CommandParameterProperty, new Binding());
             removeButton.Bind(TemplatedControl.BackgroundProperty, new DynamicResourceExtension("ErrorBg"));
             removeButton.Bind(TemplatedControl.BorderBrushProperty, new DynamicResourceExtension("BorderDefault"));

@@ -106,7 +106,7 @@ public partial class RecurringView : UserControl
         // The row's DataContext is the archived item, so the command is found by walking up to the
         // enclosing UserControl and reading RestoreCommand from that page's DataContext; this
         // lookup only resolves once the row sits inside that control.
-        restore.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.RestoreCommand"));
+        restore.Bind(Button.CommandProperty, new Binding("DataContext.RestoreCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) } });
         // An empty binding passes the row's own DataContext, so the restore command receives the
         // archived item itself as its parameter.
         restore.Bind(Button.CommandParameterProperty, new Binding());

@@ -167,7 +167,7 @@ public partial class RecurringView : UserControl
         Grid.SetColumn(dismissButton, 5);
         // The row's DataContext is the recurring item, so the command is reached through the
         // enclosing UserControl's DataContext, the page's view model.
-        dismissButton.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.DismissCommand"));
+        dismissButton.Bind(Button.CommandProperty, new Binding("DataContext.DismissCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) } });
         // An empty binding passes the row's own item as the parameter, which tells the command
         // which entry to dismiss.
         dismissButton.Bind(Button.CommandParameterProperty, new Binding());
