@@ -18,9 +18,6 @@ public class BudgetsTests
 {
     private static readonly DateTime ThisMonth = new(DateTime.Today.Year, DateTime.Today.Month, 1);
 
-    // Saving settings makes the profile folder the database file lives in (TestApp.Create alone doesn't).
-    private static TestApp NewApp() => TestApp.Create(_ => { });
-
     // The view models as Program.ConfigureServices builds them.
     private static RecurringViewModel RecurringVm(TestApp app) => new(app.Get<RecurringDetectionService>());
     private static BillCalendarViewModel BillsVm(TestApp app) => new(app.Get<RecurringDetectionService>());
@@ -88,7 +85,7 @@ public class BudgetsTests
     [Fact]
     public async Task Budget_ShowsMonthAgainstActuals_IncomeLinesAndSubCategoryGroups()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         var rent = AddCategory(app, "Rent", parent: 2);
         var hoa = AddCategory(app, "HOA fees", parent: 2);
         AddCategory(app, "Electric", parent: 6);
@@ -117,7 +114,7 @@ public class BudgetsTests
     [Fact]
     public async Task Budget_ChangeMonth_ShowsThatMonth()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         var last = ThisMonth.AddMonths(-1);
         AddTransactions(app, (3, -80m, ThisMonth, "GROCER"), (4, -45m, last.AddDays(2), "DINER"));
         AddBudget(app, ThisMonth, (3, 100m));
@@ -138,7 +135,7 @@ public class BudgetsTests
     [Fact]
     public async Task Budget_EditLine_SavesEnvelopeInTheMonthsBudget()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         AddTransactions(app, (3, -80m, ThisMonth, "GROCER"));
         var vm = await BudgetsVm(app);
         var line = Line(vm, "Groceries");
@@ -156,7 +153,7 @@ public class BudgetsTests
     [Fact]
     public async Task Budget_RemoveLine_DeletesItsEnvelope()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         AddBudget(app, ThisMonth, (3, 250m), (4, 90m));
         var vm = await BudgetsVm(app);
 
@@ -170,7 +167,7 @@ public class BudgetsTests
     [Fact]
     public async Task Budget_AddCategoryLine_ThenSaveIt()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         var vm = await BudgetsVm(app);
         Assert.Empty(vm.ExpenseGroups);
 
@@ -189,7 +186,7 @@ public class BudgetsTests
     [Fact]
     public async Task Budget_CopyFromLastMonth_AddsOnlyMissingEnvelopes()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         AddBudget(app, ThisMonth.AddMonths(-1), (3, 250m), (4, 90m));
         AddBudget(app, ThisMonth, (4, 120m));
         var vm = await BudgetsVm(app);
@@ -203,7 +200,7 @@ public class BudgetsTests
     [Fact]
     public async Task Budget_CompareLastMonths_SpendAndBudgetPerMonth()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         AddTransactions(app, (3, -200m, ThisMonth.AddMonths(-2), "GROCER"), (3, -90m, ThisMonth, "GROCER"),
             (3, -30m, ThisMonth.AddDays(1), "GROCER"), (3, 500m, ThisMonth, "REFUND IS NOT SPEND"));
         AddBudget(app, ThisMonth, (3, 100m));
@@ -225,7 +222,7 @@ public class BudgetsTests
     [Fact]
     public async Task Goals_AddGoal_LinkedToAnAccount_ShowsItsBalanceAsProgress()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         using (var db = app.NewDb())
         {
             db.Accounts.Add(new Account { Name = "High-yield savings", AccountType = AccountType.Savings, Balance = 2500m });
@@ -254,7 +251,7 @@ public class BudgetsTests
     [Fact]
     public async Task Goals_EditGoal_EveryGoalTypeKeepsItsType()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         using (var db = app.NewDb())
         {
             var loan = new Account { Name = "Car loan", AccountType = AccountType.AutoLoan, Balance = -6000m, OriginalLoanAmount = 10000m };
@@ -291,7 +288,7 @@ public class BudgetsTests
     [Fact]
     public async Task Goals_DeleteGoal_RemovesIt()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         var vm = GoalsVm(app);
         await Until(() => !vm.IsLoading);
         Assert.Equal(new[] { "Emergency Fund", "Vacation Fund" }, vm.Cards.Select(c => c.Name));
@@ -313,7 +310,7 @@ public class BudgetsTests
     [Fact]
     public async Task BillCalendar_ProjectsRecurringPaymentsIntoTheMonth()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         AddMonthlyBill(app, "STREAMCO", 20m);
         var vm = BillsVm(app);
         await Until(() => !vm.IsLoading && vm.DayCells.Count == 42);
@@ -327,7 +324,7 @@ public class BudgetsTests
     [Fact]
     public async Task BillCalendar_NextAndPreviousMonth()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         AddMonthlyBill(app, "STREAMCO", 20m);
         var vm = BillsVm(app);
         await Until(() => !vm.IsLoading && vm.DayCells.Count == 42);
@@ -347,7 +344,7 @@ public class BudgetsTests
     [Fact]
     public async Task Recurring_DetectsRegularPayments()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         AddMonthlyBill(app, "NETFLIX", 15.99m);
         AddTransactions(app, (4, -4m, DateTime.Today.AddDays(-50), "CORNER CAFE"),
             (4, -4m, DateTime.Today.AddDays(-45), "CORNER CAFE"), (4, -4m, DateTime.Today.AddDays(-5), "CORNER CAFE"));
@@ -363,7 +360,7 @@ public class BudgetsTests
     [Fact]
     public async Task Recurring_DismissAndRestore_LastAcrossARestart()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         AddMonthlyBill(app, "GYMCLUB", 40m);
         var vm = RecurringVm(app);
         await Until(() => !vm.IsLoading);
@@ -392,7 +389,7 @@ public class BudgetsTests
     [Fact]
     public async Task SpendingAlert_FiresWhenABudgetIsExceeded()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         AddTransactions(app, (3, -130m, ThisMonth, "GROCER"), (4, -92m, ThisMonth, "DINER"), (7, -10m, ThisMonth, "SHOP"));
         AddBudget(app, ThisMonth, (3, 100m), (4, 100m), (7, 100m));
         var alerts = new List<SpendingAlert>();
@@ -410,7 +407,7 @@ public class BudgetsTests
     [AvaloniaFact]
     public async Task Views_ShowTheirViewModelsRows()
     {
-        using var app = NewApp();
+        using var app = TestApp.Create();
         AddMonthlyBill(app, "NETFLIX", 15.99m);
         AddBudget(app, ThisMonth, (3, 250m));
         var budgets = await BudgetsVm(app);
