@@ -68,9 +68,13 @@ public partial class TransactionDialogViewModel : ObservableObject
         RecomputeRemaining();
     }
 
+    // Split mode can be switched on before the lookups have loaded (a split opened from the list);
+    // LoadLookupsAsync then adds the existing splits, or the default rows, itself.
+    private bool _lookupsLoaded;
+
     partial void OnIsSplitModeChanged(bool value)
     {
-        if (value && Splits.Count == 0)
+        if (value && Splits.Count == 0 && _lookupsLoaded)
         {
             var firstCat = Categories.Count > SelectedCategoryIndex
                 ? (int?)Categories[SelectedCategoryIndex].Id : null;
@@ -171,6 +175,7 @@ public partial class TransactionDialogViewModel : ObservableObject
             }
         }
 
+        _lookupsLoaded = true;
         if (IsSplitMode && Splits.Count == 0)
         {
             // Default new split: same category as the single-mode view, plus an empty row.

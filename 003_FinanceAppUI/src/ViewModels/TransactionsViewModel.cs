@@ -886,16 +886,14 @@ public partial class TransactionsViewModel : ObservableObject
     [RelayCommand]
     private void ImportTransactions()
     {
-        // The scope is disposed when this method returns, while the import dialog stays open. The
-        // context and service resolved from it outlive the scope.
-        using var scope = _services.CreateScope();
-        var importService = scope.ServiceProvider.GetRequiredService<OFXImportService>();
-        var vm = new ImportViewModel(
-            scope.ServiceProvider.GetRequiredService<FinanceApp.Data.AppDbContext>(),
-            importService);
+        // The dialog's context lives as long as the dialog and is disposed when it closes.
+        var importService = _services.GetRequiredService<OFXImportService>();
+        var importDb = _dbFactory.CreateDbContext();
+        var vm = new ImportViewModel(importDb, importService);
         vm.PickFileAsync = async () => PickImportFileAsync is not null ? await PickImportFileAsync() : null;
         vm.OnClose = async result =>
         {
+            importDb.Dispose();
             IsImportOpen = false;
             ImportVm = null;
             HideOverlay?.Invoke();
