@@ -14,12 +14,6 @@ public partial class TransactionDialog : UserControl
 {
     private const string DialogFontFamily = "Segoe UI";
 
-    public TransactionDialog()
-    {
-        InitializeComponent();
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Shared by every category combo box. Each item shows its Name property in the dialog font.
     /// </summary>
