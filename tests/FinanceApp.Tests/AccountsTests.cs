@@ -1,0 +1,443 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using FinanceApp.Data.Enums;
+using FinanceApp.Data.Models;
+using FinanceApp.Services;
+using FinanceApp.UI.ViewModels;
+using FinanceApp.UI.Views;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace FinanceApp.Tests;
+
+/// <summary>Accounts, transactions, import, rules and merchant rules, through their view models.</summary>
+public sealed class AccountsTests : IDisposable
+{
+    private readonly TestApp _app = TestApp.Create();
+
+    public void Dispose() => _app.Dispose();
+
+    /// <summary>
+    /// Interim, until TestApp runs Program.ConfigureServices: what Program registers and the
+    /// interim fixture lacks (OFXImportService, MerchantCleaningService, TransactionRulesService,
+    /// the view models) is made the way TestApp.Get makes an unregistered type; the view models'
+    /// own provider does the same.
+    /// </summary>
+    private sealed class Interim(TestApp app) : IServiceProvider
+    {
+        public object? GetService(Type t) => t == typeof(IServiceProvider) ? this
+            : app.Services.GetService(t) ?? ActivatorUtilities.CreateInstance(this, t);
+    }
+
+    private T Get<T>() where T : notnull => _app.Services.GetService<T>() ?? (T)new Interim(_app).GetService(typeof(T))!;
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 250 && !done(); i++) await Task.Delay(20);
+        Assert.True(done());
+    }
+
+    private static readonly DateTime ThisMonth = new(DateTime.Now.Year, DateTime.Now.Month, 1);
+
+    private int AddAccount(string name, decimal balance = 0, OwnerType owner = OwnerType.Personal)
+    {
+        using var db = _app.NewDb();
+        var a = new Account { Name = name, Balance = balance, OwnerType = owner };
+        db.Accounts.Add(a);
+        db.SaveChanges();
+        return a.Id;
+    }
+
+    /// <summary>A seeded category's id, or a new category's.</summary>
+    private int AddCategory(string name)
+    {
+        using var db = _app.NewDb();
+        if (db.Categories.FirstOrDefault(c => c.Name == name) is { } seeded) return seeded.Id;
+        var c = new Category { Name = name };
+        db.Categories.Add(c);
+        db.SaveChanges();
+        return c.Id;
+    }
+
+    private int AddTx(int accountId, decimal amount, string description, int day = 1, int? categoryId = null,
+        string? merchant = null, bool needsReview = false, DateTime? month = null)
+    {
+        using var db = _app.NewDb();
+        var t = new Transaction
+        {
+            AccountId = accountId, Amount = amount, Description = description, CategoryId = categoryId,
+            MerchantName = merchant, NeedsReview = needsReview, TransactionDate = (month ?? ThisMonth).AddDays(day - 1),
+        };
+        db.Transactions.Add(t);
+        db.SaveChanges();
+        return t.Id;
+    }
+
+    private async Task<TransactionsViewModel> LoadedTransactions()
+    {
+        var vm = Get<TransactionsViewModel>();
+        await vm.LoadAsync();
+        return vm;
+    }
+
+    private static TransactionRowItem Row(TransactionsViewModel vm, string description)
+        => vm.DisplayedRows.Single(r => r.Transaction.Description == description);
+
+    // ── Transactions ──────────────────────────────────────────────────────────
+
+    [Fact]
+    public async Task Transactions_ListTheMonth_Search_Filter_Sort_AndPage()
+    {
+        var checking = AddAccount("Checking");
+        var card = AddAccount("Card");
+        var groceries = AddCategory("Groceries");
+        using (var db = _app.NewDb())
+        {
+            db.Transactions.AddRange(Enumerable.Range(1, 80).Select(i => new Transaction
+            {
+                AccountId = checking, Amount = -i, Description = $"GROCER {i}", CategoryId = groceries,
+                TransactionDate = ThisMonth.AddDays(i % 27),
+            }));
+            db.SaveChanges();
+        }
+        AddTx(card, -30m, "SHELL OIL", day: 3);
+        AddTx(card, 900m, "LAST MONTH PAY", month: ThisMonth.AddMonths(-1));
+
+        var vm = await LoadedTransactions();
+        Assert.Equal(81, vm.TotalCount);
+        Assert.Equal(75, vm.DisplayedRows.Count);
+        Assert.True(vm.CanGoNext_Page);
+        vm.NextPageCommand.Execute(null);
+        Assert.Equal(6, vm.DisplayedRows.Count);
+        Assert.Equal("$3,270.00", vm.PeriodSpending);
+
+        vm.SearchText = "shell";
+        Assert.Equal("SHELL OIL", Assert.Single(vm.DisplayedRows).Description);
+        vm.SearchText = "";
+        vm.FilterAccount = "Card";
+        Assert.Single(vm.DisplayedRows);
+        vm.FilterAccount = "All";
+        vm.FilterCategory = "Groceries";
+        Assert.Equal(80, vm.TotalCount);
+        vm.FilterCategory = "All";
+
+        vm.SortByCommand.Execute("Amount");               // a new column starts descending
+        Assert.Equal(-1m, vm.DisplayedRows[0].Transaction.Amount);
+        vm.SortByCommand.Execute("Amount");
+        Assert.Equal(-80m, vm.DisplayedRows[0].Transaction.Amount);
+
+        vm.PreviousMonthCommand.Execute(null);
+        await vm.LoadAsync();
+        Assert.Equal("LAST MONTH PAY", Assert.Single(vm.DisplayedRows).Description);
+    }
+
+    [Fact]
+    public async Task Transactions_Add_Edit_AndDeleteAfterConfirmation_KeepTheBalance()
+    {
+        var checking = AddAccount("Checking", balance: 100m);
+        var dining = AddCategory("Dining out");
+        var vm = await LoadedTransactions();
+
+        await vm.AddTransactionCommand.ExecuteAsync(null);
+        var add = vm.DialogVm!;
+        await Until(() => add.Accounts.Count == 1 && add.Categories.Count > 0);
+        add.SelectedCategoryIndex = add.Categories.IndexOf(add.Categories.Single(c => c.Id == dining));
+        add.Description = "Coffee";
+        add.Amount = 4.50m;
+        await add.SaveCommand.ExecuteAsync(null);
+        await Until(() => vm.DisplayedRows.Count == 1);
+        Assert.Equal("Dining out", vm.DisplayedRows[0].CategoryName);
+        Assert.Equal("-$4.50", vm.DisplayedRows[0].AmountDisplay);
+
+        await vm.EditTransactionCommand.ExecuteAsync(Row(vm, "Coffee"));
+        var edit = vm.DialogVm!;
+        await Until(() => edit.Description == "Coffee");
+        edit.Amount = 10m;
+        await edit.SaveCommand.ExecuteAsync(null);
+        await Until(() => Row(vm, "Coffee").Transaction.Amount == -10m);
+        using (var db = _app.NewDb())
+            Assert.Equal(90m, db.Accounts.Find(checking)!.Balance);
+
+        vm.DeleteTransactionCommand.Execute(Row(vm, "Coffee"));
+        Assert.True(vm.IsDeleteConfirmVisible);
+        vm.CancelDeleteCommand.Execute(null);
+        Assert.False(vm.IsDeleteConfirmVisible);
+        vm.DeleteTransactionCommand.Execute(Row(vm, "Coffee"));
+        await vm.ConfirmDeleteCommand.ExecuteAsync(null);
+        Assert.Empty(vm.DisplayedRows);
+        using (var db = _app.NewDb())
+            Assert.Equal(100m, db.Accounts.Find(checking)!.Balance);
+    }
+
+    [Fact]
+    public async Task Transactions_Approve_AndBulkCategorise_SkippingSplitRows()
+    {
+        var checking = AddAccount("Checking");
+        var fuel = AddCategory("Fuel");
+        AddTx(checking, -20m, "PUMP 1", needsReview: true);
+        AddTx(checking, -25m, "PUMP 2", needsReview: true);
+        var split = AddTx(checking, -40m, "MIXED");
+        using (var db = _app.NewDb())
+        {
+            db.TransactionSplits.AddRange(new TransactionSplit { TransactionId = split, Amount = -20m },
+                                          new TransactionSplit { TransactionId = split, Amount = -20m });
+            db.SaveChanges();
+        }
+        var vm = await LoadedTransactions();
+        Assert.Equal(2, vm.NeedsReviewCount);
+
+        await vm.ApproveTransactionCommand.ExecuteAsync(Row(vm, "PUMP 1"));
+        Assert.Equal(1, vm.NeedsReviewCount);
+        await vm.ApproveAllVisibleCommand.ExecuteAsync(null);
+        Assert.Equal(0, vm.NeedsReviewCount);
+        using (var db = _app.NewDb())
+            Assert.False(db.Transactions.Any(t => t.NeedsReview));
+
+        await vm.ToggleBulkModeCommand.ExecuteAsync(null);
+        Assert.Contains("Fuel", vm.BulkCategoryOptions);
+        vm.BulkCategory = "Fuel";
+        vm.ToggleRowSelectionCommand.Execute(Row(vm, "PUMP 1"));
+        vm.ToggleRowSelectionCommand.Execute(Row(vm, "MIXED"));
+        Assert.Equal(2, vm.SelectedCount);
+        _ = vm.ApplyBulkCategoryCommand.ExecuteAsync(null);
+        await Until(() => vm.StatusMessage.StartsWith("1 → Fuel"));
+        using (var db = _app.NewDb())
+        {
+            Assert.Equal(fuel, db.Transactions.Single(t => t.Description == "PUMP 1").CategoryId);
+            Assert.Null(db.Transactions.Single(t => t.Description == "MIXED").CategoryId);
+        }
+    }
+
+    [Fact]
+    public async Task Split_FromTheList_ShowsExistingSplits_AndANewSplitSavesItsRows()
+    {
+        var checking = AddAccount("Checking");
+        var food = AddCategory("Food");
+        var home = AddCategory("Home");
+        var stored = AddTx(checking, -60m, "TARGET");
+        var costco = AddTx(checking, -100m, "COSTCO", categoryId: home);
+        using (var db = _app.NewDb())
+        {
+            db.TransactionSplits.AddRange(new TransactionSplit { TransactionId = stored, CategoryId = food, Amount = -45m },
+                                          new TransactionSplit { TransactionId = stored, CategoryId = home, Amount = -15m });
+            db.SaveChanges();
+        }
+        var vm = await LoadedTransactions();
+
+        await vm.SplitTransactionCommand.ExecuteAsync(Row(vm, "TARGET"));
+        var open = vm.DialogVm!;
+        await Until(() => open.Splits.Count >= 2 && open.Amount == 60m);
+        Assert.Equal(new[] { -45m, -15m }, open.Splits.Select(s => s.Amount));
+        Assert.Equal(new int?[] { food, home }, open.Splits.Select(s => s.SelectedCategoryId));
+        open.CancelCommand.Execute(null);
+
+        await vm.SplitTransactionCommand.ExecuteAsync(Row(vm, "COSTCO"));
+        var fresh = vm.DialogVm!;
+        await Until(() => fresh.Amount == 100m && fresh.Splits.Count == 2);
+        Assert.Equal(new[] { -50m, -50m }, fresh.Splits.Select(s => s.Amount));
+        Assert.Equal(home, fresh.Splits[0].SelectedCategoryId);
+        fresh.Splits[1].SelectedCategoryIndex = fresh.Categories.IndexOf(fresh.Categories.Single(c => c.Id == food));
+        fresh.Splits[0].Amount = -70m;
+        fresh.Splits[1].Amount = -30m;
+        await fresh.SaveCommand.ExecuteAsync(null);
+        await Until(() => Row(vm, "COSTCO").CategoryName == "Split (2)");
+        using var check = _app.NewDb();
+        var splits = check.TransactionSplits.Where(s => s.TransactionId == costco).OrderBy(s => s.Amount).ToList();
+        Assert.Equal(new[] { (-70m, (int?)home), (-30m, (int?)food) }, splits.Select(s => (s.Amount, s.CategoryId)));
+    }
+
+    [Fact]
+    public async Task Editing_ACategory_OffersItForTheSameMerchant()
+    {
+        var checking = AddAccount("Checking");
+        var coffee = AddCategory("Coffee");
+        AddTx(checking, -5m, "SBUX 1", merchant: "Starbucks");
+        AddTx(checking, -6m, "SBUX 2", day: 2, merchant: "Starbucks");
+        AddTx(checking, -7m, "SBUX 3", day: 3, merchant: "Starbucks");
+        AddTx(checking, -8m, "OTHER", day: 4, merchant: "Peets");
+        var vm = await LoadedTransactions();
+
+        await vm.EditTransactionCommand.ExecuteAsync(vm.DisplayedRows.Single(r => r.FullDesc == "SBUX 1"));
+        var edit = vm.DialogVm!;
+        await Until(() => edit.Description == "SBUX 1");
+        edit.SelectedCategoryIndex = edit.Categories.IndexOf(edit.Categories.Single(c => c.Id == coffee));
+        await edit.SaveCommand.ExecuteAsync(null);
+        await Until(() => vm.ShowCategorySuggestion);
+        Assert.Equal("Apply to 2 other Starbucks transactions?", vm.SuggestionMessage);
+
+        await vm.ApplyCategorySuggestionCommand.ExecuteAsync(null);
+        using var db = _app.NewDb();
+        Assert.Equal(3, db.Transactions.Count(t => t.CategoryId == coffee));
+        Assert.Null(db.Transactions.Single(t => t.Description == "OTHER").CategoryId);
+    }
+
+    [Fact]
+    public async Task AutoCategorise_AndExportCsv()
+    {
+        var checking = AddAccount("Checking");
+        AddTx(checking, -15.99m, "NETFLIX.COM");
+        AddTx(checking, -3m, "ZQXW 42", day: 2);
+        var vm = await LoadedTransactions();
+
+        _ = vm.AutoCategorizeCommand.ExecuteAsync(null);
+        await Until(() => vm.StatusMessage.StartsWith("Done"));
+        Assert.Equal("Done — 1 transaction categorized.", vm.StatusMessage);
+        await Until(() => Row(vm, "NETFLIX.COM").CategoryName == "Subscriptions");
+
+        var page = Path.Combine(TestApp.AppDataRoot, "page.csv");
+        var all = Path.Combine(TestApp.AppDataRoot, "all.csv");
+        vm.PickExportFileAsync = name => Task.FromResult(name.EndsWith("_All.csv") ? all : page);
+        await vm.ExportToExcelCommand.ExecuteAsync(null);
+        await vm.ExportAllCommand.ExecuteAsync(null);
+        var lines = File.ReadAllLines(all);
+        Assert.Equal("Date,Description,Account,Category,Amount,Source", lines[0]);
+        Assert.Contains($"{ThisMonth:yyyy-MM-dd},\"NETFLIX.COM\",\"Checking\",\"Subscriptions\",{-15.99m:F2},Manual", lines);
+        Assert.Equal(3, File.ReadAllLines(page).Length);
+    }
+
+    [Fact]
+    public async Task MerchantRules_Add_Toggle_Delete_AndTheCleaningUsesThem()
+    {
+        var checking = AddAccount("Checking");
+        AddTx(checking, -9m, "SQ *BLUE BOTTLE 0042 OAKLAND CA");
+        var rules = Get<MerchantRulesViewModel>();
+        await rules.LoadCommand.ExecuteAsync(null);
+
+        rules.NewPattern = "blue bottle";
+        rules.NewReplaceWith = "Blue Bottle Coffee";
+        _ = rules.AddRuleCommand.ExecuteAsync(null);
+        await Until(() => rules.Rules.Count == 1);
+        var row = rules.Rules[0];
+        Assert.Equal(("BLUE BOTTLE", "Active"), (row.Pattern, row.ActiveLabel));
+
+        var vm = await LoadedTransactions();
+        _ = vm.CleanMerchantNamesCommand.ExecuteAsync(null);
+        await Until(() => vm.CleanupStatus.StartsWith("Done"));
+        Assert.Equal("Blue Bottle Coffee", vm.DisplayedRows.Single().Description);
+
+        await rules.ToggleActiveCommand.ExecuteAsync(row);
+        Assert.Equal("Disabled", rules.Rules.Single().ActiveLabel);
+        await rules.DeleteRuleCommand.ExecuteAsync(rules.Rules.Single());
+        Assert.False(rules.HasRules);
+        using var db = _app.NewDb();
+        Assert.Empty(db.MerchantRules);
+    }
+
+    // ── Import ────────────────────────────────────────────────────────────────
+
+    [Fact]
+    public async Task Import_OfxQfxAndCsvFiles_IntoTheChosenAccount()
+    {
+        AddAccount("Alpha");
+        var card = AddAccount("Card");
+        var d = ThisMonth.ToString("yyyyMMdd");
+        var files = new Dictionary<string, string>
+        {
+            ["bank.ofx"] = $"OFXHEADER:100\nDATA:OFXSGML\n\n<OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><BANKTRANLIST>\n<STMTTRN>\n<TRNTYPE>DEBIT\n<DTPOSTED>{d}\n<TRNAMT>-42.50\n<FITID>O-1\n<NAME>OFX COFFEE\n</STMTTRN>\n</BANKTRANLIST></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>",
+            ["card.qfx"] = $"<?xml version=\"1.0\"?>\n<?OFX OFXHEADER=\"200\" VERSION=\"211\"?>\n<OFX><CREDITCARDMSGSRSV1><CCSTMTTRNRS><CCSTMTRS><BANKTRANLIST><STMTTRN><TRNTYPE>DEBIT</TRNTYPE><DTPOSTED>{d}</DTPOSTED><TRNAMT>-19.99</TRNAMT><FITID>Q-1</FITID><NAME>QFX STREAM</NAME></STMTTRN></BANKTRANLIST></CCSTMTRS></CCSTMTTRNRS></CREDITCARDMSGSRSV1></OFX>",
+            ["export.csv"] = $"Date,Description,Amount\n{ThisMonth:MM/dd/yyyy},CSV GROCER,-25.10\n",
+        };
+        var vm = await LoadedTransactions();
+
+        foreach (var (name, text) in files)
+        {
+            var path = Path.Combine(TestApp.AppDataRoot, name);
+            File.WriteAllText(path, text);
+            vm.PickImportFileAsync = () => Task.FromResult(path);
+            vm.ImportTransactionsCommand.Execute(null);
+            var import = vm.ImportVm!;
+            await Until(() => import.Accounts.Count == 2);
+            import.SelectedAccountIndex = 1;                       // accounts are listed by name
+            await import.BrowseFileCommand.ExecuteAsync(null);
+            Assert.Equal(name, import.FileName);
+            await import.ImportCommand.ExecuteAsync(null);
+            Assert.True(import.IsStatusSuccess, import.StatusMessage);
+            Assert.Null(vm.ImportVm);                              // closed after the success
+        }
+
+        await Until(() => vm.DisplayedRows.Count == 3);
+        Assert.All(vm.DisplayedRows, r => Assert.Equal("Card", r.AccountName));
+        using var db = _app.NewDb();
+        Assert.Equal(-42.50m - 19.99m - 25.10m, db.Accounts.Find(card)!.Balance);
+    }
+
+    // ── Transaction rules ─────────────────────────────────────────────────────
+
+    [Fact]
+    public async Task Rules_Add_Toggle_Delete_AndApplyToUncategorised()
+    {
+        var checking = AddAccount("Checking");
+        var streaming = AddCategory("Streaming");
+        AddTx(checking, -15.99m, "NETFLIX.COM 866");
+        AddTx(checking, -9.99m, "HULU 123", day: 2);
+        var vm = Get<RulesViewModel>();
+        try
+        {
+            await Until(() => vm.CategoryNames.Contains("Streaming"));
+            vm.AddRuleCommand.Execute(null);
+            Assert.True(vm.HasFormError);
+
+            vm.NewValue = "netflix";
+            vm.NewCategoryName = "Streaming";
+            vm.AddRuleCommand.Execute(null);
+            vm.NewFieldIdx = (int)RuleField.MerchantName;
+            vm.NewConditionIdx = (int)RuleCondition.StartsWith;
+            vm.NewValue = "hulu";
+            vm.NewCategoryName = "Streaming";
+            vm.AddRuleCommand.Execute(null);
+            Assert.False(vm.HasFormError);
+            Assert.Equal(2, vm.Rules.Count);
+            Assert.Equal((RuleField.MerchantName, "starts with"), (vm.Rules[1].Field, vm.Rules[1].ConditionLabel));
+            Assert.True(File.Exists(Path.Combine(TestApp.VaultlyFolder, "rules.json")));
+
+            vm.ToggleRuleCommand.Execute(vm.Rules[1]);
+            Assert.False(vm.Rules[1].IsEnabled);
+            await vm.ApplyRulesNowCommand.ExecuteAsync(null);
+            Assert.Equal("1 transaction categorized.", vm.ApplyStatus);
+            using (var db = _app.NewDb())
+                Assert.Equal(streaming, db.Transactions.Single(t => t.Description.StartsWith("NETFLIX")).CategoryId);
+
+            vm.DeleteRuleCommand.Execute(vm.Rules[0]);
+            Assert.Equal("hulu", Assert.Single(TransactionRulesService.Rules).Value);
+        }
+        finally { TransactionRulesService.Rules.Clear(); }
+    }
+
+    // ── Page views ────────────────────────────────────────────────────────────
+
+    [AvaloniaFact]
+    public async Task PageViews_ShowTheirRows()
+    {
+        var checking = AddAccount("Checking");
+        AddTx(checking, -12m, "VIEW ROW TX");
+        using (var db = _app.NewDb())
+        {
+            db.MerchantRules.Add(new MerchantRule { Pattern = "VIEW PATTERN", ReplaceWith = "View Shop" });
+            db.SaveChanges();
+        }
+        TransactionRulesService.Rules.Add(new TransactionRule { Value = "view rule", CategoryName = "Misc" });
+        try
+        {
+            var transactions = await LoadedTransactions();
+            var merchantRules = Get<MerchantRulesViewModel>();
+            await merchantRules.LoadCommand.ExecuteAsync(null);
+
+            Assert.Contains("VIEW ROW TX", Shown(new TransactionsView { DataContext = transactions }));
+            Assert.Contains("view rule", Shown(new RulesView { DataContext = Get<RulesViewModel>() }));
+            Assert.Contains("View Shop", Shown(new MerchantRulesView { DataContext = merchantRules }));
+        }
+        finally { TransactionRulesService.Rules.Clear(); }
+    }
+
+    private static List<string?> Shown(Control view)
+    {
+        var window = new Window { Width = 1400, Height = 900, Content = view };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var texts = window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        window.Close();
+        return texts;
+    }
+}
