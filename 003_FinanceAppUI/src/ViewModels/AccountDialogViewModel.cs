@@ -286,6 +286,8 @@ public partial class AccountDialogViewModel : ObservableObject
         OnPropertyChanged(nameof(CalcMonthlyPayment));
     }
 
+    partial void OnLoanStartDateChanged(string value) => OnPropertyChanged(nameof(CalcPayoffDate));
+
     partial void OnLoanTermYearsChanged(int value)
     {
         OnPropertyChanged(nameof(LoanTermYearsText));
