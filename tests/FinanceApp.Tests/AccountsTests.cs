@@ -424,19 +424,26 @@ public sealed class AccountsTests : IDisposable
             var merchantRules = Get<MerchantRulesViewModel>();
             await merchantRules.LoadCommand.ExecuteAsync(null);
 
-            Assert.Contains("VIEW ROW TX", Shown(new TransactionsView { DataContext = transactions }));
+            var page = new TransactionsView { DataContext = transactions };
+            Assert.Contains("VIEW ROW TX", Shown(page, () =>
+            {
+                var delete = page.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == "✕");
+                delete.Command!.Execute(delete.CommandParameter);
+            }));
+            Assert.True(transactions.IsDeleteConfirmVisible);     // a row button reaches the page's command
             Assert.Contains("view rule", Shown(new RulesView { DataContext = Get<RulesViewModel>() }));
             Assert.Contains("View Shop", Shown(new MerchantRulesView { DataContext = merchantRules }));
         }
         finally { TransactionRulesService.Rules.Clear(); }
     }
 
-    private static List<string?> Shown(Control view)
+    private static List<string?> Shown(Control view, Action? whileShown = null)
     {
         var window = new Window { Width = 1400, Height = 900, Content = view };
         window.Show();
         Dispatcher.UIThread.RunJobs();
         var texts = window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        whileShown?.Invoke();
         window.Close();
         return texts;
     }
