@@ -33,7 +33,8 @@ public class PlaidService
         _secret    = config["Plaid:Secret"] ?? string.Empty;
         var env    = config["Plaid:Environment"] ?? "sandbox";
         // Any unrecognised environment value, including a misspelling, falls back to sandbox.
-        _baseUrl   = env switch
+        // Plaid:BaseUrl, when set, names the host outright (e.g. a local stand-in).
+        _baseUrl   = config["Plaid:BaseUrl"]?.TrimEnd('/') ?? env switch
         {
             "production"  => "https://production.plaid.com",
             "development" => "https://development.plaid.com",
@@ -109,7 +110,7 @@ public class PlaidService
 
         await using var db = await _dbFactory.CreateDbContextAsync();
         var connections = await db.BankConnections
-            .Where(c => c.IsActive)
+            .Where(c => c.IsActive && c.Provider == "plaid")
             .ToListAsync(ct);
 
         if (!connections.Any())

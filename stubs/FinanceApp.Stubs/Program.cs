@@ -9,6 +9,9 @@ public static class StubHost
     {
         var app = WebApplication.CreateBuilder(args).Build();
         // Each stand-in maps its routes here, one line per server.
+        app.MapPlaid();
+        app.MapSimpleFin();
+        app.MapUpdates();
         return app;
     }
 

@@ -9,6 +9,7 @@ namespace FinanceApp.Services.Updates
     public sealed class UpdateChecker
     {
         public const string MetadataUrl = "https://www.calrivik.com/api/version/vaultly";
+        public static string Url => Environment.GetEnvironmentVariable("UPDATE_METADATA_URL") ?? MetadataUrl;
 
         /// <summary>
         /// Short timeout so an offline user does not wait long on the update check.
@@ -35,7 +36,7 @@ namespace FinanceApp.Services.Updates
             // OperationCanceledException.
             try
             {
-                using var resp = await _http.GetAsync(MetadataUrl, ct).ConfigureAwait(false);
+                using var resp = await _http.GetAsync(Url, ct).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode) return null;
 
                 var dto = await resp.Content.ReadFromJsonAsync<ApiVersionResponse>(
