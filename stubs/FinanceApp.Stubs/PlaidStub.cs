@@ -1,17 +1,17 @@
 // Stands in for Plaid's API (https://{sandbox,development,production}.plaid.com): the four
-// endpoints PlaidService calls. Accounts and transactions come from data/plaid.json; the program
-// reaches it through Plaid:BaseUrl in appsettings.json (see README).
-using System.Text.Json;
+// endpoints PlaidService calls. Accounts and transactions come from plaid.json in the data folder
+// (setting DataFolder, default ./data). The program reaches it through Plaid:BaseUrl in
+// appsettings.json (see README).
 using System.Text.Json.Nodes;
 
 namespace FinanceApp.Stubs;
 
 public static class PlaidStub
 {
-    private static readonly string DataFile = Path.Combine(AppContext.BaseDirectory, "data", "plaid.json");
-
     public static void MapPlaid(this WebApplication app)
     {
+        var dataFile = Path.Combine(app.Configuration["DataFolder"] ?? Path.Combine(app.Environment.ContentRootPath, "data"), "plaid.json");
+
         // Link token for the Link widget: derived from the client's user id.
         app.MapPost("/link/token/create", (JsonObject req) =>
             Checked(req, () => Results.Json(new
@@ -31,12 +31,12 @@ public static class PlaidStub
             }));
 
         app.MapPost("/accounts/get", (JsonObject req) =>
-            CheckedItem(req, data => Results.Json(new { accounts = data["accounts"] })));
+            CheckedItem(req, dataFile, data => Results.Json(new { accounts = data["accounts"] })));
 
         // The cursor is the number of transactions already handed out; each page holds up to
         // "count" of the rest.
         app.MapPost("/transactions/sync", (JsonObject req) =>
-            CheckedItem(req, data =>
+            CheckedItem(req, dataFile, data =>
             {
                 var all = data["transactions"]!.AsArray();
                 var start = int.TryParse((string?)req["cursor"], out var c) ? Math.Clamp(c, 0, all.Count) : 0;
@@ -59,9 +59,9 @@ public static class PlaidStub
             ? Error(400, "INVALID_REQUEST", "INVALID_API_KEYS", "invalid client_id or secret provided")
             : ok();
 
-    private static IResult CheckedItem(JsonObject req, Func<JsonNode, IResult> ok) =>
+    private static IResult CheckedItem(JsonObject req, string dataFile, Func<JsonNode, IResult> ok) =>
         Checked(req, () => ((string?)req["access_token"])?.StartsWith("access-") == true
-            ? ok(JsonNode.Parse(File.ReadAllText(DataFile))!)
+            ? ok(JsonNode.Parse(File.ReadAllText(dataFile))!)
             : Error(400, "INVALID_INPUT", "INVALID_ACCESS_TOKEN", "provided access token is in an invalid format"));
 
     private static IResult Error(int status, string type, string code, string message) =>

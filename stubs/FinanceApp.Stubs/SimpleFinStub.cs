@@ -1,7 +1,8 @@
 // Stands in for a SimpleFIN Bridge server: the claim endpoint a setup token points at and the
 // accounts endpoint of the access URL it hands back. Accounts and transactions come from
-// data/simplefin.json (transaction dates as days before today). The program reaches it through
-// the setup token the user pastes: base64 of http://<stand-in>/simplefin/claim/<any id> (README).
+// simplefin.json in the data folder (setting DataFolder, default ./data; transaction dates as days
+// before today). The program reaches it through the setup token the user pastes: base64 of
+// http://<stand-in>/simplefin/claim/<any id> (README).
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -10,11 +11,12 @@ namespace FinanceApp.Stubs;
 
 public static class SimpleFinStub
 {
-    private static readonly string DataFile = Path.Combine(AppContext.BaseDirectory, "data", "simplefin.json");
     private static readonly HashSet<string> Claimed = new();
 
     public static void MapSimpleFin(this WebApplication app)
     {
+        var dataFile = Path.Combine(app.Configuration["DataFolder"] ?? Path.Combine(app.Environment.ContentRootPath, "data"), "simplefin.json");
+
         // A setup token can be claimed once; the access URL carries credentials derived from its id.
         app.MapPost("/simplefin/claim/{id}", (string id, HttpRequest request) =>
         {
@@ -30,7 +32,7 @@ public static class SimpleFinStub
             var balancesOnly = request.Query["balances-only"] == "1";
             long? startDate = long.TryParse(request.Query["start-date"], out var s) ? s : null;
             var now = DateTimeOffset.UtcNow;
-            var data = JsonNode.Parse(File.ReadAllText(DataFile))!;
+            var data = JsonNode.Parse(File.ReadAllText(dataFile))!;
 
             var accounts = new JsonArray();
             foreach (var a in data["accounts"]!.AsArray())
