@@ -6,6 +6,8 @@ using Avalonia.VisualTree;
 using FinanceApp.Data;
 using FinanceApp.Data.Models;
 using FinanceApp.Services;
+using FinanceApp.Services.Licensing;
+using FinanceApp.UI.Services;
 using FinanceApp.UI.ViewModels;
 using FinanceApp.UI.Views;
 using Microsoft.EntityFrameworkCore;
@@ -64,7 +66,7 @@ public sealed class SettingsBankTests : IDisposable
 
     // ── Bank connections ─────────────────────────────────────────────────────
 
-    [Fact]
+    [AvaloniaFact]
     public async Task SimpleFin_ConnectWithSetupToken_BringsAccountsAndTransactions_OnceOnly()
     {
         var (host, url) = await TestApp.StartStubsAsync();
@@ -102,9 +104,17 @@ public sealed class SettingsBankTests : IDisposable
         vm.SimpleFinSetupToken = "not a token";
         await vm.ConnectSimpleFinCommand.ExecuteAsync(null);
         Assert.Contains("doesn't look like", vm.StatusMessage);
-        using var check = _app.NewDb();
-        Assert.Equal(5, await check.Transactions.CountAsync());
-        Assert.Equal(1, await check.BankConnections.CountAsync());
+        using (var check = _app.NewDb())
+        {
+            Assert.Equal(5, await check.Transactions.CountAsync());
+            Assert.Equal(1, await check.BankConnections.CountAsync());
+            // Sync all runs the scheduled sync pass, which brings back a transaction lost here.
+            check.Transactions.Remove(await check.Transactions.SingleAsync(t => t.PlaidTransactionId == "sf-t-003"));
+            await check.SaveChangesAsync();
+        }
+        await vm.SyncAllCommand.ExecuteAsync(null);
+        Assert.Equal("Sync complete — 1 new, 0 updated, 0 removed.", vm.StatusMessage);
+        Assert.False(vm.IsSyncing);
     }
 
     [Fact]
@@ -196,6 +206,361 @@ public sealed class SettingsBankTests : IDisposable
         Assert.Equal(2, await check.Transactions.CountAsync());
     }
 
+    // ── Settings ─────────────────────────────────────────────────────────────
+
+    private SettingsViewModel SettingsVm() => _app.Get<SettingsViewModel>();
+    private static UserSettings Saved() => UserSettingsService.Load();
+
+    /// <summary>Waits for work the view model finishes in the background (status lines, lists).</summary>
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(25);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public void Profile_IsSaved_WithTheLastValidDateOfBirth()
+    {
+        var vm = SettingsVm();
+        vm.ProfileName = "  Ana Lima ";
+        vm.DateOfBirthText = "06/15/1990";
+        vm.DateOfBirthText = "15.06.19xx";                    // refused; the last good date stays
+        vm.PlannedPridavelntAge = 60;
+        vm.HouseholdType = vm.HouseholdTypes[1];
+        vm.EmergencyFundMonths = 4;
+
+        vm.SaveProfileCommand.Execute(null);
+
+        Assert.NotEmpty(vm.DateOfBirthError);
+        Assert.True(vm.ProfileSaved);
+        var s = Saved();
+        Assert.Equal("Ana Lima", s.ProfileName);
+        Assert.Equal(new DateTime(1990, 6, 15), s.DateOfBirth);
+        Assert.Equal((60, "Married / Partner", 4m), (s.PlannedPridavelntAge, s.HouseholdType, s.EmergencyFundMonths));
+        Assert.Equal("Ana Lima", SettingsVm().ProfileName);    // read back by the next visit
+    }
+
+    [Fact]
+    public void ThemeAndAppMode_AreSaved_AndTheModeIsAnnounced()
+    {
+        var vm = SettingsVm();
+        var announced = 0;
+        void OnModeChanged() => announced++;
+        SettingsViewModel.AppModeChanged += OnModeChanged;
+        try
+        {
+            vm.IsDarkMode = true;
+            vm.SetAppModeCommand.Execute("Personal");
+        }
+        finally { SettingsViewModel.AppModeChanged -= OnModeChanged; }
+
+        Assert.True(vm.IsPersonalOnly);
+        Assert.False(vm.IsPersonalAndBusiness);
+        Assert.Equal(1, announced);
+        Assert.True(Saved().IsDarkMode);
+        Assert.Equal("Personal", Saved().AppMode);
+    }
+
+    [Fact]
+    public async Task Categories_AddEditDelete_AndDeletionIsRefusedWhileInUse()
+    {
+        var vm = SettingsVm();
+        await vm.LoadCategoriesAsync();
+        vm.NewCategoryName = "Pets";
+        vm.PickColorCommand.Execute("#107C10");
+        await vm.AddCategoryCommand.ExecuteAsync(null);
+        vm.NewCategoryName = "pets";
+        await vm.AddCategoryCommand.ExecuteAsync(null);
+        Assert.Contains("already exists", vm.CategoryError);
+
+        var pets = vm.Categories.Single(r => r.Name == "Pets");
+        Assert.Equal("#107C10", pets.Color);
+        vm.NewCategoryName = "Vet";
+        vm.NewParentIndex = vm.ParentOptions.ToList().FindIndex(p => p.Name == "Pets");
+        await vm.AddCategoryCommand.ExecuteAsync(null);
+        Assert.Equal("1 item", vm.Categories.Single(r => r.Name == "Pets").ChildCountLabel);
+
+        // Edit: rename and recolour.
+        var vet = vm.Categories.Single(r => r.Name == "Vet");
+        vm.StartEditCommand.Execute(vet);
+        vet.EditName = "Vet bills";
+        vm.PickRowColorCommand.Execute($"{vet.Category.Id}|#C42B1C");
+        await vm.SaveCategoryCommand.ExecuteAsync(vet);
+        vet = vm.Categories.Single(r => r.Name == "Vet bills");
+        Assert.True(vet.IsSubCategory);
+        Assert.Equal("#C42B1C", vet.Color);
+
+        // In use: refused. Unused: deleted, and its child moves to the top level.
+        var account = await AddAccountAsync("Cash");
+        using (var db = _app.NewDb())
+        {
+            db.Transactions.Add(new Transaction { AccountId = account.Id, CategoryId = vet.Category.Id, Amount = -80, Description = "Clinic", TransactionDate = DateTime.Today });
+            await db.SaveChangesAsync();
+        }
+        await vm.DeleteCategoryCommand.ExecuteAsync(vet);
+        Assert.Contains("assigned to transactions", vm.CategoryError);
+        await vm.DeleteCategoryCommand.ExecuteAsync(vm.Categories.Single(r => r.Name == "Pets"));
+        Assert.DoesNotContain(vm.Categories, r => r.Name == "Pets");
+        Assert.False(vm.Categories.Single(r => r.Name == "Vet bills").IsSubCategory);
+    }
+
+    [AvaloniaFact]
+    public async Task Backups_AreMadeListedAndDeleted_AndARestoreOfAMissingFileFails()
+    {
+        var vm = SettingsVm();
+        await vm.BackupDatabaseCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("✓ Saved to:", vm.BackupStatus);
+        await Until(() => vm.Backups.Count == 1);
+        var entry = vm.Backups[0];
+        Assert.True(File.Exists(entry.FullPath));
+        Assert.False(entry.IsAutoBackup);
+        Assert.Equal(Path.Combine(TestApp.VaultlyFolder, "Backups"), Path.GetDirectoryName(entry.FullPath));
+
+        await vm.DeleteBackupCommand.ExecuteAsync(entry);
+        Assert.Empty(vm.Backups);
+        Assert.False(File.Exists(entry.FullPath));
+
+        // A successful restore replaces the database file and restarts the program, so only its
+        // refusal can run inside the tests.
+        await vm.RestoreBackupCommand.ExecuteAsync(entry);
+        Assert.StartsWith("✗ Restore failed", vm.BackupStatus);
+        Assert.False(vm.IsDbBusy);
+    }
+
+    [Fact]
+    public async Task IntegrityCheck_PassesOnTheDatabase_AndIsForSqliteOnly()
+    {
+        var vm = SettingsVm();
+        await vm.RunIntegrityCheckCommand.ExecuteAsync(null);
+        Assert.Equal("✓ Integrity check passed — no issues detected.", vm.BackupStatus);
+
+        var s = Saved();
+        s.DatabaseMode = FinanceApp.Data.Enums.DatabaseMode.SqlServer;
+        UserSettingsService.Save(s);
+        await vm.RunIntegrityCheckCommand.ExecuteAsync(null);
+        Assert.StartsWith("Integrity check is for the local SQLite database only", vm.BackupStatus);
+    }
+
+    [Fact]
+    public void AutoBackupOptions_AreSaved_WithTheKeepCountClamped()
+    {
+        var vm = SettingsVm();
+        vm.IsAutoBackupEnabled = false;
+        vm.AutoBackupIntervalIndex = 1;
+        vm.AutoBackupKeepCount = 120;
+        vm.AutoBackupOnExit = true;
+
+        Assert.Equal(90, vm.AutoBackupKeepCount);
+        var s = Saved();
+        Assert.Equal((false, 7, 90, true), (s.AutoBackupEnabled, s.AutoBackupIntervalDays, s.AutoBackupKeepCount, s.AutoBackupOnExit));
+        Assert.Equal(7, FinanceApp.UI.Program.UserSettings.AutoBackupIntervalDays);   // the running program sees it
+        Assert.Equal(1, SettingsVm().AutoBackupIntervalIndex);
+    }
+
+    [Fact]
+    public async Task Users_AddEditDelete_WithAFourDigitPin()
+    {
+        var users = SettingsVm().Users;
+        users.AddUserCommand.Execute(null);
+        users.EditFullName = "Sam Reyes";
+        users.EditRoleIndex = 1;
+        users.EditPin = "12a4";
+        await users.SaveUserCommand.ExecuteAsync(null);
+        Assert.Equal("PIN must be exactly 4 digits.", users.DialogError);
+        users.EditPin = "1234";
+        await users.SaveUserCommand.ExecuteAsync(null);
+
+        var item = Assert.Single(users.Users);
+        Assert.Equal(("Sam Reyes", "Editor", "SR", "PIN set"), (item.FullName, item.Role, item.Initials, item.PinStatus));
+        string hash;
+        using (var db = _app.NewDb())
+        {
+            hash = (await db.AppUsers.SingleAsync()).PinHash!;
+            Assert.True(PinHasher.VerifyPin("1234", hash, out _));
+        }
+
+        // Editing without a PIN keeps the old one.
+        await users.EditUserCommand.ExecuteAsync(item);
+        Assert.Equal("Edit User", users.DialogTitle);
+        users.EditFullName = "Sam R. Reyes";
+        await users.SaveUserCommand.ExecuteAsync(null);
+        using (var db = _app.NewDb())
+        {
+            var saved = await db.AppUsers.SingleAsync();
+            Assert.Equal(("Sam R. Reyes", hash), (saved.FullName, saved.PinHash!));
+        }
+
+        await users.DeleteUserCommand.ExecuteAsync(users.Users[0]);
+        Assert.Empty(users.Users);
+        using var check = _app.NewDb();
+        Assert.False((await check.AppUsers.SingleAsync()).IsActive);          // kept, deactivated
+    }
+
+    [Fact]
+    public async Task WatchFolder_IsSaved_AndTheWatcherImportsAStatementDroppedThere()
+    {
+        var account = await AddAccountAsync("Only account");
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "watched")).FullName;
+        var vm = SettingsVm();
+        vm.AutoImportEnabled = true;
+        vm.WatchFolderPath = folder;
+
+        Assert.Equal(folder, Saved().WatchFolder);
+        Assert.Equal(folder, vm.ActiveWatchPath);
+
+        // The watcher the shell starts picks the file up, imports it into the one account and
+        // archives it.
+        var watcher = _app.Get<FolderWatcherService>();
+        WatcherImportResult? done = null;
+        void OnImported(WatcherImportResult r) => done = r;
+        FolderWatcherService.ImportCompleted += OnImported;
+        try
+        {
+            await watcher.StartAsync(CancellationToken.None);
+            await Task.Delay(3500);
+            await File.WriteAllTextAsync(Path.Combine(folder, "march.csv"), "Date,Description,Amount\n03/02/2026,BOOKS,-21.00\n");
+            await Until(() => done is not null);
+            await watcher.StopAsync(CancellationToken.None);
+        }
+        finally { FolderWatcherService.ImportCompleted -= OnImported; }
+        Assert.True(done!.Success, done.Message);
+        Assert.Equal(account.Id, done.AccountId);
+        Assert.False(File.Exists(Path.Combine(folder, "march.csv")));
+        using (var db = _app.NewDb())
+            Assert.Equal(-21m, (await db.Transactions.SingleAsync()).Amount);
+
+        vm.ClearWatchFolderCommand.Execute(null);
+        Assert.Equal("", Saved().WatchFolder);
+        Assert.Null(FolderWatcherService.OverrideWatchFolder);
+    }
+
+    [Fact]
+    public async Task ApiKeys_AreSaved_AndTestedAgainstTheProvider()
+    {
+        var (host, url) = await TestApp.StartStubsAsync();
+        await using var _ = host;
+        Environment.SetEnvironmentVariable("OPENAI_BASE_URL", url + "/v1");
+        Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", url);
+        try
+        {
+            var vm = SettingsVm();
+            vm.OpenAiApiKey = " sk-test-123456789 ";
+            vm.SaveApiKeysCommand.Execute(null);
+            vm.ClaudeApiKey = "wrong-key";
+            vm.SaveClaudeKeyCommand.Execute(null);
+            vm.SelectProviderCommand.Execute("openai");
+
+            var s = Saved();
+            Assert.Equal(("sk-test-123456789", "wrong-key", "openai"), (s.AIApiKey, s.ClaudeApiKey, s.AiProvider));
+            Assert.Equal("sk-test-123456789", FinanceApp.UI.Program.UserSettings.AIApiKey);
+            Assert.True(vm.IsOpenAiSelected);
+
+            await vm.TestApiKeyCommand.ExecuteAsync(null);
+            Assert.Equal("Connection successful ✓", vm.ApiKeyStatus);
+            await vm.TestClaudeKeyCommand.ExecuteAsync(null);
+            Assert.StartsWith("Error 401: ", vm.ClaudeKeyStatus);
+
+            vm.OpenAiApiKey = "";
+            await vm.TestApiKeyCommand.ExecuteAsync(null);
+            Assert.Equal("Enter an API key first.", vm.ApiKeyStatus);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("OPENAI_BASE_URL", null);
+            Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", null);
+        }
+    }
+
+    [Fact]
+    public void Shortcuts_AreFilteredOnKeysAndDescriptions()
+    {
+        var vm = SettingsVm();
+        vm.ShortcutFilter = "shift";
+        Assert.All(vm.FilteredShortcuts, s => Assert.Contains("Shift", s.Keys));
+        Assert.Equal(5, vm.FilteredShortcuts.Count());
+        vm.ShortcutFilter = "settings";
+        Assert.Equal("Ctrl + ,", Assert.Single(vm.FilteredShortcuts).Keys);
+        vm.ShortcutFilter = "";
+        Assert.Equal(vm.AllShortcuts.Count, vm.FilteredShortcuts.Count());
+    }
+
+    /// <summary>A licence gate whose server is a closed loopback port, with caches in the test folder.</summary>
+    private LicenseGate Gate() => new(
+        new LicenseClient(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9"), Timeout = TimeSpan.FromSeconds(5) }),
+        new LicenseCache(Path.Combine(_dir, "license.json")),
+        new TrialCache(Path.Combine(_dir, "trial.json")));
+
+    [Fact]
+    public async Task Licence_TrialIsShown_AndRefreshed()
+    {
+        var gate = Gate();
+        FinanceApp.UI.Program.LicenseGate = gate;
+        FinanceApp.UI.Program.LicenseInfo = await gate.StartTrialAsync();
+        var vm = SettingsVm();
+
+        Assert.Equal("Free Trial", vm.LicenseStatusLabel);
+        Assert.Equal("30 days remaining in your free trial.", vm.LicenseHeadline);
+        Assert.Equal(new[] { "Started", "Ends", "Remaining" }, vm.LicenseDetails.Select(d => d.Key));
+        Assert.True(vm.ShowActivateButton);
+        Assert.False(vm.ShowLicenseManagementButtons);
+
+        var refresh = vm.RefreshLicenseCommand.ExecuteAsync(null);
+        await Until(() => vm.LicenseManagementStatus == "Refreshed.");
+        Assert.Equal(LicenseState.TrialActive, FinanceApp.UI.Program.LicenseInfo.State);
+        await refresh;
+    }
+
+    [Fact]
+    public async Task Licence_Deactivate_EndsTheLocalLicence_EvenWhenTheServerIsUnreachable()
+    {
+        new LicenseCache(Path.Combine(_dir, "license.json")).Save(new LicenseSnapshot
+        {
+            LicenseKey = "ABCDE-FGHIJ-KLMNO-PQRST", MachineId = MachineIdProvider.GetMachineId(), Status = "active",
+            MaxSeats = 3, ActivationCount = 1, LastValidatedAt = DateTime.UtcNow.AddDays(-1),
+        });
+        var gate = Gate();
+        FinanceApp.UI.Program.LicenseGate = gate;
+        FinanceApp.UI.Program.LicenseInfo = await gate.EnsureValidAsync();
+        var vm = SettingsVm();
+        Assert.Equal("Offline (cached)", vm.LicenseStatusLabel);
+        Assert.Contains(new KeyValuePair<string, string>("License key", "•••••-•••••-•••••-PQRST"), vm.LicenseDetails);
+        Assert.True(vm.ShowLicenseManagementButtons);
+
+        vm.BeginDeactivateCommand.Execute(null);
+        Assert.True(vm.IsDeactivateConfirmVisible);
+        Assert.False(vm.ShowLicenseManagementActionsRow);
+        await vm.ConfirmDeactivateCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("Local install deactivated, but the server didn't confirm", vm.LicenseManagementStatus);
+        Assert.Equal("Not Licensed", vm.LicenseStatusLabel);
+        Assert.False(File.Exists(Path.Combine(_dir, "license.json")));
+    }
+
+    [Fact]
+    public async Task CheckForUpdates_ReportsTheStandInsNewerVersion()
+    {
+        var (host, url) = await TestApp.StartStubsAsync();
+        await using var _ = host;
+        Environment.SetEnvironmentVariable("UPDATE_METADATA_URL", url + "/api/version/vaultly");
+        try
+        {
+            var vm = SettingsVm();
+            var check = vm.CheckForUpdatesNowCommand.ExecuteAsync(null);
+            await Until(() => vm.HasUpdateCheckStatus);
+            Assert.Equal("Update available: version 1.2.0 (you have 1.0.0).", vm.UpdateCheckStatus);
+            Assert.Equal(url + "/downloads/vaultly-1.2.0.zip", vm.UpdateCheckDownloadUrl);
+
+            // An address that serves no version document reads as an unreachable server.
+            Environment.SetEnvironmentVariable("UPDATE_METADATA_URL", url + "/api/version/other");
+            var again = SettingsVm();
+            var failed = again.CheckForUpdatesNowCommand.ExecuteAsync(null);
+            await Until(() => again.HasUpdateCheckStatus);
+            Assert.True(again.UpdateCheckStatusIsError);
+        }
+        finally { Environment.SetEnvironmentVariable("UPDATE_METADATA_URL", null); }
+    }
+
     // ── Views ────────────────────────────────────────────────────────────────
 
     [AvaloniaFact]
@@ -216,5 +581,20 @@ public sealed class SettingsBankTests : IDisposable
         Assert.Contains("SimpleFIN", texts);
         Assert.Contains("1 connected", texts);
         window.Close();
+
+        var settingsVm = SettingsVm();
+        await settingsVm.LoadCategoriesAsync();
+        var settingsWindow = new Window { Content = new SettingsView { DataContext = settingsVm } };
+        settingsWindow.Show();
+        settingsVm.NavigateToCommand.Execute("Categories");
+        Dispatcher.UIThread.RunJobs();
+        List<string?> Shown() => settingsWindow.GetVisualDescendants().OfType<TextBlock>()
+            .Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        Assert.Contains(settingsVm.Categories[0].Name, Shown());
+        settingsVm.NavigateToCommand.Execute("Help");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains("Open command palette", Shown());
+        Assert.DoesNotContain(settingsVm.Categories[0].Name, Shown());
+        settingsWindow.Close();
     }
 }

@@ -342,7 +342,7 @@ namespace FinanceApp.UI.ViewModels
             ProfileSavedMessage = "Profile saved ✓";
             ProfileSaved = true;
             // The saved banner clears itself 3 seconds after the save.
-            Task.Delay(3000).ContinueWith(_ => { ProfileSaved = false; ProfileSavedMessage = string.Empty; });
+            Task.Delay(3000).ContinueWith(_ => Avalonia.Threading.Dispatcher.UIThread.Post(() => { ProfileSaved = false; ProfileSavedMessage = string.Empty; }));
         }
 
         /// <summary>
@@ -353,7 +353,7 @@ namespace FinanceApp.UI.ViewModels
         public string AppBuiltWith => "Built with Avalonia UI + EF Core";
 
         // ── Database ─────────────────────────────────────────────────────────
-        public static bool IsNetworkMode => Services.UserSettingsService.Load().DatabaseMode == DatabaseMode.Network;
+        public static bool IsNetworkMode => Services.UserSettingsService.Load().DatabaseMode == DatabaseMode.SqlServer;
         public static bool IsLocalMode   => !IsNetworkMode;
 
         public static string DbMode
@@ -365,7 +365,7 @@ namespace FinanceApp.UI.ViewModels
             get
             {
                 var s = Services.UserSettingsService.Load();
-                return s.DatabaseMode == DatabaseMode.Local
+                return s.DatabaseMode == DatabaseMode.SQLite
                     ? "Local SQLite file (Vaultly.db)"
                     : s.NetworkConnection;
             }
@@ -471,7 +471,7 @@ namespace FinanceApp.UI.ViewModels
             {
                 // The integrity check applies only to the local SQLite file, so network mode stops
                 // here with an advisory, not an error.
-                if (Services.UserSettingsService.Load().DatabaseMode == DatabaseMode.Network)
+                if (Services.UserSettingsService.Load().DatabaseMode == DatabaseMode.SqlServer)
                 {
                     BackupStatus      = "Integrity check is for the local SQLite database only. SQL Server has its own DBCC tools.";
                     BackupStatusColor = "#B45309";
@@ -1239,7 +1239,7 @@ namespace FinanceApp.UI.ViewModels
                 using var http = new System.Net.Http.HttpClient();
                 using var req  = new System.Net.Http.HttpRequestMessage(
                     System.Net.Http.HttpMethod.Post,
-                    "https://api.openai.com/v1/chat/completions");
+                    FinanceApp.Services.AiProviderHelper.OpenAiUrl);
                 req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(
                     "Bearer", OpenAiApiKey.Trim());
                 // The smallest chat request that still needs a valid key; max_tokens 5 keeps the
@@ -1351,7 +1351,7 @@ namespace FinanceApp.UI.ViewModels
                 using var http = new System.Net.Http.HttpClient();
                 using var req  = new System.Net.Http.HttpRequestMessage(
                     System.Net.Http.HttpMethod.Post,
-                    "https://api.anthropic.com/v1/messages");
+                    FinanceApp.Services.AiProviderHelper.AnthropicUrl);
                 // This API takes the key in an x-api-key header, not a Bearer token, and expects
                 // the anthropic-version header on every request.
                 req.Headers.Add("x-api-key",         ClaudeApiKey.Trim());
@@ -1670,13 +1670,13 @@ namespace FinanceApp.UI.ViewModels
         // ── License / trial values ───────────────────────────────────────────
         public string LicenseStatusLabel => Program.LicenseInfo.State switch
         {
-            FinanceApp.Services.Licensing.LicenseState.Trial           => "Free Trial",
+            FinanceApp.Services.Licensing.LicenseState.TrialActive           => "Free Trial",
             FinanceApp.Services.Licensing.LicenseState.TrialExpired      => "Trial Ended",
-            FinanceApp.Services.Licensing.LicenseState.Licensed          => "Licensed",
+            FinanceApp.Services.Licensing.LicenseState.Active          => "Licensed",
             FinanceApp.Services.Licensing.LicenseState.UpdatesExpired    => "Updates Expired",
             FinanceApp.Services.Licensing.LicenseState.Revoked          => "Revoked",
-            FinanceApp.Services.Licensing.LicenseState.Offline          => "Offline (cached)",
-            FinanceApp.Services.Licensing.LicenseState.OfflineExpired   => "Offline (cache stale)",
+            FinanceApp.Services.Licensing.LicenseState.OfflineCacheValid          => "Offline (cached)",
+            FinanceApp.Services.Licensing.LicenseState.OfflineCacheStale   => "Offline (cache stale)",
             _                                                             => "Not Licensed",
         };
         // Subtle palette so the section header doesn't look like an
@@ -1684,11 +1684,11 @@ namespace FinanceApp.UI.ViewModels
         // elsewhere in the app (green/orange/red) at 13% opacity.
         public string LicenseStatusBg => Program.LicenseInfo.State switch
         {
-            FinanceApp.Services.Licensing.LicenseState.Licensed         => "#221A7A3C",
-            FinanceApp.Services.Licensing.LicenseState.Trial            => "#221A7A3C",
+            FinanceApp.Services.Licensing.LicenseState.Active         => "#221A7A3C",
+            FinanceApp.Services.Licensing.LicenseState.TrialActive            => "#221A7A3C",
             FinanceApp.Services.Licensing.LicenseState.UpdatesExpired   => "#22C0852D",
-            FinanceApp.Services.Licensing.LicenseState.Offline         => "#221E6EC8",
-            FinanceApp.Services.Licensing.LicenseState.OfflineExpired  => "#22C0852D",
+            FinanceApp.Services.Licensing.LicenseState.OfflineCacheValid         => "#221E6EC8",
+            FinanceApp.Services.Licensing.LicenseState.OfflineCacheStale  => "#22C0852D",
             FinanceApp.Services.Licensing.LicenseState.Revoked         => "#22C0392B",
             FinanceApp.Services.Licensing.LicenseState.TrialExpired     => "#22C0392B",
             _                                                             => "#22C0392B",
@@ -1699,11 +1699,11 @@ namespace FinanceApp.UI.ViewModels
         /// </summary>
         public string LicenseStatusFg => Program.LicenseInfo.State switch
         {
-            FinanceApp.Services.Licensing.LicenseState.Licensed         => "#1A7A3C",
-            FinanceApp.Services.Licensing.LicenseState.Trial            => "#1A7A3C",
+            FinanceApp.Services.Licensing.LicenseState.Active         => "#1A7A3C",
+            FinanceApp.Services.Licensing.LicenseState.TrialActive            => "#1A7A3C",
             FinanceApp.Services.Licensing.LicenseState.UpdatesExpired   => "#C0852D",
-            FinanceApp.Services.Licensing.LicenseState.Offline         => "#1E6EC8",
-            FinanceApp.Services.Licensing.LicenseState.OfflineExpired  => "#C0852D",
+            FinanceApp.Services.Licensing.LicenseState.OfflineCacheValid         => "#1E6EC8",
+            FinanceApp.Services.Licensing.LicenseState.OfflineCacheStale  => "#C0852D",
             FinanceApp.Services.Licensing.LicenseState.Revoked         => "#C0392B",
             FinanceApp.Services.Licensing.LicenseState.TrialExpired     => "#C0392B",
             _                                                             => "#C0392B",
@@ -1715,14 +1715,14 @@ namespace FinanceApp.UI.ViewModels
                 var i = Program.LicenseInfo;
                 return i.State switch
                 {
-                    FinanceApp.Services.Licensing.LicenseState.Trial               =>
+                    FinanceApp.Services.Licensing.LicenseState.TrialActive               =>
                         (i.TrialDaysRemaining is int d
                             ? (d == 1 ? "1 day remaining in your free trial."
                                        : $"{d} days remaining in your free trial.")
                             : "Free trial active."),
                     FinanceApp.Services.Licensing.LicenseState.TrialExpired         =>
                         "Your 30-day trial has ended. Activate a license to keep using Vaultly.",
-                    FinanceApp.Services.Licensing.LicenseState.Licensed             =>
+                    FinanceApp.Services.Licensing.LicenseState.Active             =>
                         (i.Snapshot?.ExpiresAt is DateTime expires
                             ? $"Updates included until {expires:MMM d, yyyy}."
                             : "License is active."),
@@ -1730,9 +1730,9 @@ namespace FinanceApp.UI.ViewModels
                         (i.Snapshot?.ExpiresAt is DateTime lapsedAt
                             ? $"Updates ended {lapsedAt:MMM d, yyyy}. The app keeps working — renew to receive new versions."
                             : "Update window has ended. The app keeps working."),
-                    FinanceApp.Services.Licensing.LicenseState.Offline            =>
+                    FinanceApp.Services.Licensing.LicenseState.OfflineCacheValid            =>
                         "Running on cached license — verifying online failed. We'll retry on next launch.",
-                    FinanceApp.Services.Licensing.LicenseState.OfflineExpired     =>
+                    FinanceApp.Services.Licensing.LicenseState.OfflineCacheStale     =>
                         "Cached license is over 30 days old. Connect to the internet to reverify.",
                     FinanceApp.Services.Licensing.LicenseState.Revoked           =>
                         "This license has been revoked. Please contact support.",
@@ -1757,12 +1757,12 @@ namespace FinanceApp.UI.ViewModels
                 // Trial rows win while a trial record exists and the state is Trial or
                 // TrialExpired. The early return keeps license rows out of that list.
                 if (i.Trial is not null &&
-                    (i.State == FinanceApp.Services.Licensing.LicenseState.Trial ||
+                    (i.State == FinanceApp.Services.Licensing.LicenseState.TrialActive ||
                      i.State == FinanceApp.Services.Licensing.LicenseState.TrialExpired))
                 {
                     rows.Add(new("Started",   i.Trial.StartedAt.ToLocalTime().ToString("MMM d, yyyy")));
                     rows.Add(new("Ends",      i.Trial.ExpiresAt.ToLocalTime().ToString("MMM d, yyyy")));
-                    if (i.State == FinanceApp.Services.Licensing.LicenseState.Trial &&
+                    if (i.State == FinanceApp.Services.Licensing.LicenseState.TrialActive &&
                         i.TrialDaysRemaining is int d)
                     {
                         rows.Add(new("Remaining", d == 1 ? "1 day" : $"{d} days"));
@@ -1806,8 +1806,8 @@ namespace FinanceApp.UI.ViewModels
                 var s = Program.LicenseInfo.State;
                 // Show for no license, the trial states and lapsed updates;
                 // hide otherwise.
-                return s == FinanceApp.Services.Licensing.LicenseState.None             ||
-                       s == FinanceApp.Services.Licensing.LicenseState.Trial            ||
+                return s == FinanceApp.Services.Licensing.LicenseState.Unlicensed             ||
+                       s == FinanceApp.Services.Licensing.LicenseState.TrialActive            ||
                        s == FinanceApp.Services.Licensing.LicenseState.TrialExpired      ||
                        s == FinanceApp.Services.Licensing.LicenseState.UpdatesExpired;
             }
@@ -1827,10 +1827,10 @@ namespace FinanceApp.UI.ViewModels
         /// </summary>
         public bool ShowLicenseManagementButtons => Program.LicenseInfo.State switch
         {
-            FinanceApp.Services.Licensing.LicenseState.Licensed       => true,
+            FinanceApp.Services.Licensing.LicenseState.Active       => true,
             FinanceApp.Services.Licensing.LicenseState.UpdatesExpired => true,
-            FinanceApp.Services.Licensing.LicenseState.Offline      => true,
-            FinanceApp.Services.Licensing.LicenseState.OfflineExpired => true,
+            FinanceApp.Services.Licensing.LicenseState.OfflineCacheValid      => true,
+            FinanceApp.Services.Licensing.LicenseState.OfflineCacheStale => true,
             FinanceApp.Services.Licensing.LicenseState.Revoked        => true,
             _                                                          => false,
         };
