@@ -12,6 +12,9 @@ public static class StubHost
         app.MapOpenAi();
         app.MapAnthropic();
         app.MapCoinGecko();
+        app.MapPlaid();
+        app.MapSimpleFin();
+        app.MapUpdates();
         return app;
     }
 
