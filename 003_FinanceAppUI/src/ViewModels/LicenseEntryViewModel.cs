@@ -92,7 +92,7 @@ public partial class LicenseEntryViewModel : ObservableObject
 
         LicenseInfo info = await _gate.StartTrialAsync();
 
-        if (info.State == LicenseState.Trial)
+        if (info.State == LicenseState.TrialActive)
         {
             // A trial with no reported remaining days is shown as the full 30.
             int days = info.TrialDaysRemaining ?? 30;
@@ -128,10 +128,10 @@ public partial class LicenseEntryViewModel : ObservableObject
 
         LicenseInfo info = await _gate.ActivateAsync(LicenseKey);
 
-        // Active or Revoked both count as "activated".
-        if (info.State == LicenseState.Active || info.State == LicenseState.Revoked)
+        // Active or UpdatesExpired both count as "activated"; both may launch.
+        if (info.State == LicenseState.Active || info.State == LicenseState.UpdatesExpired)
         {
-            StatusMessage = info.State == LicenseState.Revoked
+            StatusMessage = info.State == LicenseState.UpdatesExpired
                 ? "Activated. Note: your update window has ended — the app will keep working, but new versions require a renewal."
                 : "Activated. Welcome to Vaultly.";
             IsError = false;
