@@ -49,9 +49,9 @@ public partial class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             // Licence gate runs first. If invalid we show the entry window
-            // (which replaces MainWindow once a key is accepted). The setup
-            // wizard + main window are only shown when a valid licence is
-            // already in place.
+            // (which replaces MainWindow once a key or trial is accepted). The
+            // setup wizard + main window are only shown once a valid licence
+            // is in place.
             var gate = new LicenseGate();
             // Blocks the UI thread on purpose: the window choice below depends on the licence
             // result, and this override cannot be awaited.
@@ -68,7 +68,9 @@ public partial class App : Application
             {
                 desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
-                var entry = new LicenseEntryWindow();
+                // The window gets the gate checked above, so a trial start or an activation
+                // changes the state this launch reads.
+                var entry = new LicenseEntryWindow(gate);
                 entry.Closed += (_, __) =>
                 {
                     try
@@ -79,8 +81,11 @@ public partial class App : Application
                             // Re-read from the gate because activation replaces the state captured
                             // at start-up.
                             Program.LicenseInfo = gate.Current;
-                            var vmMain = Program.Services.GetRequiredService<FinanceApp.UI.ViewModels.MainWindowViewModel>();
-                            var mainWindow = new MainWindow { DataContext = vmMain };
+                            // A first run goes through setup before the main window, as it does
+                            // when a licence is already in place.
+                            Window mainWindow = UserSettingsService.IsFirstRun()
+                                ? new SetupWindow { DataContext = Program.Services.GetRequiredService<SetupViewModel>() }
+                                : new MainWindow { DataContext = Program.Services.GetRequiredService<FinanceApp.UI.ViewModels.MainWindowViewModel>() };
                             desktop.MainWindow = mainWindow;
                             mainWindow.Show();
                             desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;

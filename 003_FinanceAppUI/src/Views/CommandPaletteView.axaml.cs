@@ -9,12 +9,8 @@ namespace FinanceApp.UI.Views;
 /// Search palette view; keys and taps are forwarded to a CommandPaletteViewModel taken from
 /// DataContext.
 /// </summary>
-public class CommandPaletteView : UserControl
+public partial class CommandPaletteView : UserControl
 {
-    // Controls
-    internal TextBox QueryBox;
-    internal ListBox ResultsList;
-
     public CommandPaletteView()
     {
         InitializeComponent();
@@ -31,18 +27,6 @@ public class CommandPaletteView : UserControl
     private void InitializeComponent()
     {
         AvaloniaXamlLoader.Load(this);
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            InitializeComponent();
-        }
-
-        // Manually wire x:Name references so we can access named controls in code-behind.
-        QueryBox = this.FindNameScope()?.Find<TextBox>("QueryBox");
-        ResultsList = this.FindNameScope()?.Find<ListBox>("ResultsList");
     }
 
     /// <summary>
