@@ -10,11 +10,4 @@ public partial class DashboardView : UserControl
     /// Loading in the constructor ensures the declared layout exists before any binding.
     /// </summary>
     public DashboardView() => InitializeComponent();
-    /// <summary>
-    /// Passing false skips loading, leaving the control without its declared content.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
-    }
 }
