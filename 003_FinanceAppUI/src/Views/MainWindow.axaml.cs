@@ -70,7 +70,7 @@ public partial class MainWindow : Window
                     var dbPath  = Program.ResolveSqliteDbPath(s);
                     var logDir  = System.IO.Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                        "Prilenia", "Backups");
+                        "Vaultly", "Backups");
                     FinanceApp.Services.AutoBackupService.ForceBackupNow(
                         s.DatabaseMode, dbPath, logDir, s.AutoBackupKeepCount);
                 }
