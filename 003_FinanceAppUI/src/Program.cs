@@ -30,8 +30,10 @@ class Program
     // ─── Crash logging ─────────────────────────────────────────────────────
     // Path under %AppData%/Vaultly/crash.log. Walk the user here if the
     // app vanishes with no log on screen.
+    // Create: on a new Linux profile ~/.config does not exist yet, and without it every
+    // application-data path of the program would come back empty (the working directory).
     public static readonly string CrashLogPath = System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "Vaultly", "crash.log");
 
     public static void LogCrash(string message)

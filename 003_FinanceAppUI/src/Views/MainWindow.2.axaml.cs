@@ -783,10 +783,10 @@ public partial class MainWindow : Window
         // KeyGesture.Parse throws on a malformed gesture string, so a typo here fails while the
         // window is being built.
         var keyBinding = new KeyBinding { Gesture = KeyGesture.Parse(gesture) };
-        // A KeyBinding is not part of the visual tree. The window is passed as anchor so the
-        // command path resolves against the window's DataContext. If the path is missing there,
-        // the command stays null and the gesture does nothing.
-        keyBinding.Bind(KeyBinding.CommandProperty, new Binding(command), this);
+        // A KeyBinding is not part of the visual tree and has no DataContext. The window is the
+        // binding's source, so the command path resolves against the window's DataContext. If the
+        // path is missing there, the command stays null and the gesture does nothing.
+        keyBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext." + command) { Source = this });
         KeyBindings.Add(keyBinding);
     }
 
