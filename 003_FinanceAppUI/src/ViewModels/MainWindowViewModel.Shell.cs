@@ -129,8 +129,6 @@ public partial class MainWindowViewModel : ObservableObject
         FolderWatcherService.ImportCompleted += r => Dispatcher.UIThread.Post(() => OnImportCompleted(r));
 
         NavigateTo("dashboard");
-        _ = RefreshNetWorthAsync();
-        _ = RefreshLastImportAsync();
     }
 
     // ── Navigation ───────────────────────────────────────────────────────────
@@ -153,9 +151,12 @@ public partial class MainWindowViewModel : ObservableObject
         PageTitle   = AllNavItems.First(i => i.Route == route).Label;
         CurrentView = vm;
 
+        // The tiles follow what the last page changed.
         RefreshUser();
         IsDatabaseCorrupted     = DatabaseHealthService.IsCorrupted;
         DatabaseRecoveryMessage = DatabaseHealthService.RecoveryMessage;
+        _ = RefreshNetWorthAsync();
+        _ = RefreshLastImportAsync();
     }
 
     [RelayCommand] private void NavDashboard()    => NavigateTo("dashboard");
