@@ -322,10 +322,11 @@ public partial class MainWindowViewModel : ObservableObject
     }
 
     // ── Overlay ──────────────────────────────────────────────────────────────
+    /// <summary>The host is shown before its content arrives, so the content can take focus.</summary>
     public void ShowOverlay(object content)
     {
-        OverlayContent   = content;
         IsOverlayVisible = true;
+        OverlayContent   = content;
     }
 
     public void HideOverlay()

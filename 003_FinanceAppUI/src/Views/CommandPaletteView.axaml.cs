@@ -15,8 +15,9 @@ public partial class CommandPaletteView : UserControl
     {
         InitializeComponent();
 
-        // Focus the query box after the control is attached to the visual tree
-        this.AttachedToVisualTree += (_, _) =>
+        // Focus the query box once the control is loaded: when this control is attached, its
+        // children are not yet, and an unattached box cannot take focus.
+        this.Loaded += (_, _) =>
         {
             // Looks the box up by name, because the QueryBox field is only assigned by the
             // InitializeComponent(bool) overload.
