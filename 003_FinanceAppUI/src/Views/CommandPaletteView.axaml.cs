@@ -9,18 +9,15 @@ namespace FinanceApp.UI.Views;
 /// Search palette view; keys and taps are forwarded to a CommandPaletteViewModel taken from
 /// DataContext.
 /// </summary>
-public class CommandPaletteView : UserControl
+public partial class CommandPaletteView : UserControl
 {
-    // Controls
-    internal TextBox QueryBox;
-    internal ListBox ResultsList;
-
     public CommandPaletteView()
     {
         InitializeComponent();
 
-        // Focus the query box after the control is attached to the visual tree
-        this.AttachedToVisualTree += (_, _) =>
+        // Focus the query box once the control is loaded: when this control is attached, its
+        // children are not yet, and an unattached box cannot take focus.
+        this.Loaded += (_, _) =>
         {
             // Looks the box up by name, because the QueryBox field is only assigned by the
             // InitializeComponent(bool) overload.
@@ -31,18 +28,6 @@ public class CommandPaletteView : UserControl
     private void InitializeComponent()
     {
         AvaloniaXamlLoader.Load(this);
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            InitializeComponent();
-        }
-
-        // Manually wire x:Name references so we can access named controls in code-behind.
-        QueryBox = this.FindNameScope()?.Find<TextBox>("QueryBox");
-        ResultsList = this.FindNameScope()?.Find<ListBox>("ResultsList");
     }
 
     /// <summary>
