@@ -1,9 +1,9 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
 using FinanceApp.Data;
-using FinanceApp.Services;
+using FinanceApp.UI;
 using FinanceApp.UI.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -48,22 +48,18 @@ public sealed class TestApp : IDisposable
             configure(s);
             UserSettingsService.Save(s);
         }
-        var settings = UserSettingsService.Load();
-
-        // Interim: the registrations of Program.ConfigureServices that compile so far; switched to
-        // Program.ConfigureServices itself once Program.cs builds.
+        // As Program.Main: settings first, then the program's own registrations and database
+        // initialisation (private, so reached by reflection).
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
+        var program = typeof(Program);
+        program.GetProperty(nameof(Program.UserSettings))!.SetValue(null, UserSettingsService.Load());
         var services = new ServiceCollection();
-        var config = new ConfigurationBuilder().Build();
-        services.AddSingleton<IConfiguration>(config);
-        services.AddSingleton(settings);
-        services.AddLogging();
-        var connStr = UserSettingsService.GetConnectionString(settings);
-        services.AddDbContext<AppDbContext>(o => o.UseSqlite(connStr));
-        services.AddDbContextFactory<AppDbContext>(o => o.UseSqlite(connStr));
-        services.AddHttpClient();
+        program.GetMethod("ConfigureServices", Private)!
+            .Invoke(null, new object[] { services, new ConfigurationBuilder().Build() });
         var provider = services.BuildServiceProvider();
-        using (var scope = provider.CreateScope())
-            scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.EnsureCreated();
+        program.GetProperty(nameof(Program.Services))!.SetValue(null, provider);
+        ((Task)program.GetMethod("InitializeDatabaseAsync", Private)!.Invoke(null, new object[] { provider })!)
+            .GetAwaiter().GetResult();
         return new TestApp(provider);
     }
 
@@ -89,13 +85,7 @@ public sealed class TestApp : IDisposable
         return (host, host.Urls.First());
     }
 
-    // Headless Avalonia for the view tests ([AvaloniaFact]).
+    // Headless Avalonia for the view tests ([AvaloniaFact]), on the program's own App.
     public static AppBuilder BuildAvaloniaApp()
-        => AppBuilder.Configure<HeadlessApplication>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-}
-
-/// <summary>Interim headless application (Fluent theme) until App.axaml builds.</summary>
-public class HeadlessApplication : Application
-{
-    public override void Initialize() => Styles.Add(new FluentTheme());
+        => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
