@@ -40,17 +40,18 @@ public partial class MainWindow : Window
         // AppBackground is a dynamic resource so the window background changes with the theme.
         BindResource(this, BackgroundProperty, "AppBackground");
 
-        // The number keys follow the sidebar order, with Ctrl+0 as the tenth entry.
-        AddKeyBinding("Ctrl+1", "NavDashboardCommand");
-        AddKeyBinding("Ctrl+2", "NavAccountsCommand");
-        AddKeyBinding("Ctrl+3", "NavTransactionsCommand");
-        AddKeyBinding("Ctrl+4", "NavBudgetsCommand");
-        AddKeyBinding("Ctrl+5", "NavNetWorthCommand");
-        AddKeyBinding("Ctrl+6", "NavDebtCommand");
-        AddKeyBinding("Ctrl+7", "NavReportsCommand");
-        AddKeyBinding("Ctrl+8", "NavRecurringCommand");
-        AddKeyBinding("Ctrl+9", "NavCashFlowCommand");
-        AddKeyBinding("Ctrl+0", "NavBillsCommand");
+        // The number keys follow the sidebar order, with Ctrl+0 as the tenth entry. A digit key is
+        // named D1…D0: a bare "5" would parse as the Key enum's value 5 (Clear).
+        AddKeyBinding("Ctrl+D1", "NavDashboardCommand");
+        AddKeyBinding("Ctrl+D2", "NavAccountsCommand");
+        AddKeyBinding("Ctrl+D3", "NavTransactionsCommand");
+        AddKeyBinding("Ctrl+D4", "NavBudgetsCommand");
+        AddKeyBinding("Ctrl+D5", "NavNetWorthCommand");
+        AddKeyBinding("Ctrl+D6", "NavDebtCommand");
+        AddKeyBinding("Ctrl+D7", "NavReportsCommand");
+        AddKeyBinding("Ctrl+D8", "NavRecurringCommand");
+        AddKeyBinding("Ctrl+D9", "NavCashFlowCommand");
+        AddKeyBinding("Ctrl+D0", "NavBillsCommand");
         AddKeyBinding("Ctrl+OemComma", "NavSettingsCommand");
         AddKeyBinding("Ctrl+T", "QuickAddTransactionCommand");
         AddKeyBinding("F5", "QuickSyncCommand");
