@@ -182,6 +182,12 @@ public sealed class ShellTests
         ((CommandPaletteViewModel)main.OverlayContent!).CloseCommand.Execute(null);
         Assert.False(main.IsOverlayVisible);
 
+        // The AI section follows the setting Settings saves.
+        Assert.False(main.IsAiEnabled);
+        UserSettingsService.Save(new UserSettings { IsAiEnabled = true });
+        MainWindowViewModel.NotifyAiEnabledChanged();
+        Assert.True(main.IsAiEnabled);
+
         // Dark mode switches and is saved for the next start.
         var wasDark = App.IsDarkModeActive;
         main.ToggleDarkModeCommand.Execute(null);

@@ -75,8 +75,9 @@ public partial class DashboardViewModel : ObservableObject
             }
 
             Insights.Clear();
+            int spendingCount = month.SpendingOnly().Count();
             Insights.Add(new InsightCard("\uE8C7", "SPENT THIS MONTH",
-                $"${spent:N2} across {month.SpendingOnly().Count()} transactions", "#C0392B"));
+                $"${spent:N2} across {spendingCount} transaction{(spendingCount == 1 ? "" : "s")}", "#C0392B"));
             Insights.Add(new InsightCard("\uE9D2", "INCOME THIS MONTH",
                 $"${income:N2}, leaving {(income - spent < 0 ? "-" : "")}${Math.Abs(income - spent):N2}", "#1A7A3C"));
             Insights.Add(SpendingByCategory.Count > 0

@@ -332,10 +332,12 @@ public partial class MainWindowViewModel : ObservableObject
         OverlayContent   = content;
     }
 
+    /// <summary>A dialog closes after its save, so the net worth tile follows it.</summary>
     public void HideOverlay()
     {
         IsOverlayVisible = false;
         OverlayContent   = null;
+        _ = RefreshNetWorthAsync();
     }
 
     // ── Quick actions ────────────────────────────────────────────────────────
