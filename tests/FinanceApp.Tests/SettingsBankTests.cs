@@ -30,26 +30,18 @@ public sealed class SettingsBankTests : IDisposable
     }
 
     /// <summary>
-    /// The bank page's view model; with a Plaid address, over a PlaidService configured as
-    /// appsettings.json would configure it (Plaid:ClientId, Secret, BaseUrl).
+    /// The bank page's view model as the program builds it; with a Plaid address, over a
+    /// PlaidService configured as appsettings.json would configure it (Plaid:ClientId, Secret, BaseUrl).
     /// </summary>
-    private BankConnectionsViewModel BankVm(string? plaidUrl = null)
-    {
-        var sp = _app.Services;
-        var dbf = sp.GetRequiredService<IDbContextFactory<AppDbContext>>();
-        var http = sp.GetRequiredService<IHttpClientFactory>().CreateClient();
-        return ActivatorUtilities.CreateInstance<BankConnectionsViewModel>(sp,
-            Plaid(plaidUrl), new SimpleFINService(http, dbf), ActivatorUtilities.CreateInstance<BackgroundSyncService>(sp),
-            new OFXImportService(dbf));
-    }
+    private BankConnectionsViewModel BankVm(string? plaidUrl = null) => plaidUrl is null
+        ? _app.Get<BankConnectionsViewModel>()
+        : ActivatorUtilities.CreateInstance<BankConnectionsViewModel>(_app.Services, Plaid(plaidUrl));
 
-    private PlaidService Plaid(string? url) => new(
+    private PlaidService Plaid(string url) => new(
         _app.Services.GetRequiredService<IDbContextFactory<AppDbContext>>(),
         _app.Services.GetRequiredService<IHttpClientFactory>().CreateClient(),
-        url is null
-            ? new ConfigurationBuilder().Build()
-            : new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-              { ["Plaid:ClientId"] = "client-1", ["Plaid:Secret"] = "secret-1", ["Plaid:BaseUrl"] = url }).Build(),
+        new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            { ["Plaid:ClientId"] = "client-1", ["Plaid:Secret"] = "secret-1", ["Plaid:BaseUrl"] = url }).Build(),
         NullLogger<PlaidService>.Instance);
 
     private static string SetupToken(string stubUrl, string id) =>
@@ -534,6 +526,32 @@ public sealed class SettingsBankTests : IDisposable
 
         Assert.StartsWith("Local install deactivated, but the server didn't confirm", vm.LicenseManagementStatus);
         Assert.Equal("Not Licensed", vm.LicenseStatusLabel);
+        Assert.False(File.Exists(Path.Combine(_dir, "license.json")));
+    }
+
+    [AvaloniaFact]
+    public async Task Licence_EnterAKey_IsRefused_WhileTheLicenceServerIsUnreachable()
+    {
+        var gate = Gate();
+        FinanceApp.UI.Program.LicenseGate = gate;
+        FinanceApp.UI.Program.LicenseInfo = await gate.StartTrialAsync();
+        var vm = SettingsVm();
+
+        // "Activate license" opens the licence window over the main window with the program's gate
+        // (LicenseDialogLauncher); the headless tests have no main window, so the window is opened
+        // here as the launcher opens it.
+        await vm.EnterLicenseKeyCommand.ExecuteAsync(null);
+        var dialog = new FinanceApp.UI.Views.Dialogs.LicenseEntryWindow(FinanceApp.UI.Program.LicenseGate);
+        dialog.Show();
+        var entry = Assert.IsType<LicenseEntryViewModel>(dialog.DataContext);
+        entry.LicenseKey = "ABCDE-FGHIJ-KLMNO-PQRST";
+        await entry.ActivateCommand.ExecuteAsync(null);
+        Assert.True(entry.IsError);
+        Assert.StartsWith("Network error", entry.StatusMessage);
+        entry.QuitCommand.Execute(null);
+
+        Assert.Equal("Free Trial", vm.LicenseStatusLabel);
+        Assert.True(vm.ShowActivateButton);
         Assert.False(File.Exists(Path.Combine(_dir, "license.json")));
     }
 
