@@ -173,6 +173,14 @@ public sealed class SettingsBankTests : IDisposable
     [Fact]
     public async Task ManualImport_PutsTheFileIntoTheChosenAccount_AndSkipsDuplicates()
     {
+        // With no account yet, "Go to Accounts" switches the main window to the Accounts page.
+        var main = _app.Get<MainWindowViewModel>();
+        var empty = BankVm();
+        await empty.LoadAsync();
+        Assert.False(empty.HasImportAccounts);
+        empty.NavigateToAccountsCommand.Execute(null);
+        Assert.IsType<AccountsViewModel>(main.CurrentView);
+
         await AddAccountAsync("A Checking");
         var target = await AddAccountAsync("B Savings");
         var file = Path.Combine(_dir, "statement.csv");

@@ -127,6 +127,7 @@ public partial class MainWindowViewModel : ObservableObject
         NetWorthViewModel.AssetsChanged += () => Dispatcher.UIThread.Post(() => _ = RefreshNetWorthAsync());
         BackgroundSyncService.SyncCompleted += r => Dispatcher.UIThread.Post(() => OnSyncCompleted(r));
         FolderWatcherService.ImportCompleted += r => Dispatcher.UIThread.Post(() => OnImportCompleted(r));
+        BankConnectionsViewModel.NavigateToAccountsRequested += () => NavigateTo("accounts");
 
         NavigateTo("dashboard");
     }
