@@ -16,14 +16,8 @@ namespace FinanceApp.Tests;
 /// <summary>The AI advisor and planner through their view models, with the AI stand-ins in-process.</summary>
 public class AdvisorTests
 {
-    // Interim until TestApp builds the services with Program.ConfigureServices: the advisor's and
-    // planner's registrations as Program.cs makes them (typed HttpClients, a shared context).
-    private static AIAdvisorViewModel Advisor(TestApp app) => app.Services.GetService<AIAdvisorViewModel>()
-        ?? new AIAdvisorViewModel(Service<AIAdvisorService>(app), app.Get<AppDbContext>(), app.Get<CoinGeckoService>());
-    private static AIPlannerViewModel Planner(TestApp app) => app.Services.GetService<AIPlannerViewModel>()
-        ?? new AIPlannerViewModel(Service<AIPlannerService>(app), app.Get<AppDbContext>());
-    private static T Service<T>(TestApp app) where T : notnull => app.Services.GetService<T>()
-        ?? ActivatorUtilities.CreateInstance<T>(app.Services, app.Get<IHttpClientFactory>().CreateClient());
+    private static AIAdvisorViewModel Advisor(TestApp app) => app.Get<AIAdvisorViewModel>();
+    private static AIPlannerViewModel Planner(TestApp app) => app.Get<AIPlannerViewModel>();
 
     /// <summary>The stand-ins on a loopback port (crypto prices from the given file), the program pointed at them.</summary>
     private static async Task<IAsyncDisposable> StartStubs(string prices = "{}")

@@ -18,11 +18,9 @@ public class BudgetsTests
 {
     private static readonly DateTime ThisMonth = new(DateTime.Today.Year, DateTime.Today.Month, 1);
 
-    // The view models as Program.ConfigureServices builds them.
-    private static RecurringViewModel RecurringVm(TestApp app) => new(app.Get<RecurringDetectionService>());
-    private static BillCalendarViewModel BillsVm(TestApp app) => new(app.Get<RecurringDetectionService>());
-    private static GoalsViewModel GoalsVm(TestApp app)
-        => new(app.Get<GoalsService>(), app.Get<IDbContextFactory<AppDbContext>>());
+    private static RecurringViewModel RecurringVm(TestApp app) => app.Get<RecurringViewModel>();
+    private static BillCalendarViewModel BillsVm(TestApp app) => app.Get<BillCalendarViewModel>();
+    private static GoalsViewModel GoalsVm(TestApp app) => app.Get<GoalsViewModel>();
 
     private static async Task Until(Func<bool> done)
     {

@@ -26,16 +26,7 @@ public class DebtTests
         return a.Id;
     }
 
-    /// <summary>
-    /// PridavelntViewModel as Program registers it, or, while the fixture lacks that registration,
-    /// built on the PridavelntCalculatorService and context Program would hand it.
-    /// </summary>
-    private static PridavelntViewModel GetPridavelnt(TestApp app)
-    {
-        if (app.Services.GetService<PridavelntViewModel>() is { } vm) return vm;
-        var db = app.Services.GetRequiredService<AppDbContext>();
-        return new PridavelntViewModel(new PridavelntCalculatorService(db), db);
-    }
+    private static PridavelntViewModel GetPridavelnt(TestApp app) => app.Get<PridavelntViewModel>();
 
     private static void AddTxn(AppDbContext db, int accountId, DateTime date, decimal amount, int? categoryId)
     {
@@ -301,6 +292,10 @@ public class DebtTests
         var pridavelnt = Show(new PridavelntView { DataContext = GetPridavelnt(app) });
         Assert.Contains(Texts(pridavelnt), t => t.StartsWith("Age "));
 
+        var cashFlow = Show(new CashFlowView { DataContext = app.Get<CashFlowViewModel>() });
+        Assert.Contains(Texts(cashFlow), t => t == "Groceries");
+        var sankey = cashFlow.FindControl<Canvas>("SankeyCanvas")!;
+        Assert.Contains(sankey.Children.OfType<Path>(), p => p.Data != null);
 
         static Control Show(Control view)
         {

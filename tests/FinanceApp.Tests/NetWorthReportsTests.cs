@@ -19,9 +19,7 @@ public class NetWorthReportsTests
 {
     // ── helpers ──────────────────────────────────────────────────────────────
 
-    /// <summary>NetWorthViewModel with the CoinGeckoService singleton Program registers.</summary>
-    private static NetWorthViewModel NetWorthVm(TestApp app) =>
-        ActivatorUtilities.CreateInstance<NetWorthViewModel>(app.Services, app.Services.GetService<CoinGeckoService>() ?? new CoinGeckoService());
+    private static NetWorthViewModel NetWorthVm(TestApp app) => app.Get<NetWorthViewModel>();
 
     /// <summary>Starts the stand-ins with a prices file and points CoinGeckoService at them.</summary>
     private static async Task<(WebApplication host, string pricesFile)> StartCoinGeckoAsync(string pricesJson)
