@@ -240,7 +240,7 @@ public sealed class SettingsBankTests : IDisposable
         Assert.Equal("Ana Lima", SettingsVm().ProfileName);    // read back by the next visit
     }
 
-    [Fact]
+    [AvaloniaFact]   // the theme switch reaches the application's open views, on the UI thread
     public void ThemeAndAppMode_AreSaved_AndTheModeIsAnnounced()
     {
         var vm = SettingsVm();
@@ -258,6 +258,8 @@ public sealed class SettingsBankTests : IDisposable
         Assert.False(vm.IsPersonalAndBusiness);
         Assert.Equal(1, announced);
         Assert.True(Saved().IsDarkMode);
+        Assert.Equal(Avalonia.Styling.ThemeVariant.Dark, Avalonia.Application.Current!.RequestedThemeVariant);
+        vm.IsDarkMode = false;                                  // later views in this run stay light
         Assert.Equal("Personal", Saved().AppMode);
     }
 
