@@ -5,6 +5,7 @@ using Avalonia.VisualTree;
 using FinanceApp.Data.Enums;
 using FinanceApp.Data.Models;
 using FinanceApp.Services;
+using FinanceApp.UI.Services;
 using FinanceApp.UI.ViewModels;
 using FinanceApp.UI.Views;
 using Microsoft.EntityFrameworkCore;
@@ -84,6 +85,103 @@ public sealed class AccountsTests : IDisposable
 
     private static TransactionRowItem Row(TransactionsViewModel vm, string description)
         => vm.DisplayedRows.Single(r => r.Transaction.Description == description);
+
+    // ── Accounts ──────────────────────────────────────────────────────────────
+
+    [Fact]
+    public async Task Accounts_AddWithLoanAndIncomeFields_Edit_Delete_AndTotals()
+    {
+        var vm = Get<AccountsViewModel>();
+
+        vm.AddAccountCommand.Execute(null);
+        var loan = vm.DialogVm;
+        loan.Name = "Home loan";
+        loan.SelectedAccountTypeIndex = (int)AccountType.Mortgage;
+        loan.BalanceText = "250000";                               // typed as owed, stored negative
+        loan.InterestRateText = "6";
+        loan.OriginalLoanAmountText = "300000";
+        loan.LoanTermYearsText = "30";
+        loan.LoanStartDate = "01/2020";
+        Assert.Equal("Calculated payment: $1,798.65/mo", loan.CalcMonthlyPayment);
+        Assert.Equal("Payoff date: January 2050", loan.CalcPayoffDate);
+        await loan.SaveCommand.ExecuteAsync(null);
+
+        vm.AddAccountCommand.Execute(null);
+        var pay = vm.DialogVm;
+        pay.Name = "Checking";
+        pay.BalanceText = "1000";
+        pay.PayFrequencyIndex = 1;
+        pay.PaycheckAmountText = "2000";
+        Assert.Equal("≈ $4,345/month income", pay.CalcMonthlyIncome);
+        await pay.SaveCommand.ExecuteAsync(null);
+        await Until(() => vm.PersonalAccounts.Count == 2);
+        Assert.Equal(("$1,000.00", "$250,000.00", "-$249,000.00"), (vm.TotalAssetsDisplay, vm.TotalDebtDisplay, vm.NetWorthDisplay));
+        using (var db = _app.NewDb())
+        {
+            var home = db.Accounts.Single(a => a.Name == "Home loan");
+            Assert.Equal((-250000m, 0.06m, 300000m, 360, new DateTime(2020, 1, 1)),
+                (home.Balance, home.InterestRate, home.OriginalLoanAmount, home.LoanTermMonths, home.LoanStartDate));
+            Assert.Equal((14, 2000m), (db.Accounts.Single(a => a.Name == "Checking").PayFrequencyDays, db.Accounts.Single(a => a.Name == "Checking").PaycheckAmount));
+        }
+
+        vm.EditAccountCommand.Execute(vm.PersonalAccounts.Single(r => r.Name == "Home loan"));
+        var edit = vm.DialogVm;
+        Assert.Equal(("250,000.00", "6.00", "01/2020", 30), (edit.BalanceText, edit.InterestRateText, edit.LoanStartDate, edit.LoanTermYears));
+        edit.LoanTermYearsText = "15";
+        edit.BalanceText = "200000";
+        await edit.SaveCommand.ExecuteAsync(null);
+        await Until(() => vm.TotalDebtDisplay == "$200,000.00");
+        using (var db = _app.NewDb())
+            Assert.Equal(180, db.Accounts.Single(a => a.Name == "Home loan").LoanTermMonths);
+
+        await vm.DeleteAccountCommand.ExecuteAsync(vm.PersonalAccounts.Single(r => r.Name == "Home loan"));
+        Assert.Equal("Checking", Assert.Single(vm.PersonalAccounts).Name);
+        Assert.Equal("$0.00", vm.TotalDebtDisplay);
+    }
+
+    [Fact]
+    public async Task Accounts_Sections_ClearTransactions_Unlink_AndMerge()
+    {
+        var manual = AddAccount("Manual", balance: 80m);
+        var synced = AddAccount("Bank feed", balance: 500m);
+        AddAccount("Shop", owner: OwnerType.Business);
+        using (var db = _app.NewDb())
+        {
+            var s = db.Accounts.Find(synced)!;
+            (s.PlaidAccountId, s.LastSyncedAt) = ("feed-1", DateTime.Now);
+            db.SaveChanges();
+        }
+        AddTx(manual, -20m, "M1");
+        AddTx(synced, -5m, "S1");
+        var vm = Get<AccountsViewModel>();
+        await vm.LoadAsync();
+        Assert.Equal(2, vm.PersonalAccounts.Count);
+        Assert.Equal("Shop", Assert.Single(vm.BusinessAccounts).Name);
+        Assert.True(vm.ShowBusinessAccounts);
+        UserSettingsService.Save(new UserSettings { AppMode = "Personal" });
+        Assert.False(vm.ShowBusinessAccounts);
+
+        vm.StartMergeCommand.Execute(vm.PersonalAccounts.Single(r => r.Name == "Bank feed"));
+        Assert.True(vm.IsMergeMode);
+        Assert.Equal(new[] { "Manual", "Shop" }, vm.MergeTargets.Select(a => a.Name).Order());
+        vm.MergeTargetSelected = vm.MergeTargets.Single(a => a.Name == "Manual");
+        await vm.ConfirmMergeCommand.ExecuteAsync(null);
+        Assert.False(vm.IsMergeMode);
+        var row = Assert.Single(vm.PersonalAccounts);
+        Assert.True(row.IsSynced);                                   // the link moved with the balance
+        Assert.Equal("$500.00", row.BalanceDisplay);
+        using (var db = _app.NewDb())
+            Assert.Equal(2, db.Transactions.Count(t => t.AccountId == manual));
+
+        await vm.UnlinkFromSyncCommand.ExecuteAsync(row);
+        Assert.False(vm.PersonalAccounts.Single().IsSynced);
+        await vm.ClearTransactionsCommand.ExecuteAsync(vm.PersonalAccounts.Single());
+        using (var db = _app.NewDb())
+        {
+            Assert.Empty(db.Transactions);
+            Assert.Equal((0m, null), (db.Accounts.Find(manual)!.Balance, db.Accounts.Find(manual)!.PlaidAccountId));
+        }
+    }
 
     // ── Transactions ──────────────────────────────────────────────────────────
 
@@ -432,6 +530,7 @@ public sealed class AccountsTests : IDisposable
             }));
             Assert.True(transactions.IsDeleteConfirmVisible);     // a row button reaches the page's command
             Assert.Contains("view rule", Shown(new RulesView { DataContext = Get<RulesViewModel>() }));
+            Assert.Contains("Checking", Shown(new AccountsView { DataContext = Get<AccountsViewModel>() }));
             Assert.Contains("View Shop", Shown(new MerchantRulesView { DataContext = merchantRules }));
         }
         finally { TransactionRulesService.Rules.Clear(); }
