@@ -9,7 +9,6 @@ using FinanceApp.UI.Services;
 using FinanceApp.UI.ViewModels;
 using FinanceApp.UI.Views;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace FinanceApp.Tests;
 
@@ -20,19 +19,7 @@ public sealed class AccountsTests : IDisposable
 
     public void Dispose() => _app.Dispose();
 
-    /// <summary>
-    /// Interim, until TestApp runs Program.ConfigureServices: what Program registers and the
-    /// interim fixture lacks (OFXImportService, MerchantCleaningService, TransactionRulesService,
-    /// the view models) is made the way TestApp.Get makes an unregistered type; the view models'
-    /// own provider does the same.
-    /// </summary>
-    private sealed class Interim(TestApp app) : IServiceProvider
-    {
-        public object? GetService(Type t) => t == typeof(IServiceProvider) ? this
-            : app.Services.GetService(t) ?? ActivatorUtilities.CreateInstance(this, t);
-    }
-
-    private T Get<T>() where T : notnull => _app.Services.GetService<T>() ?? (T)new Interim(_app).GetService(typeof(T))!;
+    private T Get<T>() where T : notnull => _app.Get<T>();
 
     private static async Task Until(Func<bool> done)
     {
@@ -399,28 +386,28 @@ public sealed class AccountsTests : IDisposable
     public async Task MerchantRules_Add_Toggle_Delete_AndTheCleaningUsesThem()
     {
         var checking = AddAccount("Checking");
-        AddTx(checking, -9m, "SQ *BLUE BOTTLE 0042 OAKLAND CA");
+        AddTx(checking, -9m, "SQ *ZQ ROASTERS 0042 OAKLAND CA");
         var rules = Get<MerchantRulesViewModel>();
         await rules.LoadCommand.ExecuteAsync(null);
+        MerchantRuleRow Mine() => rules.Rules.Single(r => r.Pattern == "ZQ ROASTERS");
 
-        rules.NewPattern = "blue bottle";
-        rules.NewReplaceWith = "Blue Bottle Coffee";
+        rules.NewPattern = "zq roasters";
+        rules.NewReplaceWith = "Quiet Bean";
         _ = rules.AddRuleCommand.ExecuteAsync(null);
-        await Until(() => rules.Rules.Count == 1);
-        var row = rules.Rules[0];
-        Assert.Equal(("BLUE BOTTLE", "Active"), (row.Pattern, row.ActiveLabel));
+        await Until(() => rules.Rules.Any(r => r.Pattern == "ZQ ROASTERS"));
+        Assert.Equal(("Quiet Bean", "Active"), (Mine().ReplaceWith, Mine().ActiveLabel));
 
         var vm = await LoadedTransactions();
         _ = vm.CleanMerchantNamesCommand.ExecuteAsync(null);
         await Until(() => vm.CleanupStatus.StartsWith("Done"));
-        Assert.Equal("Blue Bottle Coffee", vm.DisplayedRows.Single().Description);
+        Assert.Equal("Quiet Bean", vm.DisplayedRows.Single().Description);
 
-        await rules.ToggleActiveCommand.ExecuteAsync(row);
-        Assert.Equal("Disabled", rules.Rules.Single().ActiveLabel);
-        await rules.DeleteRuleCommand.ExecuteAsync(rules.Rules.Single());
-        Assert.False(rules.HasRules);
+        await rules.ToggleActiveCommand.ExecuteAsync(Mine());
+        Assert.Equal("Disabled", Mine().ActiveLabel);
+        await rules.DeleteRuleCommand.ExecuteAsync(Mine());
+        Assert.DoesNotContain(rules.Rules, r => r.Pattern == "ZQ ROASTERS");
         using var db = _app.NewDb();
-        Assert.Empty(db.MerchantRules);
+        Assert.False(db.MerchantRules.Any(r => r.Pattern == "ZQ ROASTERS"));
     }
 
     // ── Import ────────────────────────────────────────────────────────────────
@@ -510,11 +497,6 @@ public sealed class AccountsTests : IDisposable
     {
         var checking = AddAccount("Checking");
         AddTx(checking, -12m, "VIEW ROW TX");
-        using (var db = _app.NewDb())
-        {
-            db.MerchantRules.Add(new MerchantRule { Pattern = "VIEW PATTERN", ReplaceWith = "View Shop" });
-            db.SaveChanges();
-        }
         TransactionRulesService.Rules.Add(new TransactionRule { Value = "view rule", CategoryName = "Misc" });
         try
         {
@@ -531,7 +513,7 @@ public sealed class AccountsTests : IDisposable
             Assert.True(transactions.IsDeleteConfirmVisible);     // a row button reaches the page's command
             Assert.Contains("view rule", Shown(new RulesView { DataContext = Get<RulesViewModel>() }));
             Assert.Contains("Checking", Shown(new AccountsView { DataContext = Get<AccountsViewModel>() }));
-            Assert.Contains("View Shop", Shown(new MerchantRulesView { DataContext = merchantRules }));
+            Assert.Contains(merchantRules.Rules[0].ReplaceWith, Shown(new MerchantRulesView { DataContext = merchantRules }));
         }
         finally { TransactionRulesService.Rules.Clear(); }
     }
