@@ -132,12 +132,20 @@ public partial class MainWindowViewModel : ObservableObject
             OnPropertyChanged(nameof(DarkModeIcon));
             OnPropertyChanged(nameof(DarkModeTooltip));
         };
-        NetWorthViewModel.AssetsChanged += () => Dispatcher.UIThread.Post(() => _ = RefreshNetWorthAsync());
-        BackgroundSyncService.SyncCompleted += r => Dispatcher.UIThread.Post(() => OnSyncCompleted(r));
-        FolderWatcherService.ImportCompleted += r => Dispatcher.UIThread.Post(() => OnImportCompleted(r));
-        BankConnectionsViewModel.NavigateToAccountsRequested += () => NavigateTo("accounts");
+        _current = this;
 
         NavigateTo("dashboard");
+    }
+
+    /// <summary>The newest main window view model (the program makes one), which the static events below reach.</summary>
+    private static MainWindowViewModel? _current;
+
+    static MainWindowViewModel()
+    {
+        NetWorthViewModel.AssetsChanged += () => Dispatcher.UIThread.Post(() => _ = _current?.RefreshNetWorthAsync());
+        BackgroundSyncService.SyncCompleted += r => Dispatcher.UIThread.Post(() => _current?.OnSyncCompleted(r));
+        FolderWatcherService.ImportCompleted += r => Dispatcher.UIThread.Post(() => _current?.OnImportCompleted(r));
+        BankConnectionsViewModel.NavigateToAccountsRequested += () => _current?.NavigateTo("accounts");
     }
 
     // ── Navigation ───────────────────────────────────────────────────────────
