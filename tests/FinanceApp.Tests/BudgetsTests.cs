@@ -109,6 +109,19 @@ public class BudgetsTests
         Assert.Equal("Housing", vm.ChartBars.First().Name);
     }
 
+    [AvaloniaFact]
+    public async Task Budget_GroupWithoutItsOwnLine_DrawsOnlyItsSubCategoryRows()
+    {
+        using var app = TestApp.Create();
+        AddBudget(app, ThisMonth, (AddCategory(app, "Electric", parent: 6), 90m), (AddCategory(app, "Phone", parent: 6), 60m));
+        var view = new BudgetsView { DataContext = await BudgetsVm(app) };
+        var window = new Window { Width = 1400, Height = 900, Content = view };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(2, view.GetVisualDescendants().OfType<Button>().Count(b => b.IsEffectivelyVisible && b.Content as string == "Edit"));
+        window.Close();
+    }
+
     [Fact]
     public async Task Budget_ChangeMonth_ShowsThatMonth()
     {
