@@ -127,6 +127,20 @@ public sealed class AccountsTests : IDisposable
     }
 
     [Fact]
+    public async Task Accounts_ALoanEnteredAsOwed_IsADebt()
+    {
+        var vm = Get<AccountsViewModel>();
+        vm.AddAccountCommand.Execute(null);
+        var loan = vm.DialogVm;
+        loan.Name = "Family loan";
+        loan.SelectedAccountTypeIndex = (int)AccountType.Loan;
+        loan.BalanceText = "5000";
+        await loan.SaveCommand.ExecuteAsync(null);
+        await Until(() => vm.PersonalAccounts.Count == 1);
+        Assert.Equal(("$0.00", "$5,000.00", "-$5,000.00"), (vm.TotalAssetsDisplay, vm.TotalDebtDisplay, vm.NetWorthDisplay));
+    }
+
+    [Fact]
     public async Task Accounts_Sections_ClearTransactions_Unlink_AndMerge()
     {
         var manual = AddAccount("Manual", balance: 80m);

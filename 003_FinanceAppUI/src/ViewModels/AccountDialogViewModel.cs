@@ -176,7 +176,8 @@ public partial class AccountDialogViewModel : ObservableObject
     // True for account types where UserBalance is stored as a negative number
     // even though the user enters it as a positive amount owed.
     private bool IsDebtType => SelectedAccountTypeIndex is
-        (int)AccountType.CreditCard or (int)AccountType.Mortgage or (int)AccountType.AutoLoan or (int)AccountType.StudentLoan;
+        (int)AccountType.CreditCard or (int)AccountType.Mortgage or (int)AccountType.AutoLoan or (int)AccountType.StudentLoan
+        or (int)AccountType.Loan or (int)AccountType.LineOfCredit;
 
     private bool IsLoanType => SelectedAccountTypeIndex is
         (int)AccountType.Mortgage or (int)AccountType.AutoLoan or (int)AccountType.StudentLoan;
