@@ -97,6 +97,9 @@ public class MerchantCleaningService
         return rules
             .Where(r => !string.IsNullOrWhiteSpace(r.Pattern))
             .Select(r => (r.Pattern.ToUpperInvariant(), r.ReplaceWith ?? string.Empty))
+            // The user's own rules go before the entries seeded from BrandMap, so they take
+            // priority over the built-in list (the sort is stable within each part).
+            .OrderBy(r => BrandMap.Contains(r))
             .ToArray();
     }
 

@@ -424,6 +424,26 @@ public sealed class AccountsTests : IDisposable
         Assert.False(db.MerchantRules.Any(r => r.Pattern == "ZQ ROASTERS"));
     }
 
+    /// <summary>Adds a rule on the Merchant rules page, then clicks Clean merchants on Transactions.</summary>
+    private async Task<TransactionsViewModel> AddMerchantRuleAndClean(string pattern, string name)
+    {
+        var rules = Get<MerchantRulesViewModel>();
+        (rules.NewPattern, rules.NewReplaceWith) = (pattern, name);
+        _ = rules.AddRuleCommand.ExecuteAsync(null);
+        await Until(() => rules.Rules.Any(r => r.Pattern == pattern));
+        var vm = await LoadedTransactions();
+        _ = vm.CleanMerchantNamesCommand.ExecuteAsync(null);
+        return vm;
+    }
+
+    [Fact]
+    public async Task MerchantRules_TheUsersRuleGoesBeforeTheBuiltInList()
+    {
+        AddTx(AddAccount("Checking"), -250m, "ZELLE TO OAK RIDGE HOA 0917");
+        var vm = await AddMerchantRuleAndClean("ZELLE TO OAK RIDGE", "Oak Ridge HOA");
+        await Until(() => vm.DisplayedRows.Single().Description == "Oak Ridge HOA");
+    }
+
     // ── Import ────────────────────────────────────────────────────────────────
 
     [Fact]
