@@ -189,6 +189,13 @@ public class MerchantCleaningService
         }
     }
 
+    /// <summary>Whether an active rule's pattern appears in the raw text, as in Clean's first step.</summary>
+    public bool MatchesRule(string? raw)
+    {
+        EnsureRulesLoaded();
+        return raw != null && _userRules.Any(r => raw.ToUpperInvariant().Contains(r.Pattern));
+    }
+
     /// <summary>Clean a raw merchant name.</summary>
     public string? Clean(string? raw)
     {

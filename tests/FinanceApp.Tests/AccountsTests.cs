@@ -444,6 +444,14 @@ public sealed class AccountsTests : IDisposable
         await Until(() => vm.DisplayedRows.Single().Description == "Oak Ridge HOA");
     }
 
+    [Fact]
+    public async Task MerchantRules_CleanMerchants_RenamesNamedRowsTheNewRuleMatches()
+    {
+        AddTx(AddAccount("Checking"), -1400m, "CHECK 1042", merchant: "Check 1042");
+        var vm = await AddMerchantRuleAndClean("CHECK 1042", "Landlord");
+        await Until(() => vm.DisplayedRows.Single().Description == "Landlord");
+    }
+
     // ── Import ────────────────────────────────────────────────────────────────
 
     [Fact]

@@ -720,12 +720,15 @@ public partial class TransactionsViewModel : ObservableObject
             var cleaner = _services.GetRequiredService<MerchantCleaningService>();
             await using var db = await _dbFactory.CreateDbContextAsync();
 
-            // Only rows with no merchant name are processed. Rows the cleaner leaves unchanged
-            // stay empty and are scanned again on every run.
-            var pendingIds = await db.Transactions
-                .Where(t => t.MerchantName == null || t.MerchantName == "")
+            // Rows with no merchant name are processed, and named rows whose description a
+            // merchant rule matches, so a new rule reaches rows already named. Rows the cleaner
+            // leaves unchanged stay as they are and are scanned again on every run.
+            var pendingIds = (await db.Transactions
+                .Select(t => new { t.Id, t.Description, t.MerchantName })
+                .ToListAsync())
+                .Where(t => string.IsNullOrEmpty(t.MerchantName) || cleaner.MatchesRule(t.Description))
                 .Select(t => t.Id)
-                .ToListAsync();
+                .ToList();
 
             if (pendingIds.Count == 0)
             {
@@ -752,9 +755,9 @@ public partial class TransactionsViewModel : ObservableObject
                 foreach (var tx in transactions)
                 {
                     var clean = cleaner.Clean(tx.Description);
-                    // A result equal to the raw description is not counted or stored, so the name
-                    // stays empty in that case.
-                    if (!string.IsNullOrWhiteSpace(clean) && clean != tx.Description)
+                    // A result equal to the raw description or to the name already there is not
+                    // counted or stored, so the name stays as it was in that case.
+                    if (!string.IsNullOrWhiteSpace(clean) && clean != tx.Description && clean != tx.MerchantName)
                     {
                         tx.MerchantName = clean;
                         cleaned++;
