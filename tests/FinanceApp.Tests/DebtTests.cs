@@ -114,6 +114,28 @@ public class DebtTests
     }
 
     [Fact]
+    public void FreedMinimums_RollOver_InTheSummaryAndTheChart()
+    {
+        using var app = TestApp.Create();
+        using (var db = app.NewDb())
+        {
+            AddAccount(db, "Visa", -4500m, 0.2299m, 135m);
+            AddAccount(db, "Auto loan", -14800m, 0.065m, 380m, AccountType.AutoLoan);
+            AddAccount(db, "Student loan", -9200m, 0.048m, 110m, AccountType.StudentLoan);
+        }
+        var vm = app.Get<DebtPayoffViewModel>();
+        vm.ExtraPayment = 250m;
+
+        // Avalanche: Visa is paid in month 14; its 135 then goes with the 250 to the auto loan
+        // (month 29), and both minimums to the student loan (month 37).
+        Assert.Equal(("3 yr 1 mo", "$3,110"), (vm.MonthsToPayoff, vm.TotalInterest));
+        Assert.Equal(new[] { 14, 29, 37 }.Select(m => DateTime.Now.AddMonths(m).ToString("MMM yyyy")),
+            vm.ChartMilestones.Select(c => c.Date));
+        vm.SetStrategySnowballCommand.Execute(null);
+        Assert.Equal(("3 yr 1 mo", "$3,205"), (vm.MonthsToPayoff, vm.TotalInterest));
+    }
+
+    [Fact]
     public void BudgetSurplus_IsSuggested_AndApplied()
     {
         using var app = TwoDebts();

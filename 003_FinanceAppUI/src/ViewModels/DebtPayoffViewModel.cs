@@ -381,14 +381,15 @@ namespace FinanceApp.UI.ViewModels
             while (m < maxNeeded)
             {
                 m++;
-                var toPay = extra;
+                // As in SimulatePayoff: the minimums of debts already paid off go with the extra.
+                var toPay = extra + Enumerable.Range(0, n).Where(d => bal[d] <= 0).Sum(d => mins[d]);
                 for (int d = 0; d < n; d++) if (bal[d] > 0) bal[d] += bal[d]*(aprs[d]/12m);
                 for (int d = 0; d < n; d++) if (bal[d] > 0) bal[d] -= Math.Min(mins[d], bal[d]);
 
                 // Unlike CountMonths, the target follows the selected Strategy, so the per-debt
                 // curves and payoff months match the chosen plan.
                 int tgt = PickTarget(bal, aprs, Strategy);
-                if (tgt >= 0 && toPay > 0) bal[tgt] -= Math.Min(toPay, bal[tgt]);
+                if (tgt >= 0 && extra > 0) bal[tgt] -= Math.Min(toPay, bal[tgt]);
 
                 for (int d = 0; d < n; d++)
                     if (bal[d] < 0.01m) { if (payoffM[d]==0 && debts[d].Balance>0) payoffM[d]=m; bal[d]=0; }
@@ -421,7 +422,8 @@ namespace FinanceApp.UI.ViewModels
             while (balances.Any(b => b > 0.01m) && months < 600)
             {
                 months++;
-                decimal available = extra;
+                // The minimums of debts paid off in earlier months roll over to the target.
+                decimal available = extra + Enumerable.Range(0, n).Where(i => balances[i] <= 0).Sum(i => mins[i]);
 
                 for (int i = 0; i < n; i++)
                 {
@@ -440,9 +442,9 @@ namespace FinanceApp.UI.ViewModels
                     balances[i] -= pay;
                 }
 
-                // With extra = 0 no target is picked, so the strategy argument has no effect on
-                // the minimum-only baseline.
-                if (available > 0)
+                // With extra = 0 no target is picked and no minimum rolls over, so the strategy
+                // argument has no effect on the minimum-only baseline.
+                if (extra > 0)
                 {
                     int target = PickTarget(balances, aprs, strategy);
                     if (target >= 0)
@@ -453,13 +455,7 @@ namespace FinanceApp.UI.ViewModels
                 }
 
                 for (int i = 0; i < n; i++)
-                {
-                    if (balances[i] <= 0.01m && balances[i] > 0)
-                    {
-                        available += mins[i];
-                        balances[i] = 0;
-                    }
-                }
+                    if (balances[i] <= 0.01m && balances[i] > 0) balances[i] = 0;
             }
 
             return (months, totalInterest);
@@ -674,7 +670,7 @@ namespace FinanceApp.UI.ViewModels
 
             // ── Step 1: Find total number of months needed (quick CountMonths pass) ──
             int totalMonths = CountMonths(debts, aprs, mins, 0m);
-            int maxMonths   = CountMonths(debts, aprs, mins, extra);
+            int maxMonths   = SimulatePayoff(debts, extra, Strategy).months;
 
             // Fewer than two months would give fewer than two snapshots, and CX divides by steps −
             // 1.
