@@ -928,16 +928,15 @@ namespace FinanceApp.UI.ViewModels
 
             if (!ccIdx.Any()) return;
 
-            // Scale to the largest starting card balance plus headroom
+            // Scale to the starting total of the non-mortgage debts plus headroom
             decimal ccMax = 0;
             foreach (var x in ccIdx)
-                ccMax = Math.Max(ccMax, debts[x.orig].Balance);
+                ccMax += debts[x.orig].Balance;
 
             if (ccMax <= 0) return;
 
-            // 15% headroom above the largest single starting balance. The total line can be above
-            // this and is clamped to the top. Tick values divide the headroom back out, so the top
-            // label shows the largest starting balance.
+            // 15% headroom above the starting total, so the total line starts below the top. Tick
+            // values divide the headroom back out, so the top label shows the starting total.
             ccMax = ccMax * 1.15m;
 
             double CX(int s)   => PlotX + (double)s / (steps - 1) * PlotW;
