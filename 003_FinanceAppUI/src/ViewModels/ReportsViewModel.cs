@@ -60,6 +60,8 @@ public partial class ReportsViewModel : ObservableObject
             var income   = txns.IncomeOnly().Sum(t => t.Amount);
             var expenses = txns.SpendingOnly().Sum(t => Math.Abs(t.Amount));
             var net      = income - expenses;
+            // All Time counts its months from the first transaction, not from GetDateRange's 2000.
+            if (SelectedPeriodIndex == 3 && txns.Any()) start = txns[0].TransactionDate.Date;
             // Month count for averages, rounded to the nearest month and floored at 1 so division
             // never hits zero. Example: Last 12 Months spans about 366 days, 366 / 30.44 ≈ 12.02,
             // giving 12.
