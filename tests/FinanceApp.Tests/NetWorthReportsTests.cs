@@ -223,7 +223,51 @@ public class NetWorthReportsTests
         Assert.Equal((150m, 1_500m), (sol.LivePrice, sol.CurrentValue));
     }
 
+    [AvaloniaFact]
+    public async Task NetWorth_sidebar_tile_follows_a_price_refresh_and_a_delete()
+    {
+        var (stub, _) = await StartCoinGeckoAsync("""{"bitcoin":{"usd":40000}}""");
+        await using var _s = stub;
+        using var app = TestApp.Create();
+        using (var db = app.NewDb())
+        {
+            db.Assets.AddRange(
+                new Asset { Name = "BTC stack", AssetType = AssetType.Crypto, CryptoSymbol = "BTC", CryptoQty = 1m, LivePrice = 10m, CurrentValue = 10m },
+                new Asset { Name = "Car", AssetType = AssetType.Vehicle, CurrentValue = 20_000m });
+            db.SaveChanges();
+        }
+        var main = app.Get<MainWindowViewModel>();
+        main.NavNetWorthCommand.Execute(null);
+        var vm = (NetWorthViewModel)main.CurrentView!;
+        await vm.LoadAsync();
+        await Tile(Money0(20_010m));
+
+        await vm.RefreshCryptoPricesCommand.ExecuteAsync(null);
+        await Tile(Money0(60_000m));
+        await vm.DeleteAssetCommand.ExecuteAsync(vm.AllAssets.Single(a => a.Name == "Car"));
+        await Tile(Money0(40_000m));
+
+        async Task Tile(string expected)
+        {
+            for (int i = 0; i < 100 && main.NetWorthDisplay != expected; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+            Assert.Equal(expected, main.NetWorthDisplay);
+        }
+    }
+
     // ── Reports ─────────────────────────────────────────────────────────────
+
+    [Fact]
+    public async Task Reports_all_time_averages_over_the_months_since_the_first_transaction()
+    {
+        using var app = TestApp.Create();
+        AddTxn(app, DateTime.Today.AddDays(-121), 1_000m, "Payroll", 1);   // 122 days to the range's end: 4 months
+        AddTxn(app, DateTime.Today, -200m, "Grocer", 3);
+
+        var vm = app.Get<ReportsViewModel>();
+        vm.SelectedPeriodIndex = 3;
+        await vm.LoadAsync();
+        Assert.Equal($"{Money0(800m / 4)}/mo avg", vm.AvgMonthlyDisp);
+    }
 
     [Fact]
     public async Task Reports_each_periods_totals_and_savings_rate()

@@ -288,6 +288,7 @@ public partial class NetWorthViewModel : ObservableObject
             await _db.SaveChangesAsync();
             LastPriceUpdate = $"Updated {DateTime.Now:h:mm tt}";
             await RefreshAssetsAsync();
+            NotifyAssetsChanged();
         }
         catch { /* silent — don't block UI on pricing errors */ }
         finally
@@ -424,6 +425,7 @@ public partial class NetWorthViewModel : ObservableObject
         // The reload runs even when the asset was not found, so a row that is already gone
         // disappears from the list.
         await RefreshAssetsAsync();
+        NotifyAssetsChanged();
     }
 
     [RelayCommand]
