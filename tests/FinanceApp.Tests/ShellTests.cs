@@ -198,6 +198,23 @@ public sealed class ShellTests
     }
 
     [Fact]
+    public async Task Pages_ShowTheDatabaseAsItIsWhenOpened()
+    {
+        using var app = TestApp.Create();
+        Seed(app);
+        var main = app.Get<MainWindowViewModel>();
+        main.NavAccountsCommand.Execute(null);
+        await ((AccountsViewModel)main.CurrentView!).LoadAsync();
+        Assert.Equal("$1,000.00", ((AccountsViewModel)main.CurrentView!).NetWorthDisplay);
+
+        // An import saves through a context of its own; the page opened again shows it.
+        using (var db = app.NewDb()) { db.Accounts.Single(a => a.Name == "Visa Card").Balance = -200; db.SaveChanges(); }
+        main.NavAccountsCommand.Execute(null);
+        await ((AccountsViewModel)main.CurrentView!).LoadAsync();
+        Assert.Equal("$1,300.00", ((AccountsViewModel)main.CurrentView!).NetWorthDisplay);
+    }
+
+    [Fact]
     public async Task UpdateBanner_ShowsANewerVersion_UntilDismissedForThatVersion()
     {
         using var app = TestApp.Create();

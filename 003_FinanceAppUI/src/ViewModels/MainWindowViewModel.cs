@@ -59,7 +59,7 @@ public partial class MainWindowViewModel : ObservableObject
     private IEnumerable<NavItem> AllNavItems =>
         CoreNavItems.Concat(PlanningNavItems).Append(AiNavItem).Append(AiPlannerNavItem).Concat(SystemNavItems);
 
-    /// <summary>Each route's page view model, resolved fresh from the program's services.</summary>
+    /// <summary>Each route's page view model, resolved fresh from the page's own scope.</summary>
     private static readonly Dictionary<string, Func<IServiceProvider, object>> Pages = new()
     {
         ["dashboard"]       = sp => sp.GetRequiredService<DashboardViewModel>(),
@@ -83,6 +83,8 @@ public partial class MainWindowViewModel : ObservableObject
     };
 
     // ── Page ─────────────────────────────────────────────────────────────────
+    /// <summary>The shown page's scope: its view model, dialogs and services share its AppDbContext.</summary>
+    private IServiceScope? _pageScope;
     [ObservableProperty] private object? _currentView;
     [ObservableProperty] private string _pageTitle = string.Empty;
     public string TodayDisplay => DateTime.Today.ToString("dddd, MMMM d, yyyy");
@@ -153,7 +155,13 @@ public partial class MainWindowViewModel : ObservableObject
     private void NavigateTo(string? route)
     {
         if (route is null || !Pages.TryGetValue(route, out var create)) return;
-        var vm = create(_services);
+        // A scope per page, so its AppDbContext reads the database as it is now. The page left
+        // keeps its scope until its loads are over (the longest waits on a request, at most 100 s).
+        var left = _pageScope;
+        _pageScope = _services.CreateScope();
+        var vm = create(_pageScope.ServiceProvider);
+        if (left is not null)
+            _ = Task.Delay(TimeSpan.FromMinutes(2)).ContinueWith(_ => Dispatcher.UIThread.Post(left.Dispose));
 
         // Pages that open dialogs do so in this window's overlay host.
         switch (vm)
