@@ -235,6 +235,16 @@ public class AdvisorTests
             Dispatcher.UIThread.RunJobs();
             var texts = view.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
             foreach (var s in shown) Assert.Contains(s, texts);
+            if (view is AIAdvisorView)
+            {
+                // The Chat tab opens; a suggestion's button puts its question in the box.
+                var chat = view.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == "Chat");
+                chat.Command!.Execute(chat.CommandParameter);
+                Dispatcher.UIThread.RunJobs();
+                var suggestion = view.GetLogicalDescendants().OfType<Button>().First(b => b.DataContext is SuggestedQuestion);
+                suggestion.Command!.Execute(suggestion.CommandParameter);
+                Assert.Equal(((SuggestedQuestion)suggestion.DataContext!).Text, advisor.UserInput);
+            }
             window.Close();
         }
     }

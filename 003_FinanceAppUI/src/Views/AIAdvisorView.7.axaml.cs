@@ -119,7 +119,10 @@ public partial class AIAdvisorView : UserControl
         // The binding walks up to the nearest UserControl so the command comes from the view's
         // DataContext, while the item's DataContext is the suggestion itself; the button passes
         // its own Text as the parameter.
-        button.Bind(Button.CommandProperty, new Binding("$parent[UserControl].DataContext.UseSuggestionCommand"));
+        button.Bind(Button.CommandProperty, new Binding("DataContext.UseSuggestionCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+        });
         button.Bind(Button.CommandParameterProperty, new Binding("Text"));
         button.Bind(Button.BackgroundProperty, button.GetResourceObservable("CardBackground"));
         button.Bind(Button.BorderBrushProperty, button.GetResourceObservable("BorderDefault"));
