@@ -217,7 +217,7 @@ public sealed class ShellTests
     [Fact]
     public async Task UpdateBanner_ShowsANewerVersion_UntilDismissedForThatVersion()
     {
-        using var app = TestApp.Create();
+        using var app = TestApp.Create(s => s.DismissedUpdateVersion = "1.1.0");
         var (host, url) = await TestApp.StartStubsAsync();
         Environment.SetEnvironmentVariable("UPDATE_METADATA_URL", url + "/api/version/vaultly");
         try
@@ -229,6 +229,7 @@ public sealed class ShellTests
 
             main.DismissUpdateCommand.Execute(null);
             Assert.False(main.IsUpdateAvailable);
+            Assert.Equal("1.2.0", UserSettingsService.Load().DismissedUpdateVersion);
             var next = app.Get<MainWindowViewModel>();
             await next.CheckForUpdateAsync();
             Assert.False(next.IsUpdateAvailable);

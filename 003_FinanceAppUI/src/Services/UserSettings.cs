@@ -20,6 +20,8 @@ public class UserSettings
     public bool RememberWindow { get; set; }
     public double WindowWidth { get; set; }
     public double WindowHeight { get; set; }
+    /// <summary>The update the banner's ✕ dismissed; a later version shows the banner again.</summary>
+    public string DismissedUpdateVersion { get; set; } = string.Empty;
 
     public bool AutoBackupEnabled { get; set; } = true;
     public int AutoBackupIntervalDays { get; set; } = 1;

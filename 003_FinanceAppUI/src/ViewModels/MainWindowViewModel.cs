@@ -109,8 +109,6 @@ public partial class MainWindowViewModel : ObservableObject
     [ObservableProperty] private bool _isUpdateAvailable;
     [ObservableProperty] private string _updateAvailableVersion = string.Empty;
     private string? _updateDownloadUrl;
-    /// <summary>The version the user dismissed; the banner returns for a later one.</summary>
-    private static string? _dismissedUpdateVersion;
 
     // ── Toast ────────────────────────────────────────────────────────────────
     [ObservableProperty] private bool _isToastVisible;
@@ -284,7 +282,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         var info = await new UpdateChecker().GetLatestAsync();
         var current = typeof(MainWindowViewModel).Assembly.GetName().Version ?? new Version(0, 0, 0, 0);
-        if (info is null || !info.IsNewerThan(current) || info.LatestVersion == _dismissedUpdateVersion) return;
+        if (info is null || !info.IsNewerThan(current) || info.LatestVersion == UserSettingsService.Load().DismissedUpdateVersion) return;
         UpdateAvailableVersion = info.LatestVersion;
         _updateDownloadUrl     = info.DownloadUrl;
         IsUpdateAvailable      = true;
@@ -308,7 +306,9 @@ public partial class MainWindowViewModel : ObservableObject
     [RelayCommand]
     private void DismissUpdate()
     {
-        _dismissedUpdateVersion = UpdateAvailableVersion;
+        var s = UserSettingsService.Load();
+        s.DismissedUpdateVersion = UpdateAvailableVersion;
+        UserSettingsService.Save(s);
         IsUpdateAvailable = false;
     }
 
