@@ -5,9 +5,11 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using FinanceApp.Data.Enums;
 using FinanceApp.Data.Models;
+using FinanceApp.Services;
 using FinanceApp.Services.Licensing;
 using FinanceApp.UI;
 using FinanceApp.UI.Services;
@@ -212,6 +214,26 @@ public sealed class ShellTests
         main.NavAccountsCommand.Execute(null);
         await ((AccountsViewModel)main.CurrentView!).LoadAsync();
         Assert.Equal("$1,300.00", ((AccountsViewModel)main.CurrentView!).NetWorthDisplay);
+    }
+
+    [AvaloniaFact]
+    public async Task SpendingAlert_OnASync_ShowsAsAToast()
+    {
+        using var app = TestApp.Create();
+        Seed(app);
+        using (var db = app.NewDb())
+        {
+            var budget = new Budget { Month = DateTime.Today.Month, Year = DateTime.Today.Year, Name = "This month" };
+            budget.Envelopes.Add(new BudgetEnvelope { CategoryId = db.Categories.First(c => c.Name == "Groceries").Id, AllocatedAmount = 120 });
+            db.Budgets.Add(budget);
+            db.SaveChanges();
+        }
+        var main = app.Get<MainWindowViewModel>();
+
+        await app.Get<BackgroundSyncService>().RunSyncAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(main.IsToastVisible);
+        Assert.Equal("Groceries is over budget — $120 of $120 spent.", main.ToastMessage);
     }
 
     [Fact]

@@ -114,7 +114,7 @@ public partial class MainWindowViewModel : ObservableObject
     [ObservableProperty] private bool _isToastVisible;
     [ObservableProperty] private string _toastMessage = string.Empty;
     [ObservableProperty] private string _toastBackground = "#1A7A3C";
-    private int _toastVersion;
+    private Task _toasts = Task.CompletedTask;
 
     // ── Overlay ──────────────────────────────────────────────────────────────
     [ObservableProperty] private bool _isOverlayVisible;
@@ -145,6 +145,7 @@ public partial class MainWindowViewModel : ObservableObject
         NetWorthViewModel.AssetsChanged += () => Dispatcher.UIThread.Post(() => _ = _current?.RefreshNetWorthAsync());
         BackgroundSyncService.SyncCompleted += r => Dispatcher.UIThread.Post(() => _current?.OnSyncCompleted(r));
         FolderWatcherService.ImportCompleted += r => Dispatcher.UIThread.Post(() => _current?.OnImportCompleted(r));
+        SpendingAlertService.AlertFired += a => Dispatcher.UIThread.Post(() => _current?.ShowToast(a.Message, a.Type == AlertType.OverBudget));
         BankConnectionsViewModel.NavigateToAccountsRequested += () => _current?.NavigateTo("accounts");
     }
 
@@ -313,15 +314,17 @@ public partial class MainWindowViewModel : ObservableObject
     }
 
     // ── Toast ────────────────────────────────────────────────────────────────
-    /// <summary>Shows a message for four seconds; a newer toast replaces an older one.</summary>
-    public async void ShowToast(string message, bool isError = false)
+    /// <summary>Shows a message for four seconds; a newer toast waits for the older one, so each is read.</summary>
+    public void ShowToast(string message, bool isError = false) => _toasts = ShowToastAfterAsync(_toasts, message, isError);
+
+    private async Task ShowToastAfterAsync(Task older, string message, bool isError)
     {
-        var version = ++_toastVersion;
+        await older;
         ToastMessage    = message;
         ToastBackground = isError ? "#C0392B" : "#1A7A3C";
         IsToastVisible  = true;
         await Task.Delay(4000);
-        if (version == _toastVersion) IsToastVisible = false;
+        IsToastVisible  = false;
     }
 
     private void OnSyncCompleted(SyncResult result)
