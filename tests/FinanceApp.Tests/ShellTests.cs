@@ -5,9 +5,11 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using FinanceApp.Data.Enums;
 using FinanceApp.Data.Models;
+using FinanceApp.Services;
 using FinanceApp.Services.Licensing;
 using FinanceApp.UI;
 using FinanceApp.UI.Services;
@@ -198,9 +200,46 @@ public sealed class ShellTests
     }
 
     [Fact]
-    public async Task UpdateBanner_ShowsANewerVersion_UntilDismissedForThatVersion()
+    public async Task Pages_ShowTheDatabaseAsItIsWhenOpened()
     {
         using var app = TestApp.Create();
+        Seed(app);
+        var main = app.Get<MainWindowViewModel>();
+        main.NavAccountsCommand.Execute(null);
+        await ((AccountsViewModel)main.CurrentView!).LoadAsync();
+        Assert.Equal("$1,000.00", ((AccountsViewModel)main.CurrentView!).NetWorthDisplay);
+
+        // An import saves through a context of its own; the page opened again shows it.
+        using (var db = app.NewDb()) { db.Accounts.Single(a => a.Name == "Visa Card").Balance = -200; db.SaveChanges(); }
+        main.NavAccountsCommand.Execute(null);
+        await ((AccountsViewModel)main.CurrentView!).LoadAsync();
+        Assert.Equal("$1,300.00", ((AccountsViewModel)main.CurrentView!).NetWorthDisplay);
+    }
+
+    [AvaloniaFact]
+    public async Task SpendingAlert_OnASync_ShowsAsAToast()
+    {
+        using var app = TestApp.Create();
+        Seed(app);
+        using (var db = app.NewDb())
+        {
+            var budget = new Budget { Month = DateTime.Today.Month, Year = DateTime.Today.Year, Name = "This month" };
+            budget.Envelopes.Add(new BudgetEnvelope { CategoryId = db.Categories.First(c => c.Name == "Groceries").Id, AllocatedAmount = 120 });
+            db.Budgets.Add(budget);
+            db.SaveChanges();
+        }
+        var main = app.Get<MainWindowViewModel>();
+
+        await app.Get<BackgroundSyncService>().RunSyncAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(main.IsToastVisible);
+        Assert.Equal("Groceries is over budget — $120 of $120 spent.", main.ToastMessage);
+    }
+
+    [Fact]
+    public async Task UpdateBanner_ShowsANewerVersion_UntilDismissedForThatVersion()
+    {
+        using var app = TestApp.Create(s => s.DismissedUpdateVersion = "1.1.0");
         var (host, url) = await TestApp.StartStubsAsync();
         Environment.SetEnvironmentVariable("UPDATE_METADATA_URL", url + "/api/version/vaultly");
         try
@@ -212,6 +251,7 @@ public sealed class ShellTests
 
             main.DismissUpdateCommand.Execute(null);
             Assert.False(main.IsUpdateAvailable);
+            Assert.Equal("1.2.0", UserSettingsService.Load().DismissedUpdateVersion);
             var next = app.Get<MainWindowViewModel>();
             await next.CheckForUpdateAsync();
             Assert.False(next.IsUpdateAvailable);

@@ -59,7 +59,7 @@ public partial class MainWindowViewModel : ObservableObject
     private IEnumerable<NavItem> AllNavItems =>
         CoreNavItems.Concat(PlanningNavItems).Append(AiNavItem).Append(AiPlannerNavItem).Concat(SystemNavItems);
 
-    /// <summary>Each route's page view model, resolved fresh from the program's services.</summary>
+    /// <summary>Each route's page view model, resolved fresh from the page's own scope.</summary>
     private static readonly Dictionary<string, Func<IServiceProvider, object>> Pages = new()
     {
         ["dashboard"]       = sp => sp.GetRequiredService<DashboardViewModel>(),
@@ -83,6 +83,8 @@ public partial class MainWindowViewModel : ObservableObject
     };
 
     // ── Page ─────────────────────────────────────────────────────────────────
+    /// <summary>The shown page's scope: its view model, dialogs and services share its AppDbContext.</summary>
+    private IServiceScope? _pageScope;
     [ObservableProperty] private object? _currentView;
     [ObservableProperty] private string _pageTitle = string.Empty;
     public string TodayDisplay => DateTime.Today.ToString("dddd, MMMM d, yyyy");
@@ -107,14 +109,12 @@ public partial class MainWindowViewModel : ObservableObject
     [ObservableProperty] private bool _isUpdateAvailable;
     [ObservableProperty] private string _updateAvailableVersion = string.Empty;
     private string? _updateDownloadUrl;
-    /// <summary>The version the user dismissed; the banner returns for a later one.</summary>
-    private static string? _dismissedUpdateVersion;
 
     // ── Toast ────────────────────────────────────────────────────────────────
     [ObservableProperty] private bool _isToastVisible;
     [ObservableProperty] private string _toastMessage = string.Empty;
     [ObservableProperty] private string _toastBackground = "#1A7A3C";
-    private int _toastVersion;
+    private Task _toasts = Task.CompletedTask;
 
     // ── Overlay ──────────────────────────────────────────────────────────────
     [ObservableProperty] private bool _isOverlayVisible;
@@ -145,6 +145,7 @@ public partial class MainWindowViewModel : ObservableObject
         NetWorthViewModel.AssetsChanged += () => Dispatcher.UIThread.Post(() => _ = _current?.RefreshNetWorthAsync());
         BackgroundSyncService.SyncCompleted += r => Dispatcher.UIThread.Post(() => _current?.OnSyncCompleted(r));
         FolderWatcherService.ImportCompleted += r => Dispatcher.UIThread.Post(() => _current?.OnImportCompleted(r));
+        SpendingAlertService.AlertFired += a => Dispatcher.UIThread.Post(() => _current?.ShowToast(a.Message, a.Type == AlertType.OverBudget));
         BankConnectionsViewModel.NavigateToAccountsRequested += () => _current?.NavigateTo("accounts");
     }
 
@@ -153,7 +154,13 @@ public partial class MainWindowViewModel : ObservableObject
     private void NavigateTo(string? route)
     {
         if (route is null || !Pages.TryGetValue(route, out var create)) return;
-        var vm = create(_services);
+        // A scope per page, so its AppDbContext reads the database as it is now. The page left
+        // keeps its scope until its loads are over (the longest waits on a request, at most 100 s).
+        var left = _pageScope;
+        _pageScope = _services.CreateScope();
+        var vm = create(_pageScope.ServiceProvider);
+        if (left is not null)
+            _ = Task.Delay(TimeSpan.FromMinutes(2)).ContinueWith(_ => Dispatcher.UIThread.Post(left.Dispose));
 
         // Pages that open dialogs do so in this window's overlay host.
         switch (vm)
@@ -276,7 +283,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         var info = await new UpdateChecker().GetLatestAsync();
         var current = typeof(MainWindowViewModel).Assembly.GetName().Version ?? new Version(0, 0, 0, 0);
-        if (info is null || !info.IsNewerThan(current) || info.LatestVersion == _dismissedUpdateVersion) return;
+        if (info is null || !info.IsNewerThan(current) || info.LatestVersion == UserSettingsService.Load().DismissedUpdateVersion) return;
         UpdateAvailableVersion = info.LatestVersion;
         _updateDownloadUrl     = info.DownloadUrl;
         IsUpdateAvailable      = true;
@@ -300,20 +307,24 @@ public partial class MainWindowViewModel : ObservableObject
     [RelayCommand]
     private void DismissUpdate()
     {
-        _dismissedUpdateVersion = UpdateAvailableVersion;
+        var s = UserSettingsService.Load();
+        s.DismissedUpdateVersion = UpdateAvailableVersion;
+        UserSettingsService.Save(s);
         IsUpdateAvailable = false;
     }
 
     // ── Toast ────────────────────────────────────────────────────────────────
-    /// <summary>Shows a message for four seconds; a newer toast replaces an older one.</summary>
-    public async void ShowToast(string message, bool isError = false)
+    /// <summary>Shows a message for four seconds; a newer toast waits for the older one, so each is read.</summary>
+    public void ShowToast(string message, bool isError = false) => _toasts = ShowToastAfterAsync(_toasts, message, isError);
+
+    private async Task ShowToastAfterAsync(Task older, string message, bool isError)
     {
-        var version = ++_toastVersion;
+        await older;
         ToastMessage    = message;
         ToastBackground = isError ? "#C0392B" : "#1A7A3C";
         IsToastVisible  = true;
         await Task.Delay(4000);
-        if (version == _toastVersion) IsToastVisible = false;
+        IsToastVisible  = false;
     }
 
     private void OnSyncCompleted(SyncResult result)
