@@ -208,12 +208,22 @@ public sealed class ShellTests
         main.NavAccountsCommand.Execute(null);
         await ((AccountsViewModel)main.CurrentView!).LoadAsync();
         Assert.Equal("$1,000.00", ((AccountsViewModel)main.CurrentView!).NetWorthDisplay);
+        main.NavAiPlannerCommand.Execute(null);
+        Assert.Equal("$160", ((AIPlannerViewModel)main.CurrentView!).SpentDisplay);
 
         // An import saves through a context of its own; the page opened again shows it.
-        using (var db = app.NewDb()) { db.Accounts.Single(a => a.Name == "Visa Card").Balance = -200; db.SaveChanges(); }
+        using (var db = app.NewDb())
+        {
+            db.Accounts.Single(a => a.Name == "Visa Card").Balance = -200;
+            db.Transactions.Single(t => t.Description == "BUS PASS").Amount = -80;
+            db.SaveChanges();
+        }
         main.NavAccountsCommand.Execute(null);
         await ((AccountsViewModel)main.CurrentView!).LoadAsync();
         Assert.Equal("$1,300.00", ((AccountsViewModel)main.CurrentView!).NetWorthDisplay);
+        // The planner, one for the whole run, reads the month again when opened.
+        main.NavAiPlannerCommand.Execute(null);
+        Assert.Equal("$200", ((AIPlannerViewModel)main.CurrentView!).SpentDisplay);
     }
 
     [AvaloniaFact]

@@ -73,6 +73,13 @@ public partial class AIPlannerViewModel : ObservableObject
         _ = LoadSnapshotAsync();
     }
 
+    /// <summary>The one planner of the run reads the month again each time its page is opened.</summary>
+    public Task ReloadSnapshotAsync()
+    {
+        _db.ChangeTracker.Clear();
+        return LoadSnapshotAsync();
+    }
+
     private async Task LoadSnapshotAsync()
     {
         var now   = DateTime.Now;

@@ -169,6 +169,7 @@ public partial class MainWindowViewModel : ObservableObject
             case AccountsViewModel acc:    acc.ShowOverlay = ShowOverlay; acc.HideOverlay = HideOverlay; break;
             case NetWorthViewModel nw:     nw.ShowOverlay = ShowOverlay; nw.HideOverlay = HideOverlay; break;
             case GoalsViewModel goals:     goals.ShowOverlay = ShowOverlay; goals.HideOverlay = HideOverlay; break;
+            case AIPlannerViewModel planner: _ = planner.ReloadSnapshotAsync(); break;
         }
 
         foreach (var item in AllNavItems) item.IsActive = item.Route == route;
