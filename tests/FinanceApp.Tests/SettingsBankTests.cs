@@ -309,6 +309,7 @@ public sealed class SettingsBankTests : IDisposable
     [AvaloniaFact]
     public async Task Backups_AreMadeListedAndDeleted_AndARestoreOfAMissingFileFails()
     {
+        await AddAccountAsync("Backed up");                    // still in the write-ahead log
         var vm = SettingsVm();
         await vm.BackupDatabaseCommand.ExecuteAsync(null);
 
@@ -318,6 +319,13 @@ public sealed class SettingsBankTests : IDisposable
         Assert.True(File.Exists(entry.FullPath));
         Assert.False(entry.IsAutoBackup);
         Assert.Equal(Path.Combine(TestApp.VaultlyFolder, "Backups"), Path.GetDirectoryName(entry.FullPath));
+        using (var copy = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={entry.FullPath};Pooling=False"))
+        {
+            copy.Open();
+            using var count = copy.CreateCommand();
+            count.CommandText = "SELECT COUNT(*) FROM Accounts";
+            Assert.Equal(1L, count.ExecuteScalar());
+        }
 
         await vm.DeleteBackupCommand.ExecuteAsync(entry);
         Assert.Empty(vm.Backups);

@@ -432,8 +432,8 @@ namespace FinanceApp.UI.ViewModels
             {
                 var folder = ActiveBackupFolder;
                 Directory.CreateDirectory(folder);
-                // Timestamps have one-second resolution. Copying with overwrite false means a
-                // second backup within the same second throws into the catch and does not replace
+                // Timestamps have one-second resolution. VACUUM INTO refuses a file that exists, so
+                // a second backup within the same second throws into the catch and does not replace
                 // the first.
                 var timestamp = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
                 var dest      = Path.Combine(folder, "Vaultly_" + timestamp + ".db");
@@ -443,7 +443,16 @@ namespace FinanceApp.UI.ViewModels
                     BackupStatusColor = "#C0392B";
                     return;
                 }
-                await Task.Run(() => File.Copy(DbFilePath, dest, false));
+                // VACUUM INTO copies the database as the program reads it, write-ahead log included.
+                await Task.Run(() =>
+                {
+                    using var conn = new SqliteConnection($"Data Source={DbFilePath}");
+                    conn.Open();
+                    using var cmd = conn.CreateCommand();
+                    cmd.CommandText = "VACUUM INTO $dest";
+                    cmd.Parameters.AddWithValue("$dest", dest);
+                    cmd.ExecuteNonQuery();
+                });
                 // Integer division, so 1,500 bytes shows as 1 KB and anything under 1,024 bytes as
                 // 0 KB.
                 var sizeKb = new FileInfo(dest).Length / 1024;
