@@ -27,6 +27,9 @@ public class FolderWatcherService : BackgroundService
     /// </summary>
     public static string? OverrideWatchFolder { get; set; }
 
+    /// <summary>Whether an import is followed by auto-categorization (the user's setting).</summary>
+    public static bool CategorizeOnImport { get; set; } = true;
+
     private readonly IServiceProvider _services;
     private readonly ILogger<FolderWatcherService> _logger;
 
@@ -165,10 +168,10 @@ public class FolderWatcherService : BackgroundService
                     : await importSvc.ImportCSVAsync(accountId.Value, filePath);
 
                 // Auto-categorize after import
-                if (result.Imported > 0)
+                if (result.Imported > 0 && CategorizeOnImport)
                 {
-                    // Categorization runs only when new rows were added. A file made entirely of
-                    // duplicates triggers no work.
+                    // Categorization runs only when new rows were added and the setting is on. A
+                    // file made entirely of duplicates triggers no work.
                     await autoCat.CategorizeAllAsync();
                 }
 
@@ -270,6 +273,14 @@ public class FolderWatcherService : BackgroundService
             await Task.Run(() => File.Move(filePath, dest));
         }
         catch { /* non-fatal — file stays in watch folder */ }
+    }
+
+    /// <summary>Stops the loop, then the file watcher, so nothing is imported until a restart.</summary>
+    public override async Task StopAsync(CancellationToken cancellationToken)
+    {
+        await base.StopAsync(cancellationToken);
+        _watcher?.Dispose();
+        _watcher = null;
     }
 
     public override void Dispose()

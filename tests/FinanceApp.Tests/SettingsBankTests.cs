@@ -408,37 +408,45 @@ public sealed class SettingsBankTests : IDisposable
     }
 
     [Fact]
-    public async Task WatchFolder_IsSaved_AndTheWatcherImportsAStatementDroppedThere()
+    public async Task WatchFolder_IsSaved_TheToggleStartsAndStopsTheWatcher_WhichCategorizesOnlyWhenAsked()
     {
         var account = await AddAccountAsync("Only account");
         var folder = Directory.CreateDirectory(Path.Combine(_dir, "watched")).FullName;
         var vm = SettingsVm();
-        vm.AutoImportEnabled = true;
+        vm.AutoCategorizeOnImport = false;
         vm.WatchFolderPath = folder;
-
-        Assert.Equal(folder, Saved().WatchFolder);
-        Assert.Equal(folder, vm.ActiveWatchPath);
-
-        // The watcher the shell starts picks the file up, imports it into the one account and
-        // archives it.
-        var watcher = _app.Get<FolderWatcherService>();
         WatcherImportResult? done = null;
         void OnImported(WatcherImportResult r) => done = r;
         FolderWatcherService.ImportCompleted += OnImported;
         try
         {
-            await watcher.StartAsync(CancellationToken.None);
+            // Turning auto-import on starts the watcher on the folder: it imports the file into the
+            // one account and archives it. Turned off, it leaves the next file alone.
+            vm.AutoImportEnabled = true;
+            Assert.Equal(folder, Saved().WatchFolder);
+            Assert.Equal(folder, vm.ActiveWatchPath);
             await Task.Delay(3500);
-            await File.WriteAllTextAsync(Path.Combine(folder, "march.csv"), "Date,Description,Amount\n03/02/2026,BOOKS,-21.00\n");
+            await File.WriteAllTextAsync(Path.Combine(folder, "march.csv"), "Date,Description,Amount\n03/02/2026,KROGER #512,-21.00\n");
             await Until(() => done is not null);
-            await watcher.StopAsync(CancellationToken.None);
+            vm.AutoImportEnabled = false;
+            await Task.Delay(100);
+            await File.WriteAllTextAsync(Path.Combine(folder, "april.csv"), "Date,Description,Amount\n04/02/2026,BOOKS,-9.00\n");
+            await Task.Delay(2500);
         }
-        finally { FolderWatcherService.ImportCompleted -= OnImported; }
+        finally
+        {
+            FolderWatcherService.ImportCompleted -= OnImported;
+            vm.AutoCategorizeOnImport = true;
+        }
         Assert.True(done!.Success, done.Message);
         Assert.Equal(account.Id, done.AccountId);
         Assert.False(File.Exists(Path.Combine(folder, "march.csv")));
+        Assert.True(File.Exists(Path.Combine(folder, "april.csv")));
         using (var db = _app.NewDb())
-            Assert.Equal(-21m, (await db.Transactions.SingleAsync()).Amount);
+        {
+            var imported = await db.Transactions.SingleAsync();
+            Assert.Equal((-21m, null), (imported.Amount, imported.CategoryId));   // not categorized
+        }
 
         vm.ClearWatchFolderCommand.Execute(null);
         Assert.Equal("", Saved().WatchFolder);

@@ -1055,6 +1055,9 @@ namespace FinanceApp.UI.ViewModels
             // chosen. Otherwise it is null.
             FinanceApp.Services.FolderWatcherService.OverrideWatchFolder = value && !string.IsNullOrEmpty(WatchFolderPath)
                 ? WatchFolderPath : null;
+            // The watcher starts or stops with the toggle, not only with the next main window.
+            var watcher = _services.GetRequiredService<FinanceApp.Services.FolderWatcherService>();
+            _ = value ? watcher.StartAsync(CancellationToken.None) : watcher.StopAsync(CancellationToken.None);
             OnPropertyChanged(nameof(ActiveWatchPath));
         }
 
@@ -1071,7 +1074,11 @@ namespace FinanceApp.UI.ViewModels
         }
 
         partial void OnRememberWindowSizeChanged(bool value)     => SaveMiscSettings();
-        partial void OnAutoCategorizeOnImportChanged(bool value)  => SaveMiscSettings();
+        partial void OnAutoCategorizeOnImportChanged(bool value)
+        {
+            SaveMiscSettings();
+            FinanceApp.Services.FolderWatcherService.CategorizeOnImport = value;
+        }
         partial void OnShowImportedBadgeChanged(bool value)       => SaveMiscSettings();
 
         public string ActiveWatchPath

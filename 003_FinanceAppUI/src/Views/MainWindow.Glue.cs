@@ -43,6 +43,7 @@ public partial class MainWindow : Window
             var settings = UserSettingsService.Load();
             FolderWatcherService.OverrideWatchFolder =
                 settings.AutoImportEnabled && !string.IsNullOrEmpty(settings.WatchFolder) ? settings.WatchFolder : null;
+            FolderWatcherService.CategorizeOnImport = settings.AutoCategorizeOnImport;
             foreach (var service in Program.Services.GetServices<IHostedService>())
             {
                 if (service is FolderWatcherService && !settings.AutoImportEnabled) continue;
