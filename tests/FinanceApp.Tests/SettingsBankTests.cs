@@ -608,6 +608,27 @@ public sealed class SettingsBankTests : IDisposable
     // ── Views ────────────────────────────────────────────────────────────────
 
     [AvaloniaFact]
+    public async Task TransactionRows_ShowTheImportedBadge_OnlyWhileTheSettingIsOn()
+    {
+        var account = await AddAccountAsync("Checking");
+        using (var db = _app.NewDb())
+        {
+            db.Transactions.Add(new Transaction { AccountId = account.Id, Amount = -5, Description = "KROGER", TransactionDate = DateTime.Today, IsImported = true });
+            await db.SaveChangesAsync();
+        }
+        SettingsVm().ShowImportedBadge = false;
+        var transactions = _app.Get<TransactionsViewModel>();
+        await transactions.LoadAsync();
+        var window = new Window { Width = 1400, Height = 900, Content = new TransactionsView { DataContext = transactions } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var shown = window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        window.Close();
+        Assert.Contains("KROGER", shown);
+        Assert.DoesNotContain("Imported", shown);
+    }
+
+    [AvaloniaFact]
     public async Task Views_OpenWithTheirViewModels_AndShowRows()
     {
         using (var db = _app.NewDb())

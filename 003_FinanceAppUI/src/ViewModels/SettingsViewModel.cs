@@ -1200,6 +1200,8 @@ namespace FinanceApp.UI.ViewModels
             s.AutoCategorizeOnImport  = AutoCategorizeOnImport;
             s.ShowImportedBadge       = ShowImportedBadge;
             Services.UserSettingsService.Save(s);
+            // Mirrored into Program.UserSettings so the transaction rows follow it without a restart.
+            Program.UserSettings.ShowImportedBadge = ShowImportedBadge;
         }
 
         // ── API keys ─────────────────────────────────────────────────────────

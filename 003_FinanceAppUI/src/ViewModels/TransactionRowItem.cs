@@ -72,6 +72,7 @@ public class TransactionRowItem : INotifyPropertyChanged
     public string SourceBadge    => IsImported ? "Imported" : "Manual";
     public string SourceBadgeBg  => IsImported ? "#EFF6FF" : "#F5F3FF";
     public string SourceBadgeFg  => IsImported ? "#1D4ED8" : "#6D28D9";
+    public bool   ShowSourceBadge => Program.UserSettings.ShowImportedBadge;
 
     // Notes
     public string Notes    => Transaction.Notes ?? string.Empty;
