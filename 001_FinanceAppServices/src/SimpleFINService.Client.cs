@@ -93,6 +93,7 @@ public class SimpleFINService
         await using (var db = await _dbFactory.CreateDbContextAsync(ct))
             connection = await db.BankConnections.FindAsync([connection.Id], ct) ?? connection;
         var result = SimpleFINClaimResult.Ok(connection);
+        result.Sync = sync;
         if (!sync.IsSuccess) result.Error = sync.Error;
         return result;
     }

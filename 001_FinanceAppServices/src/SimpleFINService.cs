@@ -16,6 +16,8 @@ public class SimpleFINClaimResult
     /// </summary>
     public bool IsSuccess => Connection is not null;
     public string? Error { get; set; }
+    /// <summary>The first sync of the claimed connection, which brings in its transactions.</summary>
+    public SimpleFINSyncResult? Sync { get; set; }
     public static SimpleFINClaimResult Ok(BankConnection c) => new() { Connection = c };
     public static SimpleFINClaimResult Fail(string msg) => new() { Error = msg };
 }

@@ -69,6 +69,7 @@ public sealed class SettingsBankTests : IDisposable
         await vm.ConnectSimpleFinCommand.ExecuteAsync(null);
 
         Assert.True(vm.StatusShowSuccess, vm.StatusMessage);
+        Assert.Contains("Synced — 5 new transaction(s)", vm.StatusMessage);   // what the connect brought in
         var conn = Assert.Single(vm.Connections);
         Assert.Equal("SimpleFIN", conn.ProviderName);
         Assert.Equal("Riverside Credit Union", conn.InstitutionName);

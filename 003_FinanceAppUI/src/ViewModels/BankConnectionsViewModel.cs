@@ -144,7 +144,7 @@ public partial class BankConnectionsViewModel : ObservableObject, IDisposable
 
     // ── SimpleFIN ─────────────────────────────────────────────
 
-    /// <summary>Claims the setup token, then syncs the new connection so its transactions come in at once.</summary>
+    /// <summary>Claims the setup token; the claim's first sync brings the transactions in at once.</summary>
     [RelayCommand]
     private async Task ConnectSimpleFinAsync()
     {
@@ -164,7 +164,7 @@ public partial class BankConnectionsViewModel : ObservableObject, IDisposable
                 return;
             }
             SimpleFinSetupToken = string.Empty;
-            var sync = await _simpleFin.SyncConnectionAsync(claim.Connection.Id);
+            var sync = claim.Sync!;
             SetStatus($"Connected {claim.Connection.InstitutionName}. {sync.Summary}", !sync.IsSuccess);
         }
         finally { IsClaimingSimpleFin = false; }
