@@ -203,6 +203,10 @@ public sealed class SettingsBankTests : IDisposable
         Assert.Contains("already exist", vm.StatusMessage);
         vm.PickFileAsync = _ => Task.FromResult<string?>(null);   // picker cancelled
         await vm.ImportOFXCommand.ExecuteAsync(null);
+        vm.PickFileAsync = _ => Task.FromResult<string?>(file);   // no account shown in the box
+        vm.SelectedAccountIndex = -1;
+        await vm.ImportOFXCommand.ExecuteAsync(null);
+        Assert.Equal("Choose the account to import into first.", vm.StatusMessage);
         using var check = _app.NewDb();
         Assert.Equal(2, await check.Transactions.CountAsync());
     }

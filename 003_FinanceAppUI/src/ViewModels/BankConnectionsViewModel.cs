@@ -86,10 +86,13 @@ public partial class BankConnectionsViewModel : ObservableObject, IDisposable
         Connections.Clear();
         foreach (var c in connections) Connections.Add(c);
 
+        // Clearing the list drops the box's selection to -1; the account shown before is shown
+        // again after the refill (the first one when it is gone).
+        var shownId = ImportAccounts.ElementAtOrDefault(SelectedAccountIndex)?.Id;
         ImportAccounts.Clear();
         foreach (var a in accounts) ImportAccounts.Add(new ImportAccountItem(a.Id, a.Name, a.InstitutionName));
         OnPropertyChanged(nameof(HasImportAccounts));
-        if (SelectedAccountIndex >= ImportAccounts.Count) SelectedAccountIndex = 0;
+        SelectedAccountIndex = Math.Max(0, accounts.FindIndex(a => a.Id == shownId));
     }
 
     // ── Sync ──────────────────────────────────────────────────
@@ -189,10 +192,16 @@ public partial class BankConnectionsViewModel : ObservableObject, IDisposable
     private async Task ImportOFXAsync()
     {
         if (PickFileAsync is null || !HasImportAccounts) return;
+        // The file goes only into the account the box shows; with none shown, nothing is imported.
+        if (SelectedAccountIndex < 0 || SelectedAccountIndex >= ImportAccounts.Count)
+        {
+            SetStatus("Choose the account to import into first.", true);
+            return;
+        }
         var path = await PickFileAsync(new[] { "*.ofx", "*.qfx", "*.csv" });
         if (path is null) return;
 
-        var account = ImportAccounts[Math.Clamp(SelectedAccountIndex, 0, ImportAccounts.Count - 1)];
+        var account = ImportAccounts[SelectedAccountIndex];
         var result = Path.GetExtension(path).Equals(".csv", StringComparison.OrdinalIgnoreCase)
             ? await _importer.ImportCSVAsync(account.Id, path)
             : await _importer.ImportOFXAsync(account.Id, path);
