@@ -113,8 +113,9 @@ public class PlaidService
             .Where(c => c.IsActive && c.Provider == "plaid")
             .ToListAsync(ct);
 
+        // No Plaid connection means nothing to sync, not a failed sync.
         if (!connections.Any())
-            return new SyncResult { Error = "No bank connections found. Connect a bank first." };
+            return new SyncResult();
 
         var result = new SyncResult();
 

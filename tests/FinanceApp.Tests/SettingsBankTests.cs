@@ -115,6 +115,7 @@ public sealed class SettingsBankTests : IDisposable
     {
         var (host, url) = await TestApp.StartStubsAsync();
         await using var _ = host;
+        Assert.True((await Plaid(url).SyncAllAsync()).IsSuccess);   // no Plaid connection: nothing to sync, no failure
         // A connection made by Plaid Link's token exchange (its accounts come from the stand-in).
         await Plaid(url).ExchangePublicTokenAsync("public-1", "ins_1", "Plaid Bank");
 
