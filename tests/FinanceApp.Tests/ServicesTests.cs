@@ -425,6 +425,19 @@ public sealed class ServicesTests : IDisposable
         Assert.Equal("Corner Café", cleaner.Clean("DEBIT CARD PURCHASE CORNER CAFE OF TOWN"));
     }
 
+    // ── Undo ──────────────────────────────────────────────────────────────────
+
+    [Fact]
+    public async Task Undo_ReversesTheLastActionOnce_AndANewRegistrationExpiresTheOld()
+    {
+        var undone = new List<string>();
+        UndoService.Register("first", () => { undone.Add("first"); return Task.CompletedTask; });
+        UndoService.Register("second", () => { undone.Add("second"); return Task.CompletedTask; });
+        Assert.True(await UndoService.UndoLastAsync());
+        Assert.False(await UndoService.UndoLastAsync());
+        Assert.Equal(new[] { "second" }, undone);
+    }
+
     // ── Backup, encryption, integrity ─────────────────────────────────────────
 
     [Fact]
