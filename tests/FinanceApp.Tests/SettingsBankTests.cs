@@ -69,6 +69,7 @@ public sealed class SettingsBankTests : IDisposable
         await vm.ConnectSimpleFinCommand.ExecuteAsync(null);
 
         Assert.True(vm.StatusShowSuccess, vm.StatusMessage);
+        Assert.Contains("Synced — 5 new transaction(s)", vm.StatusMessage);   // what the connect brought in
         var conn = Assert.Single(vm.Connections);
         Assert.Equal("SimpleFIN", conn.ProviderName);
         Assert.Equal("Riverside Credit Union", conn.InstitutionName);
@@ -114,6 +115,7 @@ public sealed class SettingsBankTests : IDisposable
     {
         var (host, url) = await TestApp.StartStubsAsync();
         await using var _ = host;
+        Assert.True((await Plaid(url).SyncAllAsync()).IsSuccess);   // no Plaid connection: nothing to sync, no failure
         // A connection made by Plaid Link's token exchange (its accounts come from the stand-in).
         await Plaid(url).ExchangePublicTokenAsync("public-1", "ins_1", "Plaid Bank");
 
@@ -202,6 +204,10 @@ public sealed class SettingsBankTests : IDisposable
         Assert.Contains("already exist", vm.StatusMessage);
         vm.PickFileAsync = _ => Task.FromResult<string?>(null);   // picker cancelled
         await vm.ImportOFXCommand.ExecuteAsync(null);
+        vm.PickFileAsync = _ => Task.FromResult<string?>(file);   // no account shown in the box
+        vm.SelectedAccountIndex = -1;
+        await vm.ImportOFXCommand.ExecuteAsync(null);
+        Assert.Equal("Choose the account to import into first.", vm.StatusMessage);
         using var check = _app.NewDb();
         Assert.Equal(2, await check.Transactions.CountAsync());
     }
@@ -309,6 +315,7 @@ public sealed class SettingsBankTests : IDisposable
     [AvaloniaFact]
     public async Task Backups_AreMadeListedAndDeleted_AndARestoreOfAMissingFileFails()
     {
+        await AddAccountAsync("Backed up");                    // still in the write-ahead log
         var vm = SettingsVm();
         await vm.BackupDatabaseCommand.ExecuteAsync(null);
 
@@ -318,6 +325,13 @@ public sealed class SettingsBankTests : IDisposable
         Assert.True(File.Exists(entry.FullPath));
         Assert.False(entry.IsAutoBackup);
         Assert.Equal(Path.Combine(TestApp.VaultlyFolder, "Backups"), Path.GetDirectoryName(entry.FullPath));
+        using (var copy = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={entry.FullPath};Pooling=False"))
+        {
+            copy.Open();
+            using var count = copy.CreateCommand();
+            count.CommandText = "SELECT COUNT(*) FROM Accounts";
+            Assert.Equal(1L, count.ExecuteScalar());
+        }
 
         await vm.DeleteBackupCommand.ExecuteAsync(entry);
         Assert.Empty(vm.Backups);
@@ -400,37 +414,45 @@ public sealed class SettingsBankTests : IDisposable
     }
 
     [Fact]
-    public async Task WatchFolder_IsSaved_AndTheWatcherImportsAStatementDroppedThere()
+    public async Task WatchFolder_IsSaved_TheToggleStartsAndStopsTheWatcher_WhichCategorizesOnlyWhenAsked()
     {
         var account = await AddAccountAsync("Only account");
         var folder = Directory.CreateDirectory(Path.Combine(_dir, "watched")).FullName;
         var vm = SettingsVm();
-        vm.AutoImportEnabled = true;
+        vm.AutoCategorizeOnImport = false;
         vm.WatchFolderPath = folder;
-
-        Assert.Equal(folder, Saved().WatchFolder);
-        Assert.Equal(folder, vm.ActiveWatchPath);
-
-        // The watcher the shell starts picks the file up, imports it into the one account and
-        // archives it.
-        var watcher = _app.Get<FolderWatcherService>();
         WatcherImportResult? done = null;
         void OnImported(WatcherImportResult r) => done = r;
         FolderWatcherService.ImportCompleted += OnImported;
         try
         {
-            await watcher.StartAsync(CancellationToken.None);
+            // Turning auto-import on starts the watcher on the folder: it imports the file into the
+            // one account and archives it. Turned off, it leaves the next file alone.
+            vm.AutoImportEnabled = true;
+            Assert.Equal(folder, Saved().WatchFolder);
+            Assert.Equal(folder, vm.ActiveWatchPath);
             await Task.Delay(3500);
-            await File.WriteAllTextAsync(Path.Combine(folder, "march.csv"), "Date,Description,Amount\n03/02/2026,BOOKS,-21.00\n");
+            await File.WriteAllTextAsync(Path.Combine(folder, "march.csv"), "Date,Description,Amount\n03/02/2026,KROGER #512,-21.00\n");
             await Until(() => done is not null);
-            await watcher.StopAsync(CancellationToken.None);
+            vm.AutoImportEnabled = false;
+            await Task.Delay(100);
+            await File.WriteAllTextAsync(Path.Combine(folder, "april.csv"), "Date,Description,Amount\n04/02/2026,BOOKS,-9.00\n");
+            await Task.Delay(2500);
         }
-        finally { FolderWatcherService.ImportCompleted -= OnImported; }
+        finally
+        {
+            FolderWatcherService.ImportCompleted -= OnImported;
+            vm.AutoCategorizeOnImport = true;
+        }
         Assert.True(done!.Success, done.Message);
         Assert.Equal(account.Id, done.AccountId);
         Assert.False(File.Exists(Path.Combine(folder, "march.csv")));
+        Assert.True(File.Exists(Path.Combine(folder, "april.csv")));
         using (var db = _app.NewDb())
-            Assert.Equal(-21m, (await db.Transactions.SingleAsync()).Amount);
+        {
+            var imported = await db.Transactions.SingleAsync();
+            Assert.Equal((-21m, null), (imported.Amount, imported.CategoryId));   // not categorized
+        }
 
         vm.ClearWatchFolderCommand.Execute(null);
         Assert.Equal("", Saved().WatchFolder);
@@ -590,6 +612,27 @@ public sealed class SettingsBankTests : IDisposable
     }
 
     // ── Views ────────────────────────────────────────────────────────────────
+
+    [AvaloniaFact]
+    public async Task TransactionRows_ShowTheImportedBadge_OnlyWhileTheSettingIsOn()
+    {
+        var account = await AddAccountAsync("Checking");
+        using (var db = _app.NewDb())
+        {
+            db.Transactions.Add(new Transaction { AccountId = account.Id, Amount = -5, Description = "KROGER", TransactionDate = DateTime.Today, IsImported = true });
+            await db.SaveChangesAsync();
+        }
+        SettingsVm().ShowImportedBadge = false;
+        var transactions = _app.Get<TransactionsViewModel>();
+        await transactions.LoadAsync();
+        var window = new Window { Width = 1400, Height = 900, Content = new TransactionsView { DataContext = transactions } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var shown = window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        window.Close();
+        Assert.Contains("KROGER", shown);
+        Assert.DoesNotContain("Imported", shown);
+    }
 
     [AvaloniaFact]
     public async Task Views_OpenWithTheirViewModels_AndShowRows()
