@@ -193,7 +193,8 @@ public class MerchantCleaningService
     public bool MatchesRule(string? raw)
     {
         EnsureRulesLoaded();
-        return raw != null && _userRules.Any(r => raw.ToUpperInvariant().Contains(r.Pattern));
+        var upper = raw?.ToUpperInvariant();
+        return upper != null && _userRules.Any(r => upper.Contains(r.Pattern));
     }
 
     /// <summary>Clean a raw merchant name.</summary>
