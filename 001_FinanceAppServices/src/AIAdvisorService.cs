@@ -131,6 +131,7 @@ public class AIAdvisorService
 
         // Active accounts
         var accounts = await _db.Accounts
+            .AsNoTracking()
             .Where(a => a.IsActive)
             .ToListAsync();
 

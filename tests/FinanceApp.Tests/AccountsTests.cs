@@ -339,6 +339,8 @@ public sealed class AccountsTests : IDisposable
         Assert.Equal(home, fresh.Splits[0].SelectedCategoryId);
         fresh.Splits[1].SelectedCategoryIndex = fresh.Categories.IndexOf(fresh.Categories.Single(c => c.Id == food));
         fresh.Splits[0].Amount = -70m;
+        fresh.Splits[1].Amount = -20m;
+        Assert.Equal("+$10.00", fresh.RemainingDisplay);
         fresh.Splits[1].Amount = -30m;
         await fresh.SaveCommand.ExecuteAsync(null);
         await Until(() => Row(vm, "COSTCO").CategoryName == "Split (2)");

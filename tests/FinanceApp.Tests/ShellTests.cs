@@ -159,6 +159,7 @@ public sealed class ShellTests
         ((AccountsViewModel)main.CurrentView!).AddAccountCommand.Execute(null);
         Assert.IsType<AccountDialogViewModel>(main.OverlayContent);
         main.NavNetWorthCommand.Execute(null);
+        Assert.False(main.IsOverlayVisible); // the page's dialog closes with its page
         ((NetWorthViewModel)main.CurrentView!).AddAssetCommand.Execute(null);
         Assert.IsType<NetWorthViewModel>(main.OverlayContent);
         ((NetWorthViewModel)main.CurrentView!).CancelDialogCommand.Execute(null);
@@ -219,8 +220,17 @@ public sealed class ShellTests
             db.SaveChanges();
         }
         main.NavAccountsCommand.Execute(null);
-        await ((AccountsViewModel)main.CurrentView!).LoadAsync();
-        Assert.Equal("$1,300.00", ((AccountsViewModel)main.CurrentView!).NetWorthDisplay);
+        var accounts = (AccountsViewModel)main.CurrentView!;
+        await accounts.LoadAsync();
+        Assert.Equal("$1,300.00", accounts.NetWorthDisplay);
+        // The page still open reads again after a change saved elsewhere.
+        using (var db = app.NewDb())
+        {
+            db.Accounts.Single(a => a.Name == "Everyday Checking").Balance = 1000;
+            db.SaveChanges();
+        }
+        await accounts.LoadAsync();
+        Assert.Equal("$800.00", accounts.NetWorthDisplay);
         // The planner, one for the whole run, reads the month again when opened.
         main.NavAiPlannerCommand.Execute(null);
         Assert.Equal("$200", ((AIPlannerViewModel)main.CurrentView!).SpentDisplay);

@@ -83,6 +83,9 @@ public partial class AccountsViewModel : ObservableObject
     public async Task LoadAsync()
     {
         IsLoading = true;
+        // A sync or an import saves through a context of its own, so the rows tracked from the
+        // last load are dropped; a query would hand them back unchanged.
+        _db.ChangeTracker.Clear();
         var accounts = await _db.Accounts
             .Where(a => a.IsActive)
             .OrderBy(a => a.AccountType)
@@ -116,6 +119,7 @@ public partial class AccountsViewModel : ObservableObject
         // The sign goes before the dollar symbol, so a net worth of -250 shows as "-$250.00" and
         // not "$-250.00".
         NetWorthDisplay = $"{(netWorth < 0 ? "-" : "")}${Math.Abs(netWorth):N2}";
+        NetWorthViewModel.NotifyAssetsChanged();
 
         IsLoading = false;
     }

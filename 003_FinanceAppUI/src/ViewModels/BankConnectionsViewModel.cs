@@ -93,6 +93,7 @@ public partial class BankConnectionsViewModel : ObservableObject, IDisposable
         foreach (var a in accounts) ImportAccounts.Add(new ImportAccountItem(a.Id, a.Name, a.InstitutionName));
         OnPropertyChanged(nameof(HasImportAccounts));
         SelectedAccountIndex = Math.Max(0, accounts.FindIndex(a => a.Id == shownId));
+        NetWorthViewModel.NotifyAssetsChanged();
     }
 
     // ── Sync ──────────────────────────────────────────────────

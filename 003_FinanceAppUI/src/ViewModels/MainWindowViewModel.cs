@@ -154,6 +154,8 @@ public partial class MainWindowViewModel : ObservableObject
     private void NavigateTo(string? route)
     {
         if (route is null || !Pages.TryGetValue(route, out var create)) return;
+        // A dialog left open belongs to the page left, and closes with it.
+        if (IsOverlayVisible) HideOverlay();
         // A scope per page, so its AppDbContext reads the database as it is now. The page left
         // keeps its scope until its loads are over (the longest waits on a request, at most 100 s).
         var left = _pageScope;

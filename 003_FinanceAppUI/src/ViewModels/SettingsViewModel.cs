@@ -1231,6 +1231,7 @@ namespace FinanceApp.UI.ViewModels
             Services.UserSettingsService.Save(s);
             // Mirrored into Program.UserSettings so AI features use the new key without a restart.
             Program.UserSettings.AIApiKey = s.AIApiKey;
+            OnPropertyChanged(nameof(ApiKeyMasked));
             ApiKeyStatus      = "Saved ✓";
             ApiKeyStatusColor = "#1A7A3C";
         }

@@ -240,7 +240,7 @@ public partial class TransactionDialogViewModel : ObservableObject
         var diff = target - sum;
         // Sums within half a cent count as balanced.
         var isValid = Math.Abs(diff) < 0.005m;
-        RemainingDisplay = isValid ? "$0.00 ✓" : $"{(diff < 0 ? "+" : "")}${diff:N2}";
+        RemainingDisplay = isValid ? "$0.00 ✓" : $"{(diff < 0 ? "+" : "")}${Math.Abs(diff):N2}";
         RemainingValid = isValid;
         RemainingColor = isValid ? "#1A7A3C" : "#B45309";
     }

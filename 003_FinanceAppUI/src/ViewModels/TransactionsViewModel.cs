@@ -635,6 +635,7 @@ public partial class TransactionsViewModel : ObservableObject
 
         db.Transactions.Remove(tracked);
         await db.SaveChangesAsync();
+        NetWorthViewModel.NotifyAssetsChanged();
         await LoadAsync();
     }
 

@@ -594,7 +594,7 @@ public partial class MainWindow : Window
         BindPath(toast, Visual.IsVisibleProperty, "IsToastVisible");
         BindPath(toast, Border.BackgroundProperty, "ToastBackground");
 
-        var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
+        var content = new StackPanel { Orientation = Orientation.Vertical, Spacing = 10 };
         var message = new TextBlock
         {
             FontSize = 13,
