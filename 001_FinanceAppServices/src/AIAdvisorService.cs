@@ -152,7 +152,7 @@ public class AIAdvisorService
         // The window runs from midnight on the first of the local month up to, but not including,
         // the first of the next month.
         var first = new DateTime(now.Year, now.Month, 1);
-        var txns  = await _db.Transactions
+        var txns  = await _db.Transactions.AsNoTracking()
             .Include(t => t.Category)
             .Where(t => t.TransactionDate >= first && t.TransactionDate < first.AddMonths(1))
             .ToListAsync();

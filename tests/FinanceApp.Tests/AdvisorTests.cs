@@ -124,6 +124,16 @@ public class AdvisorTests
         var answer = vm.Messages[1];
         Assert.False(answer.IsUser || answer.IsError);
         Assert.Contains("Visa: $3,000 at 22.0% APR", answer.Text);
+
+        // A category changed elsewhere after the page loaded is what the next answer counts.
+        using (var db = app.NewDb())
+        {
+            db.Transactions.Single(t => t.Description == "Market").CategoryId = null;
+            db.SaveChanges();
+        }
+        vm.UseSuggestionCommand.Execute("Where do I spend the most?");
+        await vm.AskCommand.ExecuteAsync(null);
+        Assert.Contains("Uncategorized is your largest spending category at $1,200", vm.Messages[3].Text);
     }
 
     [Fact]

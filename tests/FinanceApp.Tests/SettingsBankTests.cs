@@ -172,7 +172,7 @@ public sealed class SettingsBankTests : IDisposable
         Assert.Equal(1, await check.Transactions.CountAsync());
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ManualImport_PutsTheFileIntoTheChosenAccount_AndSkipsDuplicates()
     {
         // With no account yet, "Go to Accounts" switches the main window to the Accounts page.
@@ -197,6 +197,8 @@ public sealed class SettingsBankTests : IDisposable
 
         Assert.Contains("*.qfx", asked!);
         Assert.True(vm.StatusShowSuccess, vm.StatusMessage);
+        for (int i = 0; i < 100 && main.LastImportDisplay != "Last import Jan 6, 2026"; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        Assert.Equal("Last import Jan 6, 2026", main.LastImportDisplay);
         using (var db = _app.NewDb())
             Assert.Equal(new[] { -4.50m, 12m }, await db.Transactions.Where(t => t.AccountId == target.Id).OrderBy(t => t.Amount).Select(t => t.Amount).ToListAsync());
 

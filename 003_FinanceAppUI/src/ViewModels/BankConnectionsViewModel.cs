@@ -207,6 +207,7 @@ public partial class BankConnectionsViewModel : ObservableObject, IDisposable
             ? await _importer.ImportCSVAsync(account.Id, path)
             : await _importer.ImportOFXAsync(account.Id, path);
         SetStatus(result.IsSuccess ? $"{account.Name}: {result.Summary}" : result.Summary, !result.IsSuccess);
+        NetWorthViewModel.NotifyAssetsChanged();
     }
 
     // ── Links ─────────────────────────────────────────────────

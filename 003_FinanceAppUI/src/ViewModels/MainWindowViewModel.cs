@@ -142,7 +142,7 @@ public partial class MainWindowViewModel : ObservableObject
 
     static MainWindowViewModel()
     {
-        NetWorthViewModel.AssetsChanged += () => Dispatcher.UIThread.Post(() => _ = _current?.RefreshNetWorthAsync());
+        NetWorthViewModel.AssetsChanged += () => Dispatcher.UIThread.Post(() => { _ = _current?.RefreshNetWorthAsync(); _ = _current?.RefreshLastImportAsync(); });
         BackgroundSyncService.SyncCompleted += r => Dispatcher.UIThread.Post(() => _current?.OnSyncCompleted(r));
         FolderWatcherService.ImportCompleted += r => Dispatcher.UIThread.Post(() => _current?.OnImportCompleted(r));
         SpendingAlertService.AlertFired += a => Dispatcher.UIThread.Post(() => _current?.ShowToast(a.Message, a.Type == AlertType.OverBudget));
@@ -355,12 +355,13 @@ public partial class MainWindowViewModel : ObservableObject
         OverlayContent   = content;
     }
 
-    /// <summary>A dialog closes after its save, so the net worth tile follows it.</summary>
+    /// <summary>A dialog closes after its save (or import), so the net worth tile and the last import line follow it.</summary>
     public void HideOverlay()
     {
         IsOverlayVisible = false;
         OverlayContent   = null;
         _ = RefreshNetWorthAsync();
+        _ = RefreshLastImportAsync();
     }
 
     // ── Quick actions ────────────────────────────────────────────────────────
