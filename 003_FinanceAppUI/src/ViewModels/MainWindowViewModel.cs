@@ -142,7 +142,7 @@ public partial class MainWindowViewModel : ObservableObject
 
     static MainWindowViewModel()
     {
-        NetWorthViewModel.AssetsChanged += () => Dispatcher.UIThread.Post(() => { _ = _current?.RefreshNetWorthAsync(); _ = _current?.RefreshLastImportAsync(); });
+        NetWorthViewModel.AssetsChanged += () => Dispatcher.UIThread.Post(() => _current?.RefreshTiles());
         BackgroundSyncService.SyncCompleted += r => Dispatcher.UIThread.Post(() => _current?.OnSyncCompleted(r));
         FolderWatcherService.ImportCompleted += r => Dispatcher.UIThread.Post(() => _current?.OnImportCompleted(r));
         SpendingAlertService.AlertFired += a => Dispatcher.UIThread.Post(() => _current?.ShowToast(a.Message, a.Type == AlertType.OverBudget));
@@ -182,8 +182,7 @@ public partial class MainWindowViewModel : ObservableObject
         RefreshUser();
         IsDatabaseCorrupted     = DatabaseHealthService.IsCorrupted;
         DatabaseRecoveryMessage = DatabaseHealthService.RecoveryMessage;
-        _ = RefreshNetWorthAsync();
-        _ = RefreshLastImportAsync();
+        RefreshTiles();
     }
 
     [RelayCommand] private void NavDashboard()    => NavigateTo("dashboard");
@@ -238,6 +237,13 @@ public partial class MainWindowViewModel : ObservableObject
             IsDatabaseCorrupted     = true;
             DatabaseRecoveryMessage = DatabaseHealthService.RecoveryMessage;
         }
+    }
+
+    /// <summary>The net worth tile and the last import line, read again from the database.</summary>
+    private void RefreshTiles()
+    {
+        _ = RefreshNetWorthAsync();
+        _ = RefreshLastImportAsync();
     }
 
     /// <summary>The date of the newest imported transaction.</summary>
@@ -336,15 +342,13 @@ public partial class MainWindowViewModel : ObservableObject
             ShowToast($"Bank sync finished: {result.TotalAdded} new transaction{(result.TotalAdded == 1 ? "" : "s")}.");
         else
             ShowToast($"Bank sync failed: {result.Error ?? result.Errors.FirstOrDefault()}", isError: true);
-        _ = RefreshNetWorthAsync();
-        _ = RefreshLastImportAsync();
+        RefreshTiles();
     }
 
     private void OnImportCompleted(WatcherImportResult result)
     {
         ShowToast($"{result.FileName}: {result.Message}", isError: !result.Success);
-        _ = RefreshNetWorthAsync();
-        _ = RefreshLastImportAsync();
+        RefreshTiles();
     }
 
     // ── Overlay ──────────────────────────────────────────────────────────────
@@ -360,8 +364,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         IsOverlayVisible = false;
         OverlayContent   = null;
-        _ = RefreshNetWorthAsync();
-        _ = RefreshLastImportAsync();
+        RefreshTiles();
     }
 
     // ── Quick actions ────────────────────────────────────────────────────────
