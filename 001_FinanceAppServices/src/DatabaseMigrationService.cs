@@ -228,6 +228,8 @@ public static class DatabaseMigrationService
                     // of going through Convert.ChangeType.
                     if (targetType == typeof(DateTime) && value is string s && DateTime.TryParse(s, out var parsed))
                         value = parsed;
+                    else if (targetType.IsEnum)
+                        value = Enum.ToObject(targetType, value);
                     else if (targetType != value.GetType())
                         value = Convert.ChangeType(value, targetType);
                     // A failed conversion or set skips just this property; the row is still added
