@@ -193,8 +193,8 @@ public class MerchantCleaningService
     public bool MatchesRule(string? raw)
     {
         EnsureRulesLoaded();
-        var upper = raw?.ToUpperInvariant();
-        return upper != null && _userRules.Any(r => upper.Contains(r.Pattern));
+        var upper = raw?.ToUpperInvariant() + " ";
+        return raw != null && _userRules.Any(r => upper.Contains(r.Pattern));
     }
 
     /// <summary>Clean a raw merchant name.</summary>
@@ -213,8 +213,9 @@ public class MerchantCleaningService
         {
             // User rules match against the raw input before any prefix, store-number or state
             // stripping. A pattern can therefore key on text such as "POS DEBIT" that the hygiene
-            // steps below would remove.
-            var upper = raw.ToUpperInvariant();
+            // steps below would remove. A trailing space lets patterns ending in a space match at
+            // the end.
+            var upper = raw.ToUpperInvariant() + " ";
             foreach (var (pattern, replacement) in rules)
             {
                 // The match is an ordinal substring test, so a short pattern matches inside longer
@@ -244,7 +245,8 @@ public class MerchantCleaningService
         // "POS PURCHASE X" would become "PURCHASE X".
         foreach (var prefix in Prefixes)
         {
-            if (s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            if (s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
+                && (s.Length == prefix.Length || !char.IsLetter(s[prefix.Length])))
             {
                 // Separators left after the prefix are trimmed too. For example, "POS PURCHASE: -
                 // *TARGET" becomes "TARGET".
@@ -264,6 +266,7 @@ public class MerchantCleaningService
         s = StoreId.Replace(s, "");
         // This match is case-sensitive and takes any two trailing uppercase letters after a space.
         // For example, "KFC US" becomes "KFC", while "Cafe az" is left unchanged.
+        var withState = s.Trim();
         s = TrailingCity.Replace(s, "");
         s = s.Trim();
 
@@ -279,13 +282,16 @@ public class MerchantCleaningService
         if (_dbFactory is null)
         {
             // BrandMap is matched against the cleaned string, not the raw one, so keys never need
-            // to include bank prefixes, store numbers or state codes.
-            var upper = s.ToUpperInvariant();
+            // to include bank prefixes, store numbers or state codes. It is also tried on the
+            // string as it was before state stripping, and a trailing space is appended so keys
+            // ending in a space can match at the end.
+            var upper = s.ToUpperInvariant() + " ";
+            var upperWithState = withState.ToUpperInvariant() + " ";
             foreach (var (pattern, replacement) in BrandMap)
             {
                 // BrandMap keys are already uppercase, so the ordinal Contains here compares like
                 // with like. The array order decides which key wins.
-                if (upper.Contains(pattern))
+                if (upper.Contains(pattern) || upperWithState.Contains(pattern))
                 {
                     return replacement;
                 }

@@ -415,6 +415,8 @@ public sealed class ServicesTests : IDisposable
         Assert.Equal("Blue Bottle", cleaner.Clean("SQ *BLUE BOTTLE #1234 AZ"));
         Assert.Equal("Corner Cafe of Town", cleaner.Clean("DEBIT CARD PURCHASE CORNER CAFE OF TOWN (800) 742-3456"));
         Assert.Null(cleaner.Clean("   "));
+        Assert.Equal("Posh Nails", cleaner.Clean("POSH NAILS"));            // not the "POS" prefix
+        Assert.Equal("KFC", cleaner.Clean("POS KFC"));                      // "KFC " at the end
 
         using (var db = NewDb())
         {
