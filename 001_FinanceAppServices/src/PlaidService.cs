@@ -143,7 +143,7 @@ public class PlaidService
 
         // One save covers every connection, including the LastSyncError values set in the catch
         // block.
-        await db.SaveChangesAsync(ct);
+        await db.SaveChangesAsync(CancellationToken.None);
         return result;
     }
 
