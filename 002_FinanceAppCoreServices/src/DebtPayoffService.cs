@@ -26,28 +26,32 @@ public class DebtPayoffService
             : debts.OrderBy(a => Math.Abs(a.Balance)).ToList();
 
         var results = new List<DebtPayoffResult>();
-        // Each later debt is simulated with the original extra plus the minimums of all debts
-        // ordered before it. For example, an extra of 100 with minimums of 50 and 75 gives 100,
-        // 150 and then 225.
+        // Each later debt pays only its minimum until the debts ordered before it are paid off,
+        // then adds the original extra plus their minimums. For example, an extra of 100 with
+        // minimums of 50 and 75 gives 100, 150 and then 225.
         decimal extra = extraMonthlyPayment;
+        int startMonth = 0;
 
         foreach (var debt in ordered)
         {
-            var result = SimulatePayoff(debt, extra);
+            var result = SimulatePayoff(debt, extra, startMonth);
             results.Add(result);
             // Once paid off, roll minimum payment into extra payment for next debt (snowball/avalanche)
             extra += debt.MinimumPayment!.Value;
+            startMonth = Math.Max(startMonth, result.MonthsToPayoff);
         }
 
         return results;
     }
 
-    private static DebtPayoffResult SimulatePayoff(FinanceApp.Data.Models.Account account, decimal extraPayment)
+    // Pays only the minimum before startMonth, then the minimum plus the rolled-over extra.
+    private static DebtPayoffResult SimulatePayoff(FinanceApp.Data.Models.Account account, decimal extraPayment, int startMonth)
     {
         decimal balance = Math.Abs(account.Balance);
         // InterestRate is treated as an annual fraction, so 0.18 gives 0.015 per month.
         decimal monthlyRate = account.InterestRate!.Value / 12;
-        decimal payment = account.MinimumPayment!.Value + extraPayment;
+        decimal minimum = account.MinimumPayment!.Value;
+        decimal payment = minimum + extraPayment;
 
         // Guard against a payment that is zero or negative
         if (payment <= 0)
@@ -63,7 +67,7 @@ public class DebtPayoffService
         {
             decimal interestCharge = balance * monthlyRate;
             totalInterest += interestCharge;
-            balance = balance + interestCharge - payment;
+            balance = balance + interestCharge - (months < startMonth ? minimum : payment);
             // The last payment may overshoot, so the balance is clamped at zero.
             if (balance < 0) balance = 0;
             months++;

@@ -291,7 +291,7 @@ public sealed class ServicesTests : IDisposable
         Assert.Equal(new[] { "Card A", "Card B" }, avalanche.Select(r => r.Account.Name));
         Assert.Equal(11, avalanche[0].MonthsToPayoff);
         Assert.Equal(58.98m, Math.Round(avalanche[0].TotalInterestPaid, 2));
-        Assert.Equal((150m, 2), (avalanche[1].MonthlyPayment, avalanche[1].MonthsToPayoff));   // 50 + A's 100 rolled over
+        Assert.Equal((150m, 6), (avalanche[1].MonthlyPayment, avalanche[1].MonthsToPayoff));   // 50 + A's 100 once A is paid; minimums alone end B first
 
         var snowball = await service.CalculatePayoffPlanAsync(DebtPayoffStrategy.Snowball);
         Assert.Equal(new[] { "Card B", "Card A" }, snowball.Select(r => r.Account.Name));
