@@ -228,6 +228,7 @@ class Program
             if (System.IO.File.Exists(sqlitePath))
             {
                 bool hasTables = false;
+                bool probed = false;
                 try
                 {
                     using var conn = new Microsoft.Data.Sqlite.SqliteConnection(connStr);
@@ -235,13 +236,16 @@ class Program
                     using var cmd = conn.CreateCommand();
                     cmd.CommandText = "SELECT count(*) FROM sqlite_master WHERE type='table' AND name='Accounts'";
                     hasTables = Convert.ToInt32(cmd.ExecuteScalar()) > 0;
+                    probed = true;
                     conn.Close();
                 }
-                catch { }
+                // A file SQLite can't read as a database counts as probed, so it is replaced as
+                // before; one that is locked or can't be opened for now is left in place.
+                catch (Exception ex) { probed = FinanceApp.Services.DatabaseHealthService.IsCorruptionException(ex); }
 
-                // Only a file lacking the Accounts table is treated as empty. An open failure also
-                // leaves hasTables false, so an unreadable file is deleted as well.
-                if (!hasTables)
+                // Only a file lacking the Accounts table, or unreadable as a database, is treated
+                // as empty.
+                if (probed && !hasTables)
                 {
                     // Pools are cleared and finalizers run a second time because the probe
                     // connection above may still hold the file open, and the delete would fail on
