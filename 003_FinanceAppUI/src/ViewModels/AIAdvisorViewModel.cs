@@ -102,7 +102,7 @@ public partial class AIAdvisorViewModel : ObservableObject
     /// <summary>
     /// Builds the view model and starts both analytics and crypto loading without awaiting them, so
     /// the constructor returns before any data exists. Both loads use the same injected
-    /// AppDbContext, which has to tolerate two queries in flight at the same time.
+    /// AppDbContext, so crypto loading starts only after analytics loading has finished.
     /// </summary>
     public AIAdvisorViewModel(AIAdvisorService service, AppDbContext db, CoinGeckoService coinGecko)
     {
@@ -112,8 +112,13 @@ public partial class AIAdvisorViewModel : ObservableObject
         RefreshHasApiKey();
         foreach (var q in SuggestedQuestions)
             Suggestions.Add(new SuggestedQuestion { Text = q });
-        _ = LoadAnalyticsAsync();
-        _ = LoadCryptoAsync();
+        _ = LoadInitialAsync();
+    }
+
+    private async Task LoadInitialAsync()
+    {
+        await LoadAnalyticsAsync();
+        await LoadCryptoAsync();
     }
 
     /// <summary>
@@ -756,16 +761,15 @@ public partial class AIAdvisorViewModel : ObservableObject
 
                     // How many months until balance hits 0 with minPayment, with and without the lump sum
                     decimal interestSaved = 0;
-                    if (monthlyRate > 0 && minPay > 0)
+                    if (monthlyRate > 0 && minPay > debtBal * monthlyRate)
                     {
                         try
                         {
                             var lumpApplied = Math.Min(netAfterTax, debtBal);
                             var remainingBal = Math.Max(0, debtBal - lumpApplied);
 
-                            // If the payment does not cover interest, the log gives NaN. The int
-                            // cast does not throw, so the resulting month count and interest saved
-                            // are not meaningful.
+                            // The payment exceeds the monthly interest here, so both logs get a
+                            // positive argument and the month counts are finite.
                             int monthsWithout = (int)Math.Ceiling(-Math.Log(1 - (double)(debtBal * monthlyRate / minPay)) / Math.Log(1 + (double)monthlyRate));
                             int monthsWithLump = remainingBal > 1
                                 ? (int)Math.Ceiling(-Math.Log(1 - (double)(remainingBal * monthlyRate / minPay)) / Math.Log(1 + (double)monthlyRate))
