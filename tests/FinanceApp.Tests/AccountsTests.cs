@@ -138,6 +138,14 @@ public sealed class AccountsTests : IDisposable
         await loan.SaveCommand.ExecuteAsync(null);
         await Until(() => vm.PersonalAccounts.Count == 1);
         Assert.Equal(("$0.00", "$5,000.00", "-$5,000.00"), (vm.TotalAssetsDisplay, vm.TotalDebtDisplay, vm.NetWorthDisplay));
+
+        var overdrawn = AddAccount("Overdrawn checking", -50m);
+        await vm.LoadAsync();
+        vm.EditAccountCommand.Execute(vm.PersonalAccounts.Single(r => r.Name == "Overdrawn checking"));
+        Assert.Equal("-50.00", vm.DialogVm.BalanceText);
+        await vm.DialogVm.SaveCommand.ExecuteAsync(null);
+        using var db = _app.NewDb();
+        Assert.Equal(-50m, db.Accounts.Find(overdrawn)!.Balance);           // not an asset of 50
     }
 
     [Fact]
@@ -268,6 +276,7 @@ public sealed class AccountsTests : IDisposable
         Assert.Empty(vm.DisplayedRows);
         using (var db = _app.NewDb())
             Assert.Equal(100m, db.Accounts.Find(checking)!.Balance);
+
     }
 
     [Fact]

@@ -217,9 +217,12 @@ public partial class AccountDialogViewModel : ObservableObject
             Name            = editing.Name;
             InstitutionName = editing.InstitutionName ?? string.Empty;
             LastFourDigits  = editing.LastFourDigits  ?? string.Empty;
-            // Debt balances are stored negative; the dialog always works with the positive
-            // magnitude, and SaveAsync reapplies the sign.
-            Balance         = Math.Abs(editing.Balance);     // show positive in UI
+            // Debt balances are stored negative; the dialog works with the positive magnitude
+            // for debt types, and SaveAsync reapplies the sign.
+            Balance         = editing.AccountType is AccountType.CreditCard or AccountType.Mortgage
+                or AccountType.AutoLoan or AccountType.StudentLoan or AccountType.Loan or AccountType.LineOfCredit
+                ? Math.Abs(editing.Balance)                  // show debts positive in UI
+                : editing.Balance;
             CreditLimit     = editing.CreditLimit    ?? 0;
             // A stored rate of 1 or less is read as a fraction and scaled to percent, so a stored
             // 0.185 shows as 18.5; anything above 1 is shown unchanged.
@@ -343,7 +346,7 @@ public partial class AccountDialogViewModel : ObservableObject
         acct.AccountType     = (AccountType)SelectedAccountTypeIndex;
         acct.OwnerType       = (OwnerType)SelectedOwnerTypeIndex;
         // Debt types are always stored as negative balances
-        acct.Balance         = IsDebtType ? -Math.Abs(Balance) : Math.Abs(Balance);
+        acct.Balance         = IsDebtType ? -Math.Abs(Balance) : Balance;
 
         // Card-specific fields
         acct.CreditLimit  = ShowCreditLimit && CreditLimit > 0 ? CreditLimit : null;
@@ -410,6 +413,7 @@ public partial class AccountDialogViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            if (_editing == null) _db.Entry(acct).State = EntityState.Detached;
             // Report corruption-like errors with the recovery message instead of the
             // raw exception, which is otherwise opaque ("file is not a database").
             if (DatabaseHealthService.IsCorruptionException(ex))
