@@ -245,10 +245,10 @@ public partial class BillCalendarViewModel : ObservableObject
         {
             RecurringFrequency.Weekly       => f => f.AddDays(7),
             RecurringFrequency.BiWeekly     => f => f.AddDays(14),
-            RecurringFrequency.Monthly      => f => f.AddMonths(1),
-            RecurringFrequency.Quarterly    => f => f.AddMonths(3),
-            RecurringFrequency.Annual       => f => f.AddYears(1),
-            _                               => f => f.AddMonths(1)
+            RecurringFrequency.Monthly      => f => ClampDay(f.AddMonths(1), item.LastSeen.Day),
+            RecurringFrequency.Quarterly    => f => ClampDay(f.AddMonths(3), item.LastSeen.Day),
+            RecurringFrequency.Annual       => f => ClampDay(f.AddYears(1), item.LastSeen.Day),
+            _                               => f => ClampDay(f.AddMonths(1), item.LastSeen.Day)
         };
         // Time of day is dropped so occurrences compare equal to the midnight DateTime keys used
         // for the grid, today and the week window.
@@ -262,6 +262,9 @@ public partial class BillCalendarViewModel : ObservableObject
             current = step(current);
         }
     }
+
+    private static DateTime ClampDay(DateTime d, int day) =>
+        new DateTime(d.Year, d.Month, Math.Min(day, DateTime.DaysInMonth(d.Year, d.Month)));
 
     private static string Tint(string hexRgb, byte alpha)
     {
