@@ -14,6 +14,9 @@ public partial class BudgetsViewModel : ObservableObject
 {
     private readonly AppDbContext _db;
 
+    // Serialises loads so only one query runs on the shared context at a time.
+    private readonly SemaphoreSlim _loadGate = new(1, 1);
+
     [ObservableProperty]
     private bool _showDebtSuggestion;
 
@@ -131,6 +134,7 @@ public partial class BudgetsViewModel : ObservableObject
     [RelayCommand]
     public async Task LoadAsync()
     {
+        await _loadGate.WaitAsync();
         IsLoading = true;
         LoadError = string.Empty;
         try
@@ -161,6 +165,7 @@ public partial class BudgetsViewModel : ObservableObject
         finally
         {
             IsLoading = false;
+            _loadGate.Release();
         }
     }
 
@@ -325,6 +330,26 @@ public partial class BudgetsViewModel : ObservableObject
                 var cat = allCategories.FirstOrDefault(c => c.Id == catId);
                 if (cat != null)
                 {
+                    // Sub-category of an income category — add to the income lines
+                    var parentCat = cat.ParentCategoryId != null
+                        ? allCategories.FirstOrDefault(c => c.Id == cat.ParentCategoryId)
+                        : null;
+                    if (parentCat != null &&
+                        incomeKeywords.Any(k => parentCat.Name.Contains(k, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        allocDict.TryGetValue(catId, out var incomeActual);
+                        IncomeLines.Add(new BudgetLineItem
+                        {
+                            CategoryId = catId,
+                            CategoryName = cat.Name,
+                            CategoryColor = cat.Color ?? parentCat.Color ?? "#9E9E9E",
+                            Budgeted = Math.Abs(amount),
+                            Actual = Math.Abs(incomeActual),
+                            IsIncome = true
+                        });
+                        continue;
+                    }
+
                     // Sub-category with saved budget — add to its parent group
                     var parentGroup = cat.ParentCategoryId != null
                         ? ExpenseGroups.FirstOrDefault(g => g.CategoryId == cat.ParentCategoryId)
@@ -630,6 +655,9 @@ public partial class BudgetsViewModel : ObservableObject
     [RelayCommand]
     public async Task LoadComparisonAsync()
     {
+        await _loadGate.WaitAsync();
+        try
+        {
         CompareColumns.Clear();
         CompareRows.Clear();
 
@@ -716,6 +744,11 @@ public partial class BudgetsViewModel : ObservableObject
             }
 
             CompareRows.Add(row);
+        }
+        }
+        finally
+        {
+            _loadGate.Release();
         }
     }
 
