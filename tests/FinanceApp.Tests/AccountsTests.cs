@@ -277,6 +277,18 @@ public sealed class AccountsTests : IDisposable
         using (var db = _app.NewDb())
             Assert.Equal(100m, db.Accounts.Find(checking)!.Balance);
 
+        // A row of a closed account is edited in its own account, not moved to the first open one.
+        var closed = AddAccount("Closed card", -20m);
+        var old = AddTx(closed, -20m, "Old purchase", day: 2);
+        using (var db = _app.NewDb()) { db.Accounts.Find(closed)!.IsActive = false; db.SaveChanges(); }
+        await vm.LoadAsync();
+        await vm.EditTransactionCommand.ExecuteAsync(Row(vm, "Old purchase"));
+        var editClosed = vm.DialogVm!;
+        await Until(() => editClosed.Description == "Old purchase");
+        editClosed.Amount = 25m;
+        await editClosed.SaveCommand.ExecuteAsync(null);
+        using (var db = _app.NewDb())
+            Assert.Equal((closed, 100m, -25m), (db.Transactions.Find(old)!.AccountId, db.Accounts.Find(checking)!.Balance, db.Accounts.Find(closed)!.Balance));
     }
 
     [Fact]

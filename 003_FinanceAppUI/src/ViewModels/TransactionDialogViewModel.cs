@@ -14,12 +14,13 @@ public partial class TransactionDialogViewModel : ObservableObject
 {
     private readonly AppDbContext _db;
     private readonly Transaction? _editing;
+    private Transaction? _pending;
 
     [ObservableProperty] private string _description = string.Empty;
     [ObservableProperty] private string _merchantName = string.Empty;
     [ObservableProperty] private decimal _amount;
     [ObservableProperty] private bool _isExpense = true;
-    [ObservableProperty] private string _transactionDateText = DateTime.Today.ToString("MM/dd/yyyy");
+    [ObservableProperty] private string _transactionDateText = DateTime.Today.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
     [ObservableProperty] private string _notes = string.Empty;
     [ObservableProperty] private int _selectedAccountIndex;
     [ObservableProperty] private int _selectedCategoryIndex;
@@ -132,7 +133,8 @@ public partial class TransactionDialogViewModel : ObservableObject
 
     private async Task LoadLookupsAsync(Transaction? editing)
     {
-        var accounts = await _db.Accounts.Where(a => a.IsActive).OrderBy(a => a.Name).ToListAsync();
+        var editingAccountId = editing?.AccountId;
+        var accounts = await _db.Accounts.Where(a => a.IsActive || a.Id == editingAccountId).OrderBy(a => a.Name).ToListAsync();
         var categories = await _db.Categories.OrderBy(c => c.Name).ToListAsync();
 
         foreach (var a in accounts) Accounts.Add(a);
@@ -146,12 +148,12 @@ public partial class TransactionDialogViewModel : ObservableObject
             // from the sign, so a stored zero opens as income.
             Amount = Math.Abs(editing.Amount);
             IsExpense = editing.Amount < 0;
-            TransactionDateText = editing.TransactionDate.ToString("MM/dd/yyyy");
+            TransactionDateText = editing.TransactionDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
             Notes = editing.Notes ?? string.Empty;
             SelectedTypeIndex = (int)editing.TransactionType;
 
-            // If the account is not in the active list, IndexOf(null) returns -1 and the selection
-            // stays at its default.
+            // The edited transaction's account is listed even when inactive. If it no longer
+            // exists, IndexOf(null) returns -1 and the selection stays at its default.
             var accIdx = Accounts.IndexOf(Accounts.FirstOrDefault(a => a.Id == editing.AccountId)!);
             if (accIdx >= 0) SelectedAccountIndex = accIdx;
 
@@ -303,10 +305,11 @@ public partial class TransactionDialogViewModel : ObservableObject
 
         // Capture these before tx is written, because when editing, tx is the same object as
         // _editing and its Amount and AccountId are about to change.
-        var originalAmount = _editing?.Amount ?? 0m;
-        var originalAccountId = _editing?.AccountId;
+        var prior = _editing ?? _pending;
+        var originalAmount = prior?.Amount ?? 0m;
+        var originalAccountId = prior?.AccountId;
 
-        var tx = _editing ?? new Transaction();
+        var tx = prior ?? new Transaction();
         tx.Description = Description.Trim();
         tx.MerchantName = string.IsNullOrWhiteSpace(MerchantName) ? null : MerchantName.Trim();
         tx.Amount = IsExpense ? -Math.Abs(Amount) : Math.Abs(Amount);
@@ -346,10 +349,13 @@ public partial class TransactionDialogViewModel : ObservableObject
             tx.CategoryId = Categories[SelectedCategoryIndex].Id;
         }
 
-        if (_editing == null)
+        if (prior == null)
+        {
             _db.Transactions.Add(tx);
+            _pending = tx;
+        }
 
-        if (_editing != null)
+        if (prior != null)
         {
             // Reverse the old amount on the old account, then apply the new amount to the current
             // account. This handles both an amount change and a move between accounts. When the
