@@ -34,7 +34,7 @@ namespace FinanceApp.UI.Views
             // Background, border and text brushes are dynamic resources, so a theme switch updates
             // rows that already exist. The badge and live-price brushes are fixed colours and stay
             // the same in every theme.
-            row.Bind(Border.BackgroundProperty, new DynamicResourceExtension("CardBackground"));
+            row.Bind(Border.BackgroundProperty, row.GetResourceObservable("CardBackground"), BindingPriority.Style);
             row.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("BorderLight"));
             // A style on the row itself matches its own :pointerover pseudo-class. Its setter
             // outranks the background bound above only while the pointer is over the row, so the
