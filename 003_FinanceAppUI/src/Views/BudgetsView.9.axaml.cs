@@ -63,6 +63,10 @@ namespace FinanceApp.UI.Views
             {
                 Setters = { new Setter(Border.BackgroundProperty, Brushes.Transparent) }
             });
+            spentBox.Styles.Add(new Style(x => x.OfType<Border>().Child().OfType<TextBlock>())
+            {
+                Setters = { new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("MutedText")) }
+            });
             spentBox.Styles.Add(new Style(x => x.OfType<Border>().Class("over"))
             {
                 Setters = { new Setter(Border.BackgroundProperty, new DynamicResourceExtension("ErrorBg")) }
@@ -101,7 +105,6 @@ namespace FinanceApp.UI.Views
                 Padding = new Thickness(0, 3, 0, 3)
             };
             spent[!TextBlock.TextProperty] = new Binding("SpentDisplay");
-            spent[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("MutedText");
             // Setting the text as the box's direct Child is what lets the Child() selectors above
             // reach it.
             spentBox.Child = spent;
