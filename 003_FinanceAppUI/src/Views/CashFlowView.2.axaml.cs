@@ -316,7 +316,7 @@ public partial class CashFlowView : UserControl
                 FontFamily = new FontFamily("Segoe UI"),
                 MaxWidth = destX - catX - nodeW - 8,
                 TextTrimming = TextTrimming.CharacterEllipsis,
-            }.WithPosition(W + padX - nodeW - 8, catY.TryGetValue(cat.Category ?? "__unc__", out var cy2) ? cy2 + h / 2 - 8 : topPad + h / 2 - 8));
+            }.WithPosition(catX + nodeW + 4, catY.TryGetValue(cat.Category ?? "__unc__", out var cy2) ? cy2 + h / 2 - 8 : topPad + h / 2 - 8));
         }
     }
 }
