@@ -1,3 +1,4 @@
+using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -106,7 +107,7 @@ public partial class ReportsView : UserControl
         };
         Grid.SetColumn(net, 3);
         net.Bind(TextBlock.TextProperty, new Binding("Net"));
-        net.Bind(TextBlock.ForegroundProperty, new Binding("NetColor"));
+        BindForegroundKey(net, s => s.NetColor);
         grid.Children.Add(net);
 
         var savRate = new TextBlock
@@ -119,10 +120,19 @@ public partial class ReportsView : UserControl
         };
         Grid.SetColumn(savRate, 4);
         savRate.Bind(TextBlock.TextProperty, new Binding("SavRate"));
-        savRate.Bind(TextBlock.ForegroundProperty, new Binding("SavRateColor"));
+        BindForegroundKey(savRate, s => s.SavRateColor);
         grid.Children.Add(savRate);
 
         return row;
+    }
+
+    private static void BindForegroundKey(TextBlock text, Func<MonthlyStat, string> key)
+    {
+        text.DataContextChanged += (_, _) =>
+        {
+            if (text.DataContext is MonthlyStat stat)
+                text.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension(key(stat)));
+        };
     }
 
     /// <summary>
