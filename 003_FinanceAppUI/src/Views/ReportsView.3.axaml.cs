@@ -23,7 +23,7 @@ public partial class ReportsView : UserControl
         };
         // Dynamic resources follow theme changes at runtime; a missing key leaves the property
         // unset rather than failing.
-        row.Bind(Border.BackgroundProperty, new DynamicResourceExtension("CardBackground"));
+        row.Bind(Border.BackgroundProperty, row.GetResourceObservable("CardBackground"), BindingPriority.Style);
         row.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("BorderLight"));
         // The style lives in the row's own Styles and matches Border in pointer-over state, so it
         // applies to this row Border and to any Border inside it, including the bar, which then
