@@ -407,6 +407,9 @@ public partial class NetWorthViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            // A new asset that failed to save leaves the context, so pressing Save again adds it once.
+            foreach (var added in _db.ChangeTracker.Entries<Asset>().Where(e => e.State == EntityState.Added).ToList())
+                added.State = EntityState.Detached;
             DialogError = "Save failed: " + ex.Message;
         }
     }
