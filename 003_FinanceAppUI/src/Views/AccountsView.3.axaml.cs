@@ -32,7 +32,7 @@ public partial class AccountsView : UserControl
             // Theme colours are bound as dynamic resources so they follow theme changes at
             // runtime. Colours set as fixed brushes elsewhere in the row stay the same in every
             // theme.
-            row.Bind(Border.BackgroundProperty, new DynamicResourceExtension("CardBackground"));
+            row.Bind(Border.BackgroundProperty, row.GetResourceObservable("CardBackground"), BindingPriority.Style);
             row.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("BorderLight"));
             // The hover style is added to the row's own Styles, so it applies only to this row
             // Border. Its DynamicResource setter overrides the CardBackground binding while the

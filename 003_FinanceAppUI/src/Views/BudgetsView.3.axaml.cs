@@ -35,7 +35,7 @@ partial class BudgetsView : global::Avalonia.Controls.UserControl
             // Dynamic resources follow theme switches at runtime. The fixed green brushes below do
             // not.
             row.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("BorderLight"));
-            row.Bind(Border.BackgroundProperty, new DynamicResourceExtension("CardBackground"));
+            row.Bind(Border.BackgroundProperty, row.GetResourceObservable("CardBackground"), BindingPriority.Style);
 
             // The hover style lives in the row's own Styles, so it matches this Border and any
             // Border under it that is hovered, including the dot host.

@@ -127,7 +127,7 @@ public partial class NetWorthView
         };
         // DynamicResource bindings re-resolve when the resource dictionary changes, so rows
         // pick up theme switches without being rebuilt.
-        row.Bind(Border.BackgroundProperty, new DynamicResourceExtension("CardBackground"));
+        row.Bind(Border.BackgroundProperty, row.GetResourceObservable("CardBackground"), BindingPriority.Style);
         row.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("BorderLight"));
         // The hover style is attached to the row's own Styles, so it applies only to this
         // Border and its descendants. The hover background is a resource lookup too, so it
@@ -347,7 +347,7 @@ public partial class NetWorthView
             Padding = new Thickness(14, 11, 14, 11)
         };
         // Dynamic resources, so the row follows theme changes after it is built.
-        row.Bind(Border.BackgroundProperty, new DynamicResourceExtension("CardBackground"));
+        row.Bind(Border.BackgroundProperty, row.GetResourceObservable("CardBackground"), BindingPriority.Style);
         row.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("BorderLight"));
 
         var hover = new Style(x => x.OfType<Border>().Class(":pointerover"));

@@ -29,11 +29,11 @@ namespace FinanceApp.UI.Views
             // changes. A bottom-only border draws a divider line between stacked rows.
             var row = new Border
             {
-                [!Border.BackgroundProperty] = new DynamicResourceExtension("CardBackground"),
                 [!Border.BorderBrushProperty] = new DynamicResourceExtension("BorderLight"),
                 BorderThickness = new Thickness(0, 0, 0, 1),
                 Padding = new Thickness(14, 10, 14, 10)
             };
+            row.Bind(Border.BackgroundProperty, row.GetResourceObservable("CardBackground"), BindingPriority.Style);
             // Hover style scoped to this row only. It swaps the background to TableHoverBg and
             // drops back to CardBackground when the pointer leaves.
             row.Styles.Add(new Style(x => x.OfType<Border>().Class(":pointerover"))

@@ -30,7 +30,7 @@ public partial class RecurringView : UserControl
         {
             BorderThickness = new Thickness(0, 0, 0, 1)
         };
-        BindResource(row, Border.BackgroundProperty, "CardBackground");
+        row.Bind(Border.BackgroundProperty, row.GetResourceObservable("CardBackground"), BindingPriority.Style);
         BindResource(row, Border.BorderBrushProperty, "BorderLight");
         // Added to the row's own Styles, so the hover background applies only within this row's
         // subtree.
