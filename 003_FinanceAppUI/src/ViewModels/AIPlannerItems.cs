@@ -2,7 +2,7 @@ namespace FinanceApp.UI.ViewModels;
 
 /// <summary>
 /// The rows of the AI planner. The view model fills Text (and Number); the code-built page
-/// (AIPlannerView.2) shows each row as a Title over a Detail line, so Title carries the text.
+/// (AIPlannerView.Layout) shows each row as a Title over a Detail line, so Title carries the text.
 /// </summary>
 public class CategoryBar
 {

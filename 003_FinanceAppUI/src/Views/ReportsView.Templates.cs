@@ -4,7 +4,7 @@ using FinanceApp.UI.ViewModels;
 namespace FinanceApp.UI.Views;
 
 /// <summary>
-/// The code-built row templates of ReportsView.3, .4 and .5, for ReportsView.axaml's lists.
+/// The code-built row templates of ReportsView.MerchantRow, .CategoryRow and .YearRow, for ReportsView.axaml's lists.
 /// </summary>
 public partial class ReportsView
 {

@@ -2,7 +2,7 @@ namespace FinanceApp.UI.Views;
 
 public partial class PridavelntView
 {
-    // The yearly rows use the code-built template of PridavelntView.3.
+    // The yearly rows use the code-built template of PridavelntView.ProjectionRow.
     protected override void OnInitialized()
     {
         base.OnInitialized();

@@ -18,7 +18,7 @@ namespace FinanceApp.UI.Views;
 
 /// <summary>
 /// Joins MainWindow.axaml.cs (size, backup on exit) with the code-built layout of
-/// MainWindow.2.axaml.cs: the nav-item, page and overlay builders the layout calls.
+/// MainWindow.Layout.cs: the nav-item, page and overlay builders the layout calls.
 /// </summary>
 public partial class MainWindow : Window
 {

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace FinanceApp.UI.Views;
-
-public partial class SettingsView : UserControl
-{
-}
