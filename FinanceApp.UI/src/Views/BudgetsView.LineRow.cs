@@ -19,7 +19,7 @@ namespace FinanceApp.UI.Views;
 
 partial class BudgetsView : global::Avalonia.Controls.UserControl
 {
-    private partial class XamlClosure_127
+    private partial class LineRowBuilder
     {
         /// <summary>
         /// Builds one budget-list row from scratch on each call, bound to the row's item through

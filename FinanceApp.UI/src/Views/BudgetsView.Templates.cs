@@ -7,7 +7,7 @@ public partial class BudgetsView
 {
     // The row builders of the other pieces, as public templates the markup can reach with x:Static.
     public static readonly FuncDataTemplate<object> LineRowTemplate =
-        new((_, _) => (Control)XamlClosure_127.Build(null!));
+        new((_, _) => (Control)LineRowBuilder.Build(null!));
 
     public static readonly IDataTemplate ChartBarTemplate = BudgetRowTemplate;
 

@@ -14,7 +14,7 @@ public partial class DashboardView
         new FuncDataTemplate<object>((_, _) => (Control)CategoryRowTemplate.Build(null!));
 
     public static readonly IDataTemplate AccountRow =
-        new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_150.Build(null!));
+        new FuncDataTemplate<object>((_, _) => (Control)AccountRowTemplate.Build(null!));
 
     public static readonly IDataTemplate TransactionRow =
         new FuncDataTemplate<object>((_, _) => BuildTransactionRow());

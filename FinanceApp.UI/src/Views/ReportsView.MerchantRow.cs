@@ -12,9 +12,9 @@ namespace FinanceApp.UI.Views;
 
 public partial class ReportsView : UserControl
 {
-    private static Control CreateCategoryRow()
+    private static Control BuildMerchantRow()
     {
-        // Builds one category row; every text and the bar bind to the row's DataContext by path
+        // Builds one merchant row; every text and the bar bind to the row's DataContext by path
         // (Name, BarWidth, Total, Count, Avg), so the item must expose those members.
         var row = new Border
         {
@@ -25,9 +25,8 @@ public partial class ReportsView : UserControl
         // unset rather than failing.
         row.Bind(Border.BackgroundProperty, row.GetResourceObservable("CardBackground"), BindingPriority.Style);
         row.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("BorderLight"));
-        // The style lives in the row's own Styles and matches Border in pointer-over state, so it
-        // applies to this row Border and to any Border inside it, including the bar, which then
-        // takes the hover background.
+        // The style lives in the row's own Styles and matches Border in pointer-over state. It
+        // outranks the row's style-priority background; the bar keeps its own local brush.
         row.Styles.Add(new Style(x => x.OfType<Border>().Class(":pointerover"))
         {
             Setters =

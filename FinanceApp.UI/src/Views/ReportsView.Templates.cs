@@ -9,6 +9,6 @@ namespace FinanceApp.UI.Views;
 public partial class ReportsView
 {
     public static IDataTemplate CategoryRowTemplate { get; } = new FuncDataTemplate<CategoryReportRow>((_, _) => BuildCategoryRow());
-    public static IDataTemplate MerchantRowTemplate { get; } = new FuncDataTemplate<MerchantRow>((_, _) => CreateCategoryRow());
+    public static IDataTemplate MerchantRowTemplate { get; } = new FuncDataTemplate<MerchantRow>((_, _) => BuildMerchantRow());
     public static IDataTemplate YearRowTemplate     { get; } = new FuncDataTemplate<YoyRow>((_, _) => BuildYearRow());
 }

@@ -11,7 +11,7 @@ namespace FinanceApp.UI.Views
 
     public partial class DashboardView : UserControl
     {
-        private class XamlClosure_150
+        private class AccountRowTemplate
         {
             private static readonly Uri BaseUri = new Uri("avares://FinanceApp.UI/Views/DashboardView.axaml");
 
