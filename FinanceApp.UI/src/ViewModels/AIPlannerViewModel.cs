@@ -137,7 +137,7 @@ public partial class AIPlannerViewModel : ObservableObject
 
         // Expenses are grouped by category name, with a missing category counted as
         // "Uncategorized", and only the five largest totals are kept.
-        var cpa = txns.Where(t => t.Amount < 0)
+        var categoryTotals = txns.Where(t => t.Amount < 0)
             .GroupBy(t => t.Category?.Name ?? "Uncategorized")
             .Select(g => new { Name = g.Key, Total = g.Sum(t => Math.Abs(t.Amount)) })
             .OrderByDescending(x => x.Total).Take(5).ToList();
@@ -145,9 +145,9 @@ public partial class AIPlannerViewModel : ObservableObject
         // Bars scale against the largest category, so the top one is always 100%: totals of 400
         // and 100 give 100 and 25. The 1 fallback is used only when there are no expense rows, and
         // then no bar is drawn.
-        var maxVal = cpa.FirstOrDefault()?.Total ?? 1m;
+        var maxVal = categoryTotals.FirstOrDefault()?.Total ?? 1m;
         TopCategories.Clear();
-        foreach (var c in cpa)
+        foreach (var c in categoryTotals)
             TopCategories.Add(new CategoryBar { Name = c.Name, Amount = $"${c.Total:N0}", BarPct = (double)(c.Total / maxVal) * 100 });
     }
 
@@ -180,9 +180,9 @@ public partial class AIPlannerViewModel : ObservableObject
         Month3Label      = result.Month3Label;
 
         // This month
-        var tm = result.ThisMonth;
-        ThisMonthSummary  = tm.Summary;
-        (ThisStatusLabel, ThisStatusBg, ThisStatusColor, ThisHeaderColor) = tm.Status switch
+        var thisMonth = result.ThisMonth;
+        ThisMonthSummary  = thisMonth.Summary;
+        (ThisStatusLabel, ThisStatusBg, ThisStatusColor, ThisHeaderColor) = thisMonth.Status switch
         {
             "on_track"     => ("On track",      "#F0FDF4", "#1A7A3C", "#1A7A3C"),
             "action_needed"=> ("Action needed",  "#FEF2F2", "#C0392B", "#9B2335"),
@@ -190,32 +190,32 @@ public partial class AIPlannerViewModel : ObservableObject
         };
 
         ThisMonthWins.Clear();
-        foreach (var w in tm.Wins) ThisMonthWins.Add(new WinItem { Text = w });
+        foreach (var w in thisMonth.Wins) ThisMonthWins.Add(new WinItem { Text = w });
         ThisMonthProbs.Clear();
-        foreach (var p in tm.Problems) ThisMonthProbs.Add(new ProblemItem { Text = p });
+        foreach (var p in thisMonth.Problems) ThisMonthProbs.Add(new ProblemItem { Text = p });
         ThisMonthActions.Clear();
         // Actions are numbered from 1 in the order the plan lists them.
-        for (int i = 0; i < tm.Actions.Count; i++)
-            ThisMonthActions.Add(new ActionItem { Number = i + 1, Text = tm.Actions[i] });
+        for (int i = 0; i < thisMonth.Actions.Count; i++)
+            ThisMonthActions.Add(new ActionItem { Number = i + 1, Text = thisMonth.Actions[i] });
 
         // Next month
-        var nm = result.NextMonth;
-        NextTheme = nm.Theme;
-        NextGoal  = nm.Goal;
+        var nextMonth = result.NextMonth;
+        NextTheme = nextMonth.Theme;
+        NextGoal  = nextMonth.Goal;
         NextActions.Clear();
-        for (int i = 0; i < nm.Actions.Count; i++)
-            NextActions.Add(new ActionItem { Number = i + 1, Text = nm.Actions[i] });
+        for (int i = 0; i < nextMonth.Actions.Count; i++)
+            NextActions.Add(new ActionItem { Number = i + 1, Text = nextMonth.Actions[i] });
         NextTargets.Clear();
-        foreach (var t in nm.BudgetTargets) NextTargets.Add(t);
+        foreach (var t in nextMonth.BudgetTargets) NextTargets.Add(t);
 
         // Month 3
-        var m3 = result.Month3;
-        Month3Theme     = m3.Theme;
-        Month3Goal      = m3.Goal;
-        Month3Milestone = m3.Milestone;
+        var month3 = result.Month3;
+        Month3Theme     = month3.Theme;
+        Month3Goal      = month3.Goal;
+        Month3Milestone = month3.Milestone;
         Month3Actions.Clear();
-        for (int i = 0; i < m3.Actions.Count; i++)
-            Month3Actions.Add(new ActionItem { Number = i + 1, Text = m3.Actions[i] });
+        for (int i = 0; i < month3.Actions.Count; i++)
+            Month3Actions.Add(new ActionItem { Number = i + 1, Text = month3.Actions[i] });
 
         // HasPlan is set only after every section is filled, so an error return leaves it, and any
         // earlier plan's contents, unchanged.

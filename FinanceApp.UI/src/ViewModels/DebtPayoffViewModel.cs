@@ -334,10 +334,10 @@ namespace FinanceApp.UI.ViewModels
                     if (bal[i] > 0) bal[i] += bal[i] * (aprs[i] / 12m);
                 for (int i = 0; i < debts.Count; i++)
                     if (bal[i] > 0) bal[i] -= Math.Min(mins[i], bal[i]);
-                int t = -1; decimal best = -1;
+                int target = -1; decimal bestApr = -1;
                 for (int i = 0; i < bal.Length; i++)
-                    if (bal[i] > 0.01m && aprs[i] > best) { best = aprs[i]; t = i; }
-                if (t >= 0 && avail > 0) bal[t] -= Math.Min(avail, bal[t]);
+                    if (bal[i] > 0.01m && aprs[i] > bestApr) { bestApr = aprs[i]; target = i; }
+                if (target >= 0 && avail > 0) bal[target] -= Math.Min(avail, bal[target]);
                 // Anything under one cent counts as paid, so rounding leftovers do not keep the
                 // loop running.
                 for (int i = 0; i < bal.Length; i++)
@@ -360,7 +360,7 @@ namespace FinanceApp.UI.ViewModels
         {
             int n = debts.Count;
             var bal = debts.Select(d => d.Balance).ToArray();
-            var payoffM = new int[n];
+            var payoffMonth = new int[n];
             var total    = new List<decimal>();
             var perDebt  = debts.Select(_ => new List<decimal>()).ToList();
 
@@ -392,7 +392,7 @@ namespace FinanceApp.UI.ViewModels
                 if (tgt >= 0 && extra > 0) bal[tgt] -= Math.Min(toPay, bal[tgt]);
 
                 for (int d = 0; d < n; d++)
-                    if (bal[d] < 0.01m) { if (payoffM[d]==0 && debts[d].Balance>0) payoffM[d]=m; bal[d]=0; }
+                    if (bal[d] < 0.01m) { if (payoffMonth[d]==0 && debts[d].Balance>0) payoffMonth[d]=m; bal[d]=0; }
 
                 // record snapshot when we reach the next requested month
                 if (snapIdx < monthIndices.Count && m == monthIndices[snapIdx])
@@ -405,7 +405,7 @@ namespace FinanceApp.UI.ViewModels
             // fill any remaining snapshots (all zero)
             while (total.Count < monthIndices.Count) Snapshot();
 
-            return (total, perDebt, payoffM);
+            return (total, perDebt, payoffMonth);
         }
 
         private (int months, decimal interest) SimulatePayoff(
@@ -670,7 +670,7 @@ namespace FinanceApp.UI.ViewModels
 
             // ── Step 1: Find total number of months needed (quick CountMonths pass) ──
             int totalMonths = CountMonths(debts, aprs, mins, 0m);
-            int maxMonths   = SimulatePayoff(debts, extra, Strategy).months;
+            int payoffMonths   = SimulatePayoff(debts, extra, Strategy).months;
 
             // Fewer than two months would give fewer than two snapshots, and CX divides by steps −
             // 1.
@@ -696,7 +696,7 @@ namespace FinanceApp.UI.ViewModels
 
             // ── Step 3: Re-simulate recording only at monthIdx points ───────────
             // O(N_months) simulation but only O(steps) storage.
-            var (totWith, perWith, payoffM) =
+            var (totWith, perWith, payoffMonth) =
                 SimulateOnAxis(debts, aprs, mins, extra, monthIdx);
 
             var (totWithout, _, _) =
@@ -764,10 +764,10 @@ namespace FinanceApp.UI.ViewModels
                 ChartXLabels.Add(new ChartXLabel { Text = yr.ToString(), CX = gx - 14, CY = 282 });
             }
 
-            // Highlight the vertical line at the payoff date (maxMonths snapped to monthIdx)
+            // Highlight the vertical line at the payoff date (payoffMonths snapped to monthIdx)
             if (extra > 0)
             {
-                int payoffIdxPos = monthIdx.BinarySearch(maxMonths);
+                int payoffIdxPos = monthIdx.BinarySearch(payoffMonths);
                 if (payoffIdxPos < 0) payoffIdxPos = Math.Max(0, ~payoffIdxPos - 1);
                 double px = CX(Math.Min(payoffIdxPos, steps - 1));
                 guideSb.Append($"M {px:F1},{PlotY:F0} L {px:F1},{276:F0} ");
@@ -809,9 +809,9 @@ namespace FinanceApp.UI.ViewModels
             {
                 var dotSb = new System.Text.StringBuilder();
                 // About one dot per two years of the with-extra payoff. For example, 201 steps
-                // with maxMonths 100 gives 100/24+1 = 5, so a dot every 40 snapshots. A larger
+                // with payoffMonths 100 gives 100/24+1 = 5, so a dot every 40 snapshots. A larger
                 // ring marks the last snapshot.
-                int dotInterval = Math.Max(1, steps / (maxMonths / 24 + 1));
+                int dotInterval = Math.Max(1, steps / (payoffMonths / 24 + 1));
                 for (int s = 0; s < steps; s += dotInterval)
                 {
                     double dx = CX(s), dy = CY(totWith[s]);
@@ -832,9 +832,9 @@ namespace FinanceApp.UI.ViewModels
                     // Colours are chosen by position in ScenarioItems, which lines up with Debts
                     // only if both lists are in the same order.
                     int idx = ScenarioItems.IndexOf(item);
-                    var aF = item.Apr / 100m;
-                    var mF = item.MinPayment;
-                    var eF = item.ExtraAmount;
+                    var aprFraction = item.Apr / 100m;
+                    var minPayment = item.MinPayment;
+                    var extraPayment = item.ExtraAmount;
                     var itemSb = new System.Text.StringBuilder();
                     bool started = false;
 
@@ -847,8 +847,8 @@ namespace FinanceApp.UI.ViewModels
                         var targetBal = item.Balance;
                         for (int i = 0; i < targetMonth; i++)
                         {
-                            targetBal += targetBal * (aF / 12m);
-                            targetBal -= Math.Min(mF + eF, targetBal);
+                            targetBal += targetBal * (aprFraction / 12m);
+                            targetBal -= Math.Min(minPayment + extraPayment, targetBal);
                             if (targetBal < 0) targetBal = 0;
                         }
                         if (targetBal < 0.01m && started) break;
@@ -887,7 +887,7 @@ namespace FinanceApp.UI.ViewModels
             // ── Milestones ────────────────────────────────────────────────────────
             for (int d = 0; d < n; d++)
             {
-                int pm = payoffM[d];
+                int pm = payoffMonth[d];
                 // Debts that were never paid off within the axis, or started at zero, get no
                 // milestone.
                 if (pm == 0) continue;
@@ -908,14 +908,14 @@ namespace FinanceApp.UI.ViewModels
             }
 
             // ── CC-only chart ─────────────────────────────────────────────────
-            BuildCcChart(debts, aprs, mins, extra, monthIdx, steps, totWith, perWith, payoffM);
+            BuildCcChart(debts, aprs, mins, extra, monthIdx, steps, totWith, perWith, payoffMonth);
         }
 
         private void BuildCcChart(
             List<DebtRowItem> debts,
             decimal[] aprs, decimal[] mins, decimal extra,
             List<int> monthIdx, int steps,
-            List<decimal> totWith, List<List<decimal>> perWith, int[] payoffM)
+            List<decimal> totWith, List<List<decimal>> perWith, int[] payoffMonth)
         {
             CcLines.Clear(); CcYLabels.Clear(); CcXLabels.Clear();
             CcGridPath = ""; CcGuidePath = ""; CcAxisPath = "";
@@ -1006,16 +1006,16 @@ namespace FinanceApp.UI.ViewModels
             foreach (var (rd, idx) in ccIdx)
             {
                 var pts = perWith[idx];
-                var ls  = new System.Text.StringBuilder();
+                var lineSb  = new System.Text.StringBuilder();
                 bool started = false;
                 for (int s = 0; s < steps && s < pts.Count; s++)
                 {
                     if (pts[s] < 0.01m && started) break;
                     double x = CX(s), y = CY(pts[s]);
-                    ls.Append(!started ? $"M {x:F1},{y:F1}" : $" L {x:F1},{y:F1}");
+                    lineSb.Append(!started ? $"M {x:F1},{y:F1}" : $" L {x:F1},{y:F1}");
                     started = true;
                 }
-                CcLines.Add(new ChartLine { PathData = ls.ToString(), FillData = "", Color = ChartPalette[idx % ChartPalette.Length], StrokeWidth = 2, Label = rd.Name, Opacity = 0.9 });
+                CcLines.Add(new ChartLine { PathData = lineSb.ToString(), FillData = "", Color = ChartPalette[idx % ChartPalette.Length], StrokeWidth = 2, Label = rd.Name, Opacity = 0.9 });
             }
         }
     }

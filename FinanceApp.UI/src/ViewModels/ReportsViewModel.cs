@@ -182,26 +182,25 @@ public partial class ReportsViewModel : ObservableObject
 
             // ── Category rows ──
             CategoryRows.Clear();
-            var catList = categoryTotals;
             // Totals are sorted descending, so the first entry is the largest and scales every
             // bar. When there are no categories the default total is 0, and it is replaced by 1 so
             // the bar division stays defined.
-            var maxCat  = catList.FirstOrDefault().Total;
+            var maxCat  = categoryTotals.FirstOrDefault().Total;
             if (maxCat == 0) maxCat = 1;
             int catRank = 1;
-            foreach (var cat in catList.Take(12))
+            foreach (var cat in categoryTotals.Take(12))
             {
                 var pct  = expenses > 0 ? cat.Total / expenses * 100 : 0;
                 // Only the top two ranks get a highlight, hot at 25% or more of spending and warn
                 // below that.
-                var col  = catRank <= 2;
+                var isTopTwo  = catRank <= 2;
                 CategoryRows.Add(new CategoryReportRow {
                     Rank = catRank++, Name = cat.Name, Count = cat.Count,
                     Total = $"${cat.Total:N0}", Pct = $"{pct:N1}%",
                     MonthlyAvg = $"${cat.Total/months:N0}/mo",
                     BarWidth = Math.Max(4d, (double)(cat.Total / maxCat) * 200),
                     BarColor = pct >= 25 ? "#C0392B" : pct >= 12 ? "#B45309" : "#1E6EC8",
-                    IsHotlight = col && pct >= 25, IsWarnlight = col && pct < 25
+                    IsHotlight = isTopTwo && pct >= 25, IsWarnlight = isTopTwo && pct < 25
                 });
             }
 
