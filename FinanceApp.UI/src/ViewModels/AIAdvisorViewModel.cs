@@ -173,10 +173,10 @@ public partial class AIAdvisorViewModel : ObservableObject
         try
         {
             var now   = DateTime.Now;
-            // The month window is half-open, [first, last), so a transaction dated exactly on the
-            // 1st of next month is left out.
+            // The month window is half-open, [first, nextMonthStart), so a transaction dated exactly
+            // on the 1st of next month is left out.
             var first = new DateTime(now.Year, now.Month, 1);
-            var last  = first.AddMonths(1);
+            var nextMonthStart = first.AddMonths(1);
 
             // Net worth
             var accounts = await _db.Accounts.Where(a => a.IsActive).ToListAsync();
@@ -191,7 +191,7 @@ public partial class AIAdvisorViewModel : ObservableObject
             // This month income/spend
             var txs = await _db.Transactions
                 .Include(t => t.Category)
-                .Where(t => t.TransactionDate >= first && t.TransactionDate < last)
+                .Where(t => t.TransactionDate >= first && t.TransactionDate < nextMonthStart)
                 .ToListAsync();
 
             var income  = txs.IncomeOnly().Sum(t => t.Amount);
@@ -744,8 +744,8 @@ public partial class AIAdvisorViewModel : ObservableObject
             {
                 // The estimated tax is 20% of a positive gain. For example, a gain of 1000 gives
                 // 200 of tax.
-                var taxRate    = holding.GainRaw > 0 ? holding.GainRaw * 0.20m : 0; // rough 20% cap gains
-                var netAfterTax = holding.ValueRaw - taxRate;
+                var estimatedTax    = holding.GainRaw > 0 ? holding.GainRaw * 0.20m : 0; // rough 20% cap gains
+                var netAfterTax = holding.ValueRaw - estimatedTax;
 
                 // Keep only the debt where this holding saves the most APR-weighted interest
                 CryptoDebtScenario? bestScenario = null;
@@ -797,7 +797,7 @@ public partial class AIAdvisorViewModel : ObservableObject
                             DebtName        = debt.Name,
                             DebtBalance     = $"${debtBal:N0}",
                             Apr             = $"{apr:N1}%",
-                            TaxNote         = holding.GainRaw > 0 ? $"~${taxRate:N0} cap gains tax" : "No tax (at a loss)",
+                            TaxNote         = holding.GainRaw > 0 ? $"~${estimatedTax:N0} cap gains tax" : "No tax (at a loss)",
                             AfterTax        = $"${netAfterTax:N0} net",
                             InterestSaved   = interestSaved > 0 ? $"${interestSaved:N0}" : "—",
                             FullyClears     = netAfterTax >= debtBal,

@@ -171,11 +171,11 @@ public partial class BudgetsViewModel : ObservableObject
 
     private async Task LoadCoreAsync()
     {
-        // The range is half-open: for March 2024, first is 1 March and last is 1 April, and the
-        // query keeps dates >= first and < last, so every time on the month's last day is
-        // included.
+        // The range is half-open: for March 2024, first is 1 March and nextMonthStart is 1 April,
+        // and the query keeps dates >= first and < nextMonthStart, so every time on the month's
+        // last day is included.
         var first = new DateTime(SelectedYear, SelectedMonth, 1);
-        var last  = first.AddMonths(1);
+        var nextMonthStart = first.AddMonths(1);
 
         // Load all categories once; parents and children are split in memory
         var allCategories = await _db.Categories
@@ -185,13 +185,13 @@ public partial class BudgetsViewModel : ObservableObject
         var transactions = await _db.Transactions
             .Include(t => t.Splits)
             .Where(t => t.TransactionDate >= first
-                     && t.TransactionDate < last)
+                     && t.TransactionDate < nextMonthStart)
             .ToListAsync();
 
         // Spend is summed per category id across the month's transactions; slices with no category
         // are pooled under key 0, which matches no real category row, so they never appear as a
         // line. Signs are kept here and only stripped later with Math.Abs.
-        var allocDict = transactions
+        var actualByCategory = transactions
             .SelectMany(t => t.CategorySlices())
             .GroupBy(s => s.categoryId ?? 0)
             .ToDictionary(g => g.Key, g => g.Sum(s => s.amount));
@@ -225,7 +225,7 @@ public partial class BudgetsViewModel : ObservableObject
 
         foreach (var cat in parents)
         {
-            allocDict.TryGetValue(cat.Id, out var actual);
+            actualByCategory.TryGetValue(cat.Id, out var actual);
             savedBudgetAmounts.TryGetValue(cat.Id, out var budgeted);
 
             // Income is decided only by the category name containing one of the keywords,
@@ -279,7 +279,7 @@ public partial class BudgetsViewModel : ObservableObject
                     // Add child rows
                     foreach (var child in catChildren.OrderBy(c => c.Name))
                     {
-                        allocDict.TryGetValue(child.Id, out var childActual);
+                        actualByCategory.TryGetValue(child.Id, out var childActual);
                         savedBudgetAmounts.TryGetValue(child.Id, out var childBudgeted);
                         if (childBudgeted > 0 || childActual != 0)
                         {
@@ -337,7 +337,7 @@ public partial class BudgetsViewModel : ObservableObject
                     if (parentCat != null &&
                         incomeKeywords.Any(k => parentCat.Name.Contains(k, StringComparison.OrdinalIgnoreCase)))
                     {
-                        allocDict.TryGetValue(catId, out var incomeActual);
+                        actualByCategory.TryGetValue(catId, out var incomeActual);
                         IncomeLines.Add(new BudgetLineItem
                         {
                             CategoryId = catId,
@@ -407,12 +407,12 @@ public partial class BudgetsViewModel : ObservableObject
             IncomeLines.Select(l => l.CategoryId).Concat(
             AllExpenseLines.Select(l => l.CategoryId)));
 
-        foreach (var flagged in parents)
+        foreach (var parent in parents)
         {
-            var isIncome = incomeKeywords.Any(k => flagged.Name.Contains(k, StringComparison.OrdinalIgnoreCase));
+            var isIncome = incomeKeywords.Any(k => parent.Name.Contains(k, StringComparison.OrdinalIgnoreCase));
 
             // Parents with children offer their sub-categories instead
-            if (childrenByParent.TryGetValue(flagged.Id, out var catChildren))
+            if (childrenByParent.TryGetValue(parent.Id, out var catChildren))
             {
                 foreach (var child in catChildren.OrderBy(c => c.Name))
                 {
@@ -420,16 +420,16 @@ public partial class BudgetsViewModel : ObservableObject
                     {
                         AvailableCategories.Add(new CategoryOption(
                             child.Id,
-                            flagged.Name + " › " + child.Name,
+                            parent.Name + " › " + child.Name,
                             child.Color ?? "#9E9E9E",
                             isIncome));
                     }
                 }
             }
-            else if (!usedIds.Contains(flagged.Id))
+            else if (!usedIds.Contains(parent.Id))
             {
                 AvailableCategories.Add(new CategoryOption(
-                    flagged.Id, flagged.Name, flagged.Color ?? "#9E9E9E", isIncome));
+                    parent.Id, parent.Name, parent.Color ?? "#9E9E9E", isIncome));
             }
         }
 
@@ -512,12 +512,12 @@ public partial class BudgetsViewModel : ObservableObject
             var actualW   = (int)(grp.TotalActual   / maxVal * barMaxWidth);
 
             // A group with spend but no budget is treated as 150% used so it is coloured red.
-            var pct = grp.TotalBudgeted > 0
+            var ratio = grp.TotalBudgeted > 0
                 ? (grp.TotalActual / grp.TotalBudgeted)
                 : 1.5m;
 
-            var actualColor = pct >= 1.0m ? "#C00000"
-                            : pct >= 0.80m ? "#ED7D31"
+            var actualColor = ratio >= 1.0m ? "#C00000"
+                            : ratio >= 0.80m ? "#ED7D31"
                             :               "#70AD47";
 
             ChartBars.Add(new BudgetChartBar
@@ -819,11 +819,11 @@ public partial class BudgetsViewModel : ObservableObject
 
         var opt = AvailableCategories[AddCategoryIndex];
 
-        var existing = IncomeLines.Concat(AllExpenseLines)
+        var alreadyListed = IncomeLines.Concat(AllExpenseLines)
             .Any(l => l.CategoryId == opt.Id);
         // A category already shown as a line is ignored, even if it is still listed in the
         // dropdown.
-        if (existing) return; // already in use
+        if (alreadyListed) return; // already in use
 
         var line = new BudgetLineItem
         {

@@ -144,7 +144,7 @@ public partial class NetWorthViewModel : ObservableObject
             (AssetType.Other,       "Other Assets",       "OT", "#7F8FA6"),
         };
 
-        decimal boardAssets = 0, homeEquityTotal = 0, cryptoTotal = 0;
+        decimal assetsTotal = 0, homeEquityTotal = 0, cryptoTotal = 0;
 
         foreach (var (type, label, icon, color) in groupDefs)
         {
@@ -182,7 +182,7 @@ public partial class NetWorthViewModel : ObservableObject
                 // The asset total uses full value, not equity. Debts are subtracted once, through
                 // the liability total, so subtracting equity here as well would count a mortgage
                 // twice.
-                boardAssets += currentValue;
+                assetsTotal += currentValue;
                 groupTotal  += currentValue;
 
                 rows.Add(new AssetRowItem
@@ -226,13 +226,13 @@ public partial class NetWorthViewModel : ObservableObject
         decimal bankCashTotal = allAccounts.Where(a => a.Balance > 0).Sum(a => a.Balance);
         // Positive account balances add to the total but never appear as rows in any group. A Bank
         // & Cash asset entered by hand is counted separately from these balances.
-        boardAssets += bankCashTotal;
+        assetsTotal += bankCashTotal;
 
-        decimal boardLiab = liabilityAccounts.Sum(a => Math.Abs(a.Balance));
-        decimal net       = boardAssets - boardLiab;
+        decimal liabilitiesTotal = liabilityAccounts.Sum(a => Math.Abs(a.Balance));
+        decimal net       = assetsTotal - liabilitiesTotal;
 
-        TotalAssets      = $"${boardAssets:N2}";
-        TotalLiabilities = $"${boardLiab:N2}";
+        TotalAssets      = $"${assetsTotal:N2}";
+        TotalLiabilities = $"${liabilitiesTotal:N2}";
         // The sign goes before the dollar symbol, so -1500 shows as "-$1,500.00" and not
         // "$-1,500.00".
         NetWorth         = $"{(net < 0 ? "-" : "")}${Math.Abs(net):N2}";
