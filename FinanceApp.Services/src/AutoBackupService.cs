@@ -62,11 +62,11 @@ public static class AutoBackupService
                     walCmd.CommandText = "PRAGMA wal_checkpoint(TRUNCATE);";
                     try { walCmd.ExecuteNonQuery(); } catch { }
                 }
-                using var dest2 = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={dest}");
-                dest2.Open();
+                using var destConnection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={dest}");
+                destConnection.Open();
                 // The online backup API copies a consistent image while the app keeps the source
                 // open.
-                source.BackupDatabase(dest2);
+                source.BackupDatabase(destConnection);
             });
 
             // Cleanup — keep most recent keepCount
@@ -126,9 +126,9 @@ public static class AutoBackupService
                     walCmd.CommandText = "PRAGMA wal_checkpoint(TRUNCATE);";
                     try { walCmd.ExecuteNonQuery(); } catch { }
                 }
-                using var dest2 = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={dest}");
-                dest2.Open();
-                source.BackupDatabase(dest2);
+                using var destConnection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={dest}");
+                destConnection.Open();
+                source.BackupDatabase(destConnection);
             }
 
             try

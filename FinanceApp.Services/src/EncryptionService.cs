@@ -290,8 +290,7 @@ public static class EncryptionService
         // directly to the caller.
         aesGcm.Decrypt(nonce, cipher, tag, plain);
 
-        var json = Encoding.UTF8.GetString(plain);
-        return json;
+        return Encoding.UTF8.GetString(plain);
     }
 
     // ─── DPAPI mechanics (Windows only) ──────────────────────────────────

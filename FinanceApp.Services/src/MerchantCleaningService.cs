@@ -267,7 +267,7 @@ public class MerchantCleaningService
         // This match is case-sensitive and takes any two trailing uppercase letters after a space.
         // For example, "KFC US" becomes "KFC", while "Cafe az" is left unchanged.
         var withState = s.Trim();
-        s = TrailingCity.Replace(s, "");
+        s = TrailingStateCode.Replace(s, "");
         s = s.Trim();
 
         // If stripping removed everything, the trimmed raw text is title-cased instead, so the
@@ -767,7 +767,7 @@ public class MerchantCleaningService
         new(@"\s+(?:STORE\s+)?#\s*\d+\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // Two-letter state codes at the end: "WALMART AZ", "STARBUCKS PHOENIX AZ".
-    private static readonly Regex TrailingCity =
+    private static readonly Regex TrailingStateCode =
         new(@"\s+[A-Z]{2}\s*$", RegexOptions.Compiled);
 
     // Multiple spaces → single space

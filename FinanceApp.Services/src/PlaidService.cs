@@ -18,7 +18,7 @@ public class PlaidService
     private readonly string _clientId;
     private readonly string _secret;
     private readonly string _baseUrl;
-    private static readonly JsonSerializerOptions _json = new() { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions _jsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     public PlaidService(
         IDbContextFactory<AppDbContext> dbFactory,
@@ -437,14 +437,14 @@ public class PlaidService
             {
                 // The error body may not parse as JSON; the exception this throws is caught below,
                 // and the call still returns null.
-                var err = JsonSerializer.Deserialize<PlaidErrorResponse>(body, _json);
+                var err = JsonSerializer.Deserialize<PlaidErrorResponse>(body, _jsonOptions);
                 _logger.LogError("Plaid {Path} error {Code}: {Msg}",
                     path, err?.ErrorCode, err?.ErrorMessage);
                 return null;
             }
 
             // A successful response whose body is the JSON literal null also yields null.
-            return JsonSerializer.Deserialize<TResp>(body, _json);
+            return JsonSerializer.Deserialize<TResp>(body, _jsonOptions);
         }
         catch (Exception ex)
         {

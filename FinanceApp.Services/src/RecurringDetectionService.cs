@@ -129,12 +129,12 @@ public class RecurringDetectionService
             if (gaps.Count == 0) continue;
 
             var avgGap = gaps.Average();
-            var variance = Math.Sqrt(gaps.Select(x => Math.Pow(x - avgGap, 2)).Average());
+            var gapDeviation = Math.Sqrt(gaps.Select(x => Math.Pow(x - avgGap, 2)).Average());
             // Rejects groups whose gap spread exceeds 35% of the mean gap. For example, gaps of
             // 30, 31 and 29 days give a mean of 30 and a deviation of about 0.8, so the group is
             // kept; gaps of 5 and 40 give a mean of 22.5 and a deviation of 17.5, so it is
             // dropped.
-            if (variance > avgGap * 0.35) continue;
+            if (gapDeviation > avgGap * 0.35) continue;
 
             // Thresholds are inclusive upper bounds on the mean gap in days, so a 35-day mean is
             // still Monthly and 101 days becomes Annual.

@@ -23,7 +23,7 @@ public class SimpleFINService
 
     private readonly HttpClient _http;
     private readonly IDbContextFactory<AppDbContext> _dbFactory;
-    private static readonly JsonSerializerOptions _json = new() { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions _jsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     public SimpleFINService(HttpClient http, IDbContextFactory<AppDbContext> dbFactory)
     {
@@ -238,7 +238,7 @@ public class SimpleFINService
             throw new HttpRequestException("SimpleFIN refused the stored access (403). Reconnect this bank.");
         resp.EnsureSuccessStatusCode();
         var body = await resp.Content.ReadAsStringAsync(ct);
-        return JsonSerializer.Deserialize<SimpleFINAccountsResponse>(body, _json) ?? new SimpleFINAccountsResponse();
+        return JsonSerializer.Deserialize<SimpleFINAccountsResponse>(body, _jsonOptions) ?? new SimpleFINAccountsResponse();
     }
 
     private static decimal? ParseDecimal(string? value) =>

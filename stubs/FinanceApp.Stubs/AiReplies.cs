@@ -24,7 +24,7 @@ public static partial class AiReplies
         public List<Month> Months = [];
         public List<Debt> Debts = [];
         public List<Holding> Holdings = [];
-        public Month? This => Months.FirstOrDefault();
+        public Month? CurrentMonth => Months.FirstOrDefault();
         public Debt? TopDebt => Debts.Where(d => d.Balance > 0).OrderByDescending(d => d.Apr).FirstOrDefault();
     }
 
@@ -106,7 +106,7 @@ public static partial class AiReplies
         return f;
     }
 
-    private static string M(decimal v) => v < 0 ? "-$" + (-v).ToString("N0", Inv) : "$" + v.ToString("N0", Inv);
+    private static string Money(decimal v) => v < 0 ? "-$" + (-v).ToString("N0", Inv) : "$" + v.ToString("N0", Inv);
     private static string Pct(decimal v) => v.ToString("N1", Inv) + "%";
     private static string Json(object o) => JsonSerializer.Serialize(o);
 
@@ -114,18 +114,18 @@ public static partial class AiReplies
 
     private static string Chat(Figures f, string question)
     {
-        var m = f.This;
+        var m = f.CurrentMonth;
         if (m is null && f.NetWorth is null)
             return "Hello! I can't see any of your figures in this conversation yet, so I can't give advice on them.";
 
         var q = question.ToLowerInvariant();
         var parts = new List<string>();
-        if (f.NetWorth is { } nw) parts.Add($"Your net worth is {M(nw)}.");
+        if (f.NetWorth is { } nw) parts.Add($"Your net worth is {Money(nw)}.");
         if (m is not null)
         {
             var net = m.Income - m.Spent;
-            parts.Add($"In {m.Label} you have earned {M(m.Income)} and spent {M(m.Spent)}, " +
-                      (net >= 0 ? $"leaving {M(net)}." : $"which is {M(-net)} more than came in."));
+            parts.Add($"In {m.Label} you have earned {Money(m.Income)} and spent {Money(m.Spent)}, " +
+                      (net >= 0 ? $"leaving {Money(net)}." : $"which is {Money(-net)} more than came in."));
         }
 
         var said = 0;
@@ -140,27 +140,27 @@ public static partial class AiReplies
     {
         if (f.TopDebt is not { } d) { parts.Add("You carry no interest-bearing debt, so every spare dollar can go to savings."); return 1; }
         var interest = d.Balance * d.Apr / 1200;
-        var s = $"Your costliest debt is {d.Name}: {M(d.Balance)} at {Pct(d.Apr)} APR, about {M(interest)} a month in interest, so pay it first.";
-        var surplus = f.This is { } m ? m.Income - m.Spent : 0;
-        if (surplus > 0) s += $" Putting your {M(surplus)} monthly surplus on it clears it in about {Math.Ceiling(d.Balance / surplus)} months.";
+        var s = $"Your costliest debt is {d.Name}: {Money(d.Balance)} at {Pct(d.Apr)} APR, about {Money(interest)} a month in interest, so pay it first.";
+        var surplus = f.CurrentMonth is { } m ? m.Income - m.Spent : 0;
+        if (surplus > 0) s += $" Putting your {Money(surplus)} monthly surplus on it clears it in about {Math.Ceiling(d.Balance / surplus)} months.";
         parts.Add(s);
         return 1;
     }
 
     private static int CategoryAdvice(Figures f, List<string> parts)
     {
-        if (f.This is not { } m || m.Categories.Count == 0) return 0;
+        if (f.CurrentMonth is not { } m || m.Categories.Count == 0) return 0;
         var (name, total) = m.Categories[0];
         var share = m.Spent > 0 ? total / m.Spent * 100 : 0;
-        parts.Add($"{name} is your largest spending category at {M(total)} ({Pct(share)} of spending); cutting it by 10% frees {M(total / 10)} a month.");
+        parts.Add($"{name} is your largest spending category at {Money(total)} ({Pct(share)} of spending); cutting it by 10% frees {Money(total / 10)} a month.");
         return 1;
     }
 
     private static int SavingsAdvice(Figures f, List<string> parts)
     {
-        if (f.This is not { } m || m.Income <= 0) return 0;
+        if (f.CurrentMonth is not { } m || m.Income <= 0) return 0;
         var rate = (m.Income - m.Spent) / m.Income * 100;
-        parts.Add($"You are saving {Pct(rate)} of your income; saving 20% would mean setting aside {M(m.Income / 5)} a month.");
+        parts.Add($"You are saving {Pct(rate)} of your income; saving 20% would mean setting aside {Money(m.Income / 5)} a month.");
         return 1;
     }
 
@@ -168,30 +168,30 @@ public static partial class AiReplies
 
     private static string Insights(Figures f)
     {
-        var m = f.This ?? new Month("this month", 0, 0, []);
+        var m = f.CurrentMonth ?? new Month("this month", 0, 0, []);
         var net = m.Income - m.Spent;
         var list = new List<object>
         {
             net >= 0
-                ? new { title = "You spent less than you earned", body = $"Income of {M(m.Income)} against spending of {M(m.Spent)} leaves {M(net)} this month. Move it to savings or debt before it drifts.", type = "positive" }
-                : new { title = "Spending is above income", body = $"You spent {M(m.Spent)} against {M(m.Income)} of income, a gap of {M(-net)}. Trim variable spending until the month balances.", type = "warning" },
+                ? new { title = "You spent less than you earned", body = $"Income of {Money(m.Income)} against spending of {Money(m.Spent)} leaves {Money(net)} this month. Move it to savings or debt before it drifts.", type = "positive" }
+                : new { title = "Spending is above income", body = $"You spent {Money(m.Spent)} against {Money(m.Income)} of income, a gap of {Money(-net)}. Trim variable spending until the month balances.", type = "warning" },
         };
         if (m.Categories.Count > 0)
         {
             var (name, total) = m.Categories[0];
-            list.Add(new { title = $"{name} leads your spending", body = $"{name} took {M(total)} this month. A 10% cut would free {M(total / 10)} every month.", type = "tip" });
+            list.Add(new { title = $"{name} leads your spending", body = $"{name} took {Money(total)} this month. A 10% cut would free {Money(total / 10)} every month.", type = "tip" });
         }
         else list.Add(new { title = "No categorized spending yet", body = "None of this month's spending is in a category. Categorize it to see where the money goes.", type = "tip" });
         if (f.TopDebt is { } d)
-            list.Add(new { title = $"Pay down {d.Name} first", body = $"At {Pct(d.Apr)} APR its {M(d.Balance)} balance costs about {M(d.Balance * d.Apr / 1200)} a month in interest. Every extra dollar there earns that rate back.", type = "action" });
+            list.Add(new { title = $"Pay down {d.Name} first", body = $"At {Pct(d.Apr)} APR its {Money(d.Balance)} balance costs about {Money(d.Balance * d.Apr / 1200)} a month in interest. Every extra dollar there earns that rate back.", type = "action" });
         else
             list.Add(new { title = "No interest-bearing debt", body = "None of your accounts charges interest. Direct your surplus to savings and investments.", type = "positive" });
         if (f.Budget is { } b && b > 0)
             list.Add(m.Spent <= b
-                ? new { title = "Within budget", body = $"You have used {M(m.Spent)} of your {M(b)} budget, leaving {M(b - m.Spent)}. Keep the pace to the month's end.", type = "positive" }
-                : new { title = "Over budget", body = $"Spending of {M(m.Spent)} is {M(m.Spent - b)} over your {M(b)} budget. Pause non-essential purchases this month.", type = "warning" });
+                ? new { title = "Within budget", body = $"You have used {Money(m.Spent)} of your {Money(b)} budget, leaving {Money(b - m.Spent)}. Keep the pace to the month's end.", type = "positive" }
+                : new { title = "Over budget", body = $"Spending of {Money(m.Spent)} is {Money(m.Spent - b)} over your {Money(b)} budget. Pause non-essential purchases this month.", type = "warning" });
         else
-            list.Add(new { title = "Set a monthly budget", body = $"You have no budget for this month. A budget near {M(m.Spent * 0.9m)} would keep spending 10% below today's level.", type = "action" });
+            list.Add(new { title = "Set a monthly budget", body = $"You have no budget for this month. A budget near {Money(m.Spent * 0.9m)} would keep spending 10% below today's level.", type = "action" });
         return Json(list);
     }
 
@@ -213,7 +213,7 @@ public static partial class AiReplies
                 targetHigh = Math.Round(h.Price * 1.25m),
                 timeframe = "3-6 months",
                 action = ActionFor(h),
-                reasoning = $"{h.Symbol} is {(pct >= 0 ? "up" : "down")} {Pct(Math.Abs(pct))} on a {M(h.Cost)} cost basis" +
+                reasoning = $"{h.Symbol} is {(pct >= 0 ? "up" : "down")} {Pct(Math.Abs(pct))} on a {Money(h.Cost)} cost basis" +
                             (debt is null ? "; with no high-interest debt there is no pressure to sell." : $"; {debt.Name} at {Pct(apr)} APR is a sure cost against an unsure gain."),
             };
         }).ToList();
@@ -221,7 +221,7 @@ public static partial class AiReplies
         var gain = f.Holdings.Sum(h => h.Gain);
         return Json(new
         {
-            summary = $"Your crypto is worth {M(value)}, {(gain >= 0 ? "up" : "down")} {M(Math.Abs(gain))} on cost. " +
+            summary = $"Your crypto is worth {Money(value)}, {(gain >= 0 ? "up" : "down")} {Money(Math.Abs(gain))} on cost. " +
                       (debt is null ? "No high-interest debt competes with holding it." : $"Paying down {debt.Name} at {Pct(apr)} APR is a guaranteed return to weigh against it."),
             risk = apr >= 20 ? "High" : apr >= 8 ? "Medium" : "Low",
             bestWindow = projections.Any(p => p.action != "Hold") ? "Next 30-60 days" : "Wait 6+ months",
@@ -233,7 +233,7 @@ public static partial class AiReplies
 
     private static string Plan(Figures f)
     {
-        var m = f.This ?? new Month("This month", 0, 0, []);
+        var m = f.CurrentMonth ?? new Month("This month", 0, 0, []);
         var last = f.Months.ElementAtOrDefault(1);
         var net = m.Income - m.Spent;
         var avgNet = f.Months.Count > 0 ? f.Months.Average(x => x.Income - x.Spent) : 0;
@@ -245,54 +245,54 @@ public static partial class AiReplies
         if (last != null)
             foreach (var (name, total) in m.Categories)
                 if (last.Categories.FirstOrDefault(c => c.Name == name) is { Name: not null } prev && prev.Total > total)
-                    wins.Add($"Spent {M(total)} on {name}, {M(prev.Total - total)} less than in {last.Label}");
-        if (wins.Count == 0 && net > 0) wins.Add($"Kept {M(net)} of {M(m.Income)} income");
-        if (wins.Count == 0) wins.Add($"Tracked {M(m.Spent)} of spending in {m.Label}");
+                    wins.Add($"Spent {Money(total)} on {name}, {Money(prev.Total - total)} less than in {last.Label}");
+        if (wins.Count == 0 && net > 0) wins.Add($"Kept {Money(net)} of {Money(m.Income)} income");
+        if (wins.Count == 0) wins.Add($"Tracked {Money(m.Spent)} of spending in {m.Label}");
 
         var problems = new List<string>();
-        if (net < 0) problems.Add($"Spending ran {M(-net)} over income");
-        if (f.Budget is { } b && m.Spent > b) problems.Add($"Spent {M(m.Spent)} against a {M(b)} budget");
-        if (top.Name != null) problems.Add($"{top.Name} took {M(top.Total)}, the largest share of spending");
+        if (net < 0) problems.Add($"Spending ran {Money(-net)} over income");
+        if (f.Budget is { } b && m.Spent > b) problems.Add($"Spent {Money(m.Spent)} against a {Money(b)} budget");
+        if (top.Name != null) problems.Add($"{top.Name} took {Money(top.Total)}, the largest share of spending");
         if (problems.Count == 0) problems.Add("No spending recorded to review yet");
 
-        var payStep = debt is null ? $"Move {M(extra)} into savings" : $"Pay an extra {M(extra)} toward {debt.Name} ({Pct(debt.Apr)} APR)";
+        var payStep = debt is null ? $"Move {Money(extra)} into savings" : $"Pay an extra {Money(extra)} toward {debt.Name} ({Pct(debt.Apr)} APR)";
         var targets = m.Categories.Take(3).Select(c =>
         {
             var totals = f.Months.Select(x => x.Categories.FirstOrDefault(y => y.Name == c.Name).Total).ToList();
             var avg = totals.Average();
-            return new { category = c.Name, target = M(avg * 0.9m), why = $"Averaged {M(avg)} over {totals.Count} months; 10% less frees {M(avg / 10)}" };
+            return new { category = c.Name, target = Money(avg * 0.9m), why = $"Averaged {Money(avg)} over {totals.Count} months; 10% less frees {Money(avg / 10)}" };
         }).ToList();
         var nextSpend = Math.Round(m.Spent * 0.95m);
         var milestone = debt is null
-            ? $"Net worth of {M((f.NetWorth ?? 0) + 3 * Math.Max(avgNet, extra))}"
-            : $"{debt.Name} down to {M(Math.Max(0, debt.Balance - 3 * (extra + debt.MinPayment)))}";
+            ? $"Net worth of {Money((f.NetWorth ?? 0) + 3 * Math.Max(avgNet, extra))}"
+            : $"{debt.Name} down to {Money(Math.Max(0, debt.Balance - 3 * (extra + debt.MinPayment)))}";
 
         return Json(new
         {
             this_month = new
             {
                 status = net < 0 ? "action_needed" : f.Budget is { } bb && m.Spent > bb ? "watch" : "on_track",
-                summary = $"In {m.Label} you earned {M(m.Income)} and spent {M(m.Spent)}, {(net >= 0 ? "keeping " + M(net) : "overspending by " + M(-net))}. " +
-                          (f.Budget is { } b2 ? $"That is {M(m.Spent)} of a {M(b2)} budget." : $"Your net worth stands at {M(f.NetWorth ?? 0)}."),
+                summary = $"In {m.Label} you earned {Money(m.Income)} and spent {Money(m.Spent)}, {(net >= 0 ? "keeping " + Money(net) : "overspending by " + Money(-net))}. " +
+                          (f.Budget is { } b2 ? $"That is {Money(m.Spent)} of a {Money(b2)} budget." : $"Your net worth stands at {Money(f.NetWorth ?? 0)}."),
                 wins,
                 problems,
-                actions = new[] { payStep, top.Name != null ? $"Hold {top.Name} to {M(top.Total * 0.9m)} for the rest of the month" : "Categorize this month's spending" },
+                actions = new[] { payStep, top.Name != null ? $"Hold {top.Name} to {Money(top.Total * 0.9m)} for the rest of the month" : "Categorize this month's spending" },
             },
             next_month = new
             {
                 theme = debt is null ? "Build the cushion" : "Attack high-interest debt",
-                goal = $"Keep spending under {M(nextSpend)} and put {M(extra)} toward {(debt is null ? "savings" : debt.Name)}",
+                goal = $"Keep spending under {Money(nextSpend)} and put {Money(extra)} toward {(debt is null ? "savings" : debt.Name)}",
                 budget_targets = targets,
-                actions = new[] { payStep, $"Cap total spending at {M(nextSpend)}", targets.Count > 0 ? $"Hold {targets[0].category} to {targets[0].target}" : "Set a budget for each category" },
+                actions = new[] { payStep, $"Cap total spending at {Money(nextSpend)}", targets.Count > 0 ? $"Hold {targets[0].category} to {targets[0].target}" : "Set a budget for each category" },
             },
             month3 = new
             {
                 theme = "Lock in the habit",
-                goal = $"Save or repay {M(3 * extra)} over the three months",
+                goal = $"Save or repay {Money(3 * extra)} over the three months",
                 milestone,
-                actions = new[] { payStep, $"Review spending against {M(nextSpend)}", "Compare this plan with the month's results" },
+                actions = new[] { payStep, $"Review spending against {Money(nextSpend)}", "Compare this plan with the month's results" },
             },
-            overall_insight = $"At {M(avgNet)} net a month, your net worth moves from {M(f.NetWorth ?? 0)} to about {M((f.NetWorth ?? 0) + 3 * avgNet)} in three months.",
+            overall_insight = $"At {Money(avgNet)} net a month, your net worth moves from {Money(f.NetWorth ?? 0)} to about {Money((f.NetWorth ?? 0) + 3 * avgNet)} in three months.",
         });
     }
 }

@@ -998,11 +998,11 @@ namespace FinanceApp.UI.ViewModels
             if (param is not string key) return;
             // The parameter is "categoryId|color", for example "12|#107C10". Anything that isn't
             // exactly two parts with a numeric id is ignored.
-            var pipe = key.Split('|');
-            if (pipe.Length != 2) return;
-            if (!int.TryParse(pipe[0], out var id)) return;
+            var parts = key.Split('|');
+            if (parts.Length != 2) return;
+            if (!int.TryParse(parts[0], out var id)) return;
             var row = Categories.FirstOrDefault(r => r.Category.Id == id);
-            if (row is not null) row.SelectedColor = pipe[1];
+            if (row is not null) row.SelectedColor = parts[1];
         }
 
         // ── misc ─────────────────────────────────────────────────────────────

@@ -217,14 +217,14 @@ public partial class TransactionDialogViewModel : ObservableObject
         // Example: an expense of 100 over 3 rows gives a signed total of -100, each = -33.33 and
         // the last row -33.34. decimal.Round defaults to banker's rounding.
         var each = decimal.Round(signedTotal / Splits.Count, 2);
-        var lastShare = 0m;
+        var othersTotal = 0m;
         for (int i = 0; i < Splits.Count - 1; i++)
         {
             Splits[i].Amount = each;
-            lastShare += each;
+            othersTotal += each;
         }
         // Last row picks up the rounding remainder so the sum matches exactly.
-        Splits[Splits.Count - 1].Amount = signedTotal - lastShare;
+        Splits[Splits.Count - 1].Amount = signedTotal - othersTotal;
         RecomputeRemaining();
     }
 
