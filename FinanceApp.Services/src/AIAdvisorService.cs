@@ -50,11 +50,10 @@ public class AIAdvisorService
             """;
 
         var apiKey   = AiProviderHelper.GetApiKey();
-        var keyMissing = string.IsNullOrEmpty(apiKey);
 
         // A missing key returns a user-facing message instead of throwing, so the caller always
         // receives display text.
-        if (keyMissing)
+        if (string.IsNullOrEmpty(apiKey))
         {
             var provider = AiProviderHelper.IsOpenAi ? "OpenAI" : "Claude (Anthropic)";
             return $"No {provider} API key configured. Add your key in Settings → API Keys.";

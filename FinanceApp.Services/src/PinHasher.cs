@@ -125,8 +125,7 @@ public static class PinHasher
         {
             // Lowercase only: uppercase hex is not treated as legacy, and VerifyPin then returns
             // false for it.
-            var ok = c is >= '0' and <= '9' or (>= 'a' and <= 'f');
-            if (!ok)
+            if (c is not (>= '0' and <= '9' or >= 'a' and <= 'f'))
                 return false;
         }
 

@@ -167,8 +167,7 @@ public class RecurringDetectionService
             });
         }
 
-        var filtered = items.Where(r => includeDismissed || !_dismissed.Contains(r.NormalisedName));
-        return filtered
+        return items.Where(r => includeDismissed || !_dismissed.Contains(r.NormalisedName))
             .OrderByDescending(r => r.TypicalAmount)
             .ToList();
     }

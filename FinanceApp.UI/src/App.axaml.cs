@@ -112,14 +112,12 @@ public partial class App : Application
             if (UserSettingsService.IsFirstRun())
             {
                 var vm = Program.Services.GetRequiredService<SetupViewModel>();
-                var setup = new SetupWindow { DataContext = vm };
-                desktop.MainWindow = setup;
+                desktop.MainWindow = new SetupWindow { DataContext = vm };
             }
             else
             {
                 var vm = Program.Services.GetRequiredService<MainWindowViewModel>();
-                var main = new MainWindow { DataContext = vm };
-                desktop.MainWindow = main;
+                desktop.MainWindow = new MainWindow { DataContext = vm };
             }
             }
         }

@@ -438,8 +438,7 @@ namespace FinanceApp.UI.ViewModels
                 for (int i = 0; i < n; i++)
                 {
                     if (balances[i] <= 0) continue;
-                    var pay = Math.Min(mins[i], balances[i]);
-                    balances[i] -= pay;
+                    balances[i] -= Math.Min(mins[i], balances[i]);
                 }
 
                 // With extra = 0 no target is picked and no minimum rolls over, so the strategy
@@ -448,10 +447,7 @@ namespace FinanceApp.UI.ViewModels
                 {
                     int target = PickTarget(balances, aprs, strategy);
                     if (target >= 0)
-                    {
-                        var pay = Math.Min(available, balances[target]);
-                        balances[target] -= pay;
-                    }
+                        balances[target] -= Math.Min(available, balances[target]);
                 }
 
                 for (int i = 0; i < n; i++)

@@ -205,8 +205,7 @@ public partial class GoalsViewModel : ObservableObject
                 {
                     // Every goal gets an entry from ResolveAllProgress, so the 0 fallback applies
                     // only if that no longer holds.
-                    var progressParam = progress.TryGetValue(g.Id, out var p) ? p : 0m;
-                    var card = GoalCardVm.FromGoal(g, progressParam, all);
+                    var card = GoalCardVm.FromGoal(g, progress.TryGetValue(g.Id, out var p) ? p : 0m, all);
                     Cards.Add(card);
                     totalTarget += card.TargetAmount;
                     totalProgress += card.CurrentAmount;

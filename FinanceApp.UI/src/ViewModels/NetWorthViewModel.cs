@@ -520,12 +520,12 @@ public partial class NetWorthViewModel : ObservableObject
     /// </summary>
     public static IReadOnlyList<AssetTypeOption> AssetTypeOptions { get; } = new List<AssetTypeOption>
     {
-        new(0, "Real Estate"),
-        new(1, "Vehicle"),
-        new(2, "Crypto"),
-        new(3, "Investment  (401k / IRA / Brokerage)"),
-        new(4, "Bank / Cash"),
-        new(5, "Other"),
+        new((int)AssetType.RealEstate, "Real Estate"),
+        new((int)AssetType.Vehicle, "Vehicle"),
+        new((int)AssetType.Crypto, "Crypto"),
+        new((int)AssetType.Investment, "Investment  (401k / IRA / Brokerage)"),
+        new((int)AssetType.BankCash, "Bank / Cash"),
+        new((int)AssetType.Other, "Other"),
     };
 
     /// <summary>

@@ -331,8 +331,7 @@ public partial class TransactionsViewModel : ObservableObject
         // Only one dialog context is alive at a time. Any earlier one is disposed before the new
         // dialog takes ownership, and the close callback disposes it again.
         _dialogContext?.Dispose();
-        var dialogContext = await _dbFactory.CreateDbContextAsync();
-        _dialogContext = dialogContext;
+        _dialogContext = await _dbFactory.CreateDbContextAsync();
 
         var vm = new TransactionDialogViewModel(_dialogContext);
         vm.OnClose = async saved =>
@@ -360,8 +359,7 @@ public partial class TransactionsViewModel : ObservableObject
         var originalCategoryId = row.Transaction.CategoryId;
 
         _dialogContext?.Dispose();
-        var dialogContext = await _dbFactory.CreateDbContextAsync();
-        _dialogContext = dialogContext;
+        _dialogContext = await _dbFactory.CreateDbContextAsync();
 
         var tx = await _dialogContext.Transactions
             .Include(t => t.Splits)
@@ -408,8 +406,7 @@ public partial class TransactionsViewModel : ObservableObject
         if (row == null) return;
 
         _dialogContext?.Dispose();
-        var dialogContext = await _dbFactory.CreateDbContextAsync();
-        _dialogContext = dialogContext;
+        _dialogContext = await _dbFactory.CreateDbContextAsync();
 
         var tx = await _dialogContext.Transactions
             .Include(t => t.Splits)
