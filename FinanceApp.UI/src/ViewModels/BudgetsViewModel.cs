@@ -658,93 +658,93 @@ public partial class BudgetsViewModel : ObservableObject
         await _loadGate.WaitAsync();
         try
         {
-        CompareColumns.Clear();
-        CompareRows.Clear();
+            CompareColumns.Clear();
+            CompareRows.Clear();
 
-        var months = new List<(int Year, int Month)>();
-        var anchor = new DateTime(SelectedYear, SelectedMonth, 1);
-        // Months run oldest to newest and end at the selected month. With CompareMonths 3 and
-        // March 2024 selected, the columns are Jan, Feb, Mar 2024; AddMonths carries the year back
-        // across January.
-        for (var i = CompareMonths - 1; i >= 0; i--)
-        {
-            var dt = anchor.AddMonths(-i);
-            months.Add((dt.Year, dt.Month));
-        }
-
-        foreach (var (y, m) in months)
-        {
-            CompareColumns.Add(new CompareColumnItem(
-                CultureInfo.CurrentCulture.DateTimeFormat.AbbreviatedMonthNames[m - 1] + " " + y,
-                isCurrent: m == anchor.Month && y == anchor.Year));
-        }
-
-        // Load ALL transactions in one query (no per-month loop)
-        var rangeStart = new DateTime(months.First().Year, months.First().Month, 1);
-        var rangeEnd = anchor.AddMonths(1);
-
-        // Only transactions with a negative amount are loaded, so the comparison shows spending
-        // only and skips income.
-        var allTxns = await _db.Transactions
-            .Include(t => t.Category)
-            .Include(t => t.Splits)
-            .Where(t => t.TransactionDate >= rangeStart
-                     && t.TransactionDate < rangeEnd
-                     && t.Amount < 0)
-            .ToListAsync();
-
-        // Load saved budgets from the first compared month onwards in one query
-        var budgets = await _db.Budgets
-            .Include(b => b.Envelopes)
-            .Where(b => b.Year > months.First().Year
-                     || (b.Year == months.First().Year && b.Month >= months.First().Month))
-            .ToListAsync();
-
-        // Flatten: (year, month, categoryId) → actual spend
-        var actualSpend = allTxns
-            .SelectMany(t => t.CategorySlices().Select(s => new
-                { t.TransactionDate.Year, t.TransactionDate.Month, CategoryId = s.categoryId ?? 0, Amount = s.amount }))
-            .ToList();
-
-        // Uncategorized slices (key 0) are dropped, and only categories with spend in the range
-        // become rows; a category with a budget but no spend is not listed.
-        var catIds = actualSpend
-            .Select(x => x.CategoryId)
-            .Where(id => id != 0)
-            .Distinct()
-            .ToList();
-
-        // Load the categories that had spend in one query
-        var allCategories = await _db.Categories
-            .Where(c => catIds.Contains(c.Id))
-            .OrderBy(c => c.Name)
-            .ToListAsync();
-
-        foreach (var cat in allCategories)
-        {
-            var row = new CompareCategoryRow
+            var months = new List<(int Year, int Month)>();
+            var anchor = new DateTime(SelectedYear, SelectedMonth, 1);
+            // Months run oldest to newest and end at the selected month. With CompareMonths 3 and
+            // March 2024 selected, the columns are Jan, Feb, Mar 2024; AddMonths carries the year back
+            // across January.
+            for (var i = CompareMonths - 1; i >= 0; i--)
             {
-                CategoryName = cat.Name,
-                CategoryColor = cat.Color ?? "#9E9E9E",
-                IsSubCategory = cat.ParentCategoryId != null
-            };
+                var dt = anchor.AddMonths(-i);
+                months.Add((dt.Year, dt.Month));
+            }
 
             foreach (var (y, m) in months)
             {
-                // Slices are summed by absolute value per category and month, so refunds booked as
-                // positive slices would add to spend.
-                var spend = actualSpend
-                    .Where(x => x.CategoryId == cat.Id && x.Year == y && x.Month == m)
-                    .Sum(x => Math.Abs(x.Amount));
-                decimal budget = budgets
-                    .FirstOrDefault(b => b.Year == y && b.Month == m)?
-                    .Envelopes.FirstOrDefault(e => e.CategoryId == cat.Id)?
-                    .AllocatedAmount ?? 0;
-                row.MonthValues.Add(new MonthValue(spend, budget));
+                CompareColumns.Add(new CompareColumnItem(
+                    CultureInfo.CurrentCulture.DateTimeFormat.AbbreviatedMonthNames[m - 1] + " " + y,
+                    isCurrent: m == anchor.Month && y == anchor.Year));
             }
 
-            CompareRows.Add(row);
-        }
+            // Load ALL transactions in one query (no per-month loop)
+            var rangeStart = new DateTime(months.First().Year, months.First().Month, 1);
+            var rangeEnd = anchor.AddMonths(1);
+
+            // Only transactions with a negative amount are loaded, so the comparison shows spending
+            // only and skips income.
+            var allTxns = await _db.Transactions
+                .Include(t => t.Category)
+                .Include(t => t.Splits)
+                .Where(t => t.TransactionDate >= rangeStart
+                         && t.TransactionDate < rangeEnd
+                         && t.Amount < 0)
+                .ToListAsync();
+
+            // Load saved budgets from the first compared month onwards in one query
+            var budgets = await _db.Budgets
+                .Include(b => b.Envelopes)
+                .Where(b => b.Year > months.First().Year
+                         || (b.Year == months.First().Year && b.Month >= months.First().Month))
+                .ToListAsync();
+
+            // Flatten: (year, month, categoryId) → actual spend
+            var actualSpend = allTxns
+                .SelectMany(t => t.CategorySlices().Select(s => new
+                    { t.TransactionDate.Year, t.TransactionDate.Month, CategoryId = s.categoryId ?? 0, Amount = s.amount }))
+                .ToList();
+
+            // Uncategorized slices (key 0) are dropped, and only categories with spend in the range
+            // become rows; a category with a budget but no spend is not listed.
+            var catIds = actualSpend
+                .Select(x => x.CategoryId)
+                .Where(id => id != 0)
+                .Distinct()
+                .ToList();
+
+            // Load the categories that had spend in one query
+            var allCategories = await _db.Categories
+                .Where(c => catIds.Contains(c.Id))
+                .OrderBy(c => c.Name)
+                .ToListAsync();
+
+            foreach (var cat in allCategories)
+            {
+                var row = new CompareCategoryRow
+                {
+                    CategoryName = cat.Name,
+                    CategoryColor = cat.Color ?? "#9E9E9E",
+                    IsSubCategory = cat.ParentCategoryId != null
+                };
+
+                foreach (var (y, m) in months)
+                {
+                    // Slices are summed by absolute value per category and month, so refunds booked as
+                    // positive slices would add to spend.
+                    var spend = actualSpend
+                        .Where(x => x.CategoryId == cat.Id && x.Year == y && x.Month == m)
+                        .Sum(x => Math.Abs(x.Amount));
+                    decimal budget = budgets
+                        .FirstOrDefault(b => b.Year == y && b.Month == m)?
+                        .Envelopes.FirstOrDefault(e => e.CategoryId == cat.Id)?
+                        .AllocatedAmount ?? 0;
+                    row.MonthValues.Add(new MonthValue(spend, budget));
+                }
+
+                CompareRows.Add(row);
+            }
         }
         finally
         {
