@@ -9,6 +9,7 @@ using FinanceApp.UI.Services;
 using FinanceApp.UI.ViewModels;
 using FinanceApp.UI.Views;
 using Microsoft.EntityFrameworkCore;
+using System.Globalization;
 
 namespace FinanceApp.Tests;
 
@@ -219,6 +220,10 @@ public sealed class AccountsTests : IDisposable
         vm.NextPageCommand.Execute(null);
         Assert.Equal(6, vm.DisplayedRows.Count);
         Assert.Equal("$3,270.00", vm.PeriodSpending);
+        var listed = Path.Combine(TestApp.AppDataRoot, "listed.csv");
+        vm.PickExportFileAsync = _ => Task.FromResult(listed);
+        await vm.ExportToExcelCommand.ExecuteAsync(null);  // every page of the list, not the one shown
+        Assert.Equal(82, File.ReadAllLines(listed).Length);
 
         vm.SearchText = "shell";
         Assert.Equal("SHELL OIL", Assert.Single(vm.DisplayedRows).Description);
@@ -238,6 +243,9 @@ public sealed class AccountsTests : IDisposable
         vm.PreviousMonthCommand.Execute(null);
         await vm.LoadAsync();
         Assert.Equal("LAST MONTH PAY", Assert.Single(vm.DisplayedRows).Description);
+        vm.SearchAllMonths = true;                         // a term typed after turning on all time
+        vm.SearchText = "shell";
+        await Until(() => vm.DisplayedRows.Any(r => r.Description == "SHELL OIL"));
     }
 
     [Fact]
@@ -412,10 +420,13 @@ public sealed class AccountsTests : IDisposable
         var all = Path.Combine(TestApp.AppDataRoot, "all.csv");
         vm.PickExportFileAsync = name => Task.FromResult(name.EndsWith("_All.csv") ? all : page);
         await vm.ExportToExcelCommand.ExecuteAsync(null);
-        await vm.ExportAllCommand.ExecuteAsync(null);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // a decimal comma stays out of the file
+        try { await vm.ExportAllCommand.ExecuteAsync(null); }
+        finally { CultureInfo.CurrentCulture = culture; }
         var lines = File.ReadAllLines(all);
         Assert.Equal("Date,Description,Account,Category,Amount,Source", lines[0]);
-        Assert.Contains($"{ThisMonth:yyyy-MM-dd},\"NETFLIX.COM\",\"Checking\",\"Subscriptions\",{-15.99m:F2},Manual", lines);
+        Assert.Contains($"{ThisMonth:yyyy-MM-dd},\"NETFLIX.COM\",\"Checking\",\"Subscriptions\",-15.99,Manual", lines);
         Assert.Equal(3, File.ReadAllLines(page).Length);
     }
 

@@ -63,9 +63,9 @@ public partial class ReportsViewModel : ObservableObject
             // All Time counts its months from the first transaction, not from GetDateRange's 2000.
             if (SelectedPeriodIndex == 3 && txns.Any()) start = txns[0].TransactionDate.Date;
             // Month count for averages, rounded to the nearest month and floored at 1 so division
-            // never hits zero. Example: Last 12 Months spans about 366 days, 366 / 30.44 ≈ 12.02,
-            // giving 12.
-            var months   = Math.Max(1, (int)Math.Round((end - start).TotalDays / 30.44));
+            // never hits zero. It ends today, so This Year in March counts about 3 months, not 12.
+            // Example: Last 12 Months spans about 366 days, 366 / 30.44 ≈ 12.02, giving 12.
+            var months   = Math.Max(1, (int)Math.Round(((end > now ? now.Date.AddDays(1) : end) - start).TotalDays / 30.44));
 
             TotalIncomeDisp  = $"${income:N0}";
             TotalExpenseDisp = $"${expenses:N0}";

@@ -81,6 +81,7 @@ public partial class TransactionsViewModel : ObservableObject
     public ObservableCollection<string> CategoryFilters { get; } = new();
     public ObservableCollection<string> AccountFilters { get; } = new();
     private List<TransactionRowItem> _allRows = new();
+    private List<TransactionRowItem> _filteredRows = new();
     public ObservableCollection<TransactionRowItem> DisplayedRows { get; } = new();
 
     public ObservableCollection<string> Months { get; } = new(
@@ -111,7 +112,7 @@ public partial class TransactionsViewModel : ObservableObject
     partial void OnSearchTextChanged(string value)
     {
         CurrentPage = 1;
-        ApplyFilter();
+        if (SearchAllMonths) _ = LoadAsync(); else ApplyFilter();
     }
 
     partial void OnNeedsReviewCountChanged(int value) => OnPropertyChanged(nameof(HasNeedsReview));
@@ -177,8 +178,8 @@ public partial class TransactionsViewModel : ObservableObject
 
             // All-time loading happens only when the all-months toggle is on and the search box
             // has text. With an empty search the query stays limited to the selected month even in
-            // all-time mode. A search typed later does not widen the load, because search changes
-            // only refilter the rows already in memory.
+            // all-time mode. In all-time mode a search change reloads, so a term typed later widens
+            // the load.
             if (!SearchAllMonths || string.IsNullOrWhiteSpace(SearchText))
             {
                 // Month bounds are built as plain dates, so a row is in range when its stored date
@@ -259,7 +260,7 @@ public partial class TransactionsViewModel : ObservableObject
             }
             // On failure the list, page rows and count are all emptied, so the screen never mixes
             // stale rows with the error message.
-            _allRows = new List<TransactionRowItem>();
+            _allRows = _filteredRows = new List<TransactionRowItem>();
             DisplayedRows.Clear();
             TotalCount = 0;
             PageLabel = "—";
@@ -301,7 +302,7 @@ public partial class TransactionsViewModel : ObservableObject
             _ => SortAscending ? query.OrderBy(r => r.Transaction.TransactionDate) : query.OrderByDescending(r => r.Transaction.TransactionDate),
         };
 
-        var filtered = query.ToList();
+        var filtered = _filteredRows = query.ToList();
         TotalCount = filtered.Count;
         // Page maths always uses at least one page, even for zero rows, so CurrentPage can clamp
         // to 1 and the range stays valid. For example, 151 rows with a page size of 75 gives
@@ -913,12 +914,12 @@ public partial class TransactionsViewModel : ObservableObject
     private async Task ExportToExcelAsync()
     {
         if (PickExportFileAsync is null) return;
-        // The file name uses the selected month even when all-time rows are loaded. Only the
-        // current page is written, not every filtered row.
+        // The file name uses the selected month even when all-time rows are loaded. Every
+        // filtered row is written, on all pages.
         var filename = $"Transactions_{SelectedYear}_{SelectedMonth:D2}.csv";
         var path = await PickExportFileAsync(filename);
         if (path is null) return;
-        await WriteCsvAsync(path, DisplayedRows);
+        await WriteCsvAsync(path, _filteredRows);
     }
 
     [RelayCommand]
@@ -951,9 +952,9 @@ public partial class TransactionsViewModel : ObservableObject
             var desc = "\"" + t.Description.Replace("\"", "\"\"") + "\"";
             var account = "\"" + t.AccountName.Replace("\"", "\"\"") + "\"";
             var category = "\"" + t.CategoryName.Replace("\"", "\"\"") + "\"";
-            // The amount uses the current culture, so in cultures with a decimal comma the value
-            // breaks the comma separation.
-            var amount = t.Transaction.Amount.ToString("F2");
+            // The amount is written with a decimal point in every culture, so a decimal comma
+            // never splits it into two columns.
+            var amount = t.Transaction.Amount.ToString("F2", CultureInfo.InvariantCulture);
             var source = t.IsImported ? "Imported" : "Manual";
             sb.AppendLine($"{date},{desc},{account},{category},{amount},{source}");
         }
