@@ -109,10 +109,11 @@ public partial class TransactionsViewModel : ObservableObject
         _ = LoadAsync();
     }
 
-    partial void OnSearchTextChanged(string value)
+    partial void OnSearchTextChanged(string? oldValue, string newValue)
     {
         CurrentPage = 1;
-        if (SearchAllMonths) _ = LoadAsync(); else ApplyFilter();
+        if (SearchAllMonths && string.IsNullOrWhiteSpace(oldValue) != string.IsNullOrWhiteSpace(newValue)) _ = LoadAsync();
+        else ApplyFilter();
     }
 
     partial void OnNeedsReviewCountChanged(int value) => OnPropertyChanged(nameof(HasNeedsReview));
@@ -178,8 +179,8 @@ public partial class TransactionsViewModel : ObservableObject
 
             // All-time loading happens only when the all-months toggle is on and the search box
             // has text. With an empty search the query stays limited to the selected month even in
-            // all-time mode. In all-time mode a search change reloads, so a term typed later widens
-            // the load.
+            // all-time mode. In all-time mode a search that starts or empties reloads, so a term
+            // typed later widens the load; other edits refilter the rows already loaded.
             if (!SearchAllMonths || string.IsNullOrWhiteSpace(SearchText))
             {
                 // Month bounds are built as plain dates, so a row is in range when its stored date
